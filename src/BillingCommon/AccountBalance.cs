@@ -8,7 +8,6 @@ namespace Welririx.Billing.BillingCommon
     using System.Data;
 
     using Welririx.Common.BusinessComponent;
-    using Welririx.ServerApplication.Constants;
     using Welririx.Core.AccessControl;
     using Welririx.Core.Business;
 	using Welririx.Core.Data;
@@ -19,7 +18,6 @@ namespace Welririx.Billing.BillingCommon
 	using Welririx.Core.Data.Provider.Dialect;
 	using Welririx.Core.Extensions;
 	using Welririx.Core.Security;
-	using Welririx.Core.ServerApplication;
 
 	public class AccountBalance
 	{

@@ -71,6 +71,15 @@ namespace Welririx.Billing.Debits
 
         #region Overridden methods
 
+        /// <summary>
+        /// A credit adjustment may pay any line item.
+        /// </summary>
+        public override Result CanCreditBeAppliedToThisLineItem(IBillingDebit debit, out bool canBeAppliedToThisLineItem)
+        {
+            canBeAppliedToThisLineItem = true;
+            return Result.Success;
+        }
+
         public override void SetCreditInformation(IBillingTransaction paymentTransaction)
         {
             paymentTransaction.IsInternal = false;

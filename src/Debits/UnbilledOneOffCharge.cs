@@ -1,4 +1,5 @@
 using Welririx.Core;
+using Welririx.Core.Business;
 using Welririx.CDR;
 using System;
 

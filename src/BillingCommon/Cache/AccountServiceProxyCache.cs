@@ -28,7 +28,7 @@ namespace Welririx.Billing.BillingCommon.Cache
             // and caches it only on a successful load that found data.
             Result result = Result.Success;
 
-            if (!TryGetValue(accountServiceKey, out accountServiceProxy))
+            if (!base.TryGetValue(accountServiceKey, out accountServiceProxy))
             {
                 // Loading needs the current user; without one, this method throws rather than
                 // returning a failed Result.

@@ -29,7 +29,7 @@ namespace Welririx.Billing.BillingCommon.Cache
             // setup collection is copied in instead, whatever key was asked for.
             Result result = Result.Success;
 
-            if (!TryGetValue(avgAnnualConsumptionSetupKey, out avgAnnualConsumptionSetupProxy))
+            if (!base.TryGetValue(avgAnnualConsumptionSetupKey, out avgAnnualConsumptionSetupProxy))
             {
                 if (!UserSecurityService.IsCurrentUserAvailable)
                 {

@@ -28,7 +28,7 @@ namespace Welririx.Billing.BillingCommon.Cache
             // it only on a successful load that found data.
             Result result = Result.Success;
 
-            if (!TryGetValue(billKey, out billProxy))
+            if (!base.TryGetValue(billKey, out billProxy))
             {
                 // Loading needs the current user; without one, this method throws rather than
                 // returning a failed Result.

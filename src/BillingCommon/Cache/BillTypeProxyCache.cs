@@ -28,7 +28,7 @@ namespace Welririx.Billing.BillingCommon.Cache
             // and caches it only on a successful load that found data.
             Result result = Result.Success;
 
-            if (!TryGetValue(billTypeKey, out billTypeProxy))
+            if (!base.TryGetValue(billTypeKey, out billTypeProxy))
             {
                 // Loading needs the current user; without one, this method throws rather than
                 // returning a failed Result.

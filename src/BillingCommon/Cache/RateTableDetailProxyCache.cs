@@ -28,7 +28,7 @@ namespace Welririx.Billing.BillingCommon.Cache
             // caches it only on a successful load that found data.
             Result result = Result.Success;
 
-            if (!TryGetValue(rateTableDetailKey, out rateTableDetailProxy))
+            if (!base.TryGetValue(rateTableDetailKey, out rateTableDetailProxy))
             {
                 // Loading needs the current user; without one, this method throws rather than
                 // returning a failed Result.

@@ -1,0 +1,8 @@
+namespace Welririx.Billing
+{
+    public enum BillingFamily
+    {
+        General = 1,
+        OneOffCharge = 2
+    }
+}

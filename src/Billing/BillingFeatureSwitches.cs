@@ -1,0 +1,9 @@
+namespace Welririx.Billing
+{
+    public enum BillingFeatureSwitches
+    {
+        WelririxDecimals,
+        AdvancedApproval,
+        AdvancedApprovalAndDemandGeneration
+    }
+}

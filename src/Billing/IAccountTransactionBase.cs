@@ -1,0 +1,7 @@
+namespace Welririx.Billing
+{
+    public interface IAccountTransactionBase
+    {
+        IDepositTransactionBase DepositTransaction { get; }
+    }
+}

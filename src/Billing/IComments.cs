@@ -1,0 +1,7 @@
+namespace Welririx.Billing
+{
+    public interface IComments
+    {
+        string Text { get; set; }
+    }
+}

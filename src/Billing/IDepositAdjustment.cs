@@ -1,0 +1,7 @@
+namespace Welririx.Billing
+{
+    public interface IDepositAdjustment
+    {
+        int DepositAdjustmentKey { get; set; }
+    }
+}

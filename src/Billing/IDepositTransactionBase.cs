@@ -1,0 +1,7 @@
+namespace Welririx.Billing
+{
+    public interface IDepositTransactionBase
+    {
+        long DepositTransactionNumber { get; set; }
+    }
+}

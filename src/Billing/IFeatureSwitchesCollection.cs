@@ -1,0 +1,7 @@
+namespace Welririx.Billing
+{
+    public interface IFeatureSwitchesCollection
+    {
+        bool IsActivated(BillingFeatureSwitches featureSwitch);
+    }
+}

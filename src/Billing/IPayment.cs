@@ -1,0 +1,15 @@
+using System;
+using Welririx.Core.Business;
+
+namespace Welririx.Billing
+{
+    public interface IPayment : IComponent
+    {
+        int PaymentKey { get; set; }
+        decimal Amount { get; }
+        IAccount Account { get; }
+        DateTime ReceivedDateTime { get; }
+        string Method { get; }
+        PaymentPendingState PendType { get; }
+    }
+}

@@ -1,0 +1,13 @@
+using Welririx.Core;
+using Welririx.Core.Business;
+using Welririx.Core.Data;
+
+namespace Welririx.Billing
+{
+    public interface IPenaltyTableCollection
+    {
+        ComponentBatchFlags BatchFlags { get; set; }
+        int MaxRecords { get; set; }
+        Result Load(DBOperativeCollection select, DBOperativeCollection where, DBOperativeCollection orderBy);
+    }
+}

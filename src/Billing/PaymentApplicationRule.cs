@@ -1,0 +1,10 @@
+namespace Welririx.Billing
+{
+    public enum PaymentApplicationRule
+    {
+        AnyOutstandingCharge,
+        DoNotDistributePayment,
+        AccountMinimumPaymentDue,
+        TotalPaymentDue
+    }
+}

@@ -1,0 +1,9 @@
+namespace Welririx.Billing.BillingCommon
+{
+    public enum BillingSourceType
+    {
+        None,
+        PenaltyRun,
+        ReconcileRun
+    }
+}

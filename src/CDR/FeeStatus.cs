@@ -1,0 +1,9 @@
+namespace Welririx.CDR
+{
+    public enum FeeStatus
+    {
+        Paid,
+        UnPaid,
+        ReadyToProcess
+    }
+}

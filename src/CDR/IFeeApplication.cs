@@ -1,0 +1,9 @@
+using Welririx.Core;
+
+namespace Welririx.CDR
+{
+    public interface IFeeApplication
+    {
+        Result ProcessNextState();
+    }
+}

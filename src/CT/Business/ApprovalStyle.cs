@@ -1,0 +1,7 @@
+namespace Welririx.CT.Business
+{
+    public enum ApprovalStyle
+    {
+        Direct
+    }
+}

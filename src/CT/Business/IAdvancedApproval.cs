@@ -1,0 +1,6 @@
+namespace Welririx.CT.Business
+{
+    public interface IAdvancedApproval
+    {
+    }
+}

@@ -1,0 +1,19 @@
+using Welririx.Core;
+
+namespace Welririx.CT.Business
+{
+    public interface IApprovalLevel
+    {
+        int ApprovalLevelKey { get; set; }
+        string ApprovalLevelName { get; }
+        bool IsCoSignRequired { get; }
+        decimal ApproveUptoAmount { get; }
+        IApprovalScheme ApprovalScheme { get; }
+        bool CanApprove(IBillingApproval approval);
+        bool CanApprove(IBillingApproval approval, bool flag);
+        bool CanPreApprove(IBillingApproval approval);
+        bool CanPreApprove(IBillingApproval approval, bool flag);
+        Result GetNextLevel(out IApprovalLevel nextLevel, IBillingApproval approval, bool isSubmitting);
+        Result GetRejectionLevel(IBillingApprovalDetail detail, out IApprovalLevel rejectionLevel);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Welririx.CT.Business
+{
+    public interface IApprovalLineItemType
+    {
+        IApprovalGroup ApprovalGroup { get; }
+    }
+}

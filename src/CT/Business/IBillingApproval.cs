@@ -1,0 +1,17 @@
+using Welririx.Core;
+using Welririx.Core.Business;
+
+namespace Welririx.CT.Business
+{
+    public interface IBillingApproval
+    {
+        IApprovalLineItemType LineItemType { get; }
+        ApprovalStatus ApprovalStatus { get; set; }
+        decimal ApprovalAmt { get; }
+        IApprovalLevel TargetLevel { get; }
+        Result AddSubmittedEntity();
+        Result AddApprovedEntity();
+        Result AddRejectedEntity();
+        object GetFormulaParameters();
+    }
+}

@@ -1,0 +1,11 @@
+namespace Welririx.Billing.Debits
+{
+    public interface IChargeKeys
+    {
+        int FeeKey { get; set; }
+        int AdjustmentKey { get; set; }
+        int OneoffChargeKey { get; set; }
+        int DepositAdjustmentKey { get; set; }
+        int DepositChargeKey { get; set; }
+    }
+}

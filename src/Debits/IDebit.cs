@@ -1,0 +1,7 @@
+namespace Welririx.Billing.Debits
+{
+    public interface IDebit
+    {
+        decimal UnpaidAmount { get; set; }
+    }
+}

@@ -1,0 +1,163 @@
+// Stand-in for the Welririx.Core framework (not the real one): the application facade the
+// billing code reaches statically. A host sets it up with Start.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Welririx.Core.AccessControl;
+using Welririx.Core.Business;
+using Welririx.Core.Configuration;
+using Welririx.Core.Data;
+using Welririx.Core.Data.Provider;
+using Welririx.Core.Logging;
+using Welririx.Core.Security;
+
+namespace Welririx.Core
+{
+    public enum DebugLevel
+    {
+        Production,
+        Development
+    }
+
+    public static class LogEntry
+    {
+        public static void Write(string category, ResultSeverity severity, DebugLevel level, string message)
+        {
+            ServerApplication.LogEntry(severity, category + ": " + message);
+        }
+    }
+
+    public interface ILocalStrings
+    {
+        string LoadLocalString(string key, object source);
+    }
+
+    public interface IEventHandler
+    {
+        int HandlerKey { get; }
+        string HandlerDisplayName { get; }
+    }
+
+    public static class ServerApplication
+    {
+        private static readonly Dictionary<Type, Type> _components = new Dictionary<Type, Type>();
+
+        static ServerApplication()
+        {
+            SysConfig = new SysConfig();
+        }
+
+        /// <summary>Sets the configuration and the user the components run as.</summary>
+        public static void Start(ISysConfig sysConfig, IAccessUser currentUser)
+        {
+            SysConfig = sysConfig;
+            UserSecurityService.CurrentUser = currentUser;
+        }
+
+        public static ISysConfig SysConfig { get; private set; }
+
+        public static ILog Log { get { return LogService.GetLogger("Welririx"); } }
+
+        public static T NewComponent<T>()
+        {
+            return NewComponent<T>(UserSecurityService.CurrentUser);
+        }
+
+        public static T NewComponent<T>(IAccessUser user)
+        {
+            return (T)Create(typeof(T), user);
+        }
+
+        public static object NewComponent(Type componentInterface)
+        {
+            return Create(componentInterface, UserSecurityService.CurrentUser);
+        }
+
+        /// <summary>Creates the class of that full name, e.g. "Welririx.Billing.AccountService".</summary>
+        public static object NewComponent(string className, IAccessUser user)
+        {
+            var type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(className)).FirstOrDefault(t => t != null);
+            if (type == null) throw new TypeLoadException("No component class " + className);
+            return Create(type, user);
+        }
+
+        /// <summary>
+        /// An interface IName is served by the concrete class Name that implements it, in any loaded
+        /// assembly.
+        /// </summary>
+        private static object Create(Type type, IAccessUser user)
+        {
+            Type concrete;
+            lock (_components)
+            {
+                if (!_components.TryGetValue(type, out concrete))
+                {
+                    concrete = type.IsInterface
+                        ? AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(a => a.GetTypes())
+                            .FirstOrDefault(t => t.IsClass && !t.IsAbstract && type.IsAssignableFrom(t) && "I" + t.Name == type.Name)
+                        : type;
+                    if (concrete == null) throw new TypeLoadException("No component class implements " + type.FullName);
+                    _components[type] = concrete;
+                }
+            }
+            var instance = Activator.CreateInstance(concrete);
+            var component = instance as Component;
+            if (component != null) component.UserInfo = user;
+            return instance;
+        }
+
+        public static ILocalStrings Strings { get { throw new NotImplementedException(); } }
+
+        public static IConfigContext ConfigContext { get { throw new NotImplementedException(); } }
+
+        public static SchemaLoader GetSchemaLoader(IDBProvider provider) { throw new NotImplementedException(); }
+
+        public static Result InvokeSpecificEvent<T>(IEventHandler handler, ref T returnValue, object parameters) { throw new NotImplementedException(); }
+
+        public static DateTime GetDateNow() { return DateTime.Now; }
+
+        public static DateTime GetDateToday() { return DateTime.Today; }
+
+        public static void LogEntry(string message)
+        {
+            LogEntry(ResultSeverity.Information, message);
+        }
+
+        public static void LogEntry(ResultSeverity severity, string message)
+        {
+            if (severity >= ResultSeverity.Error) Log.Error(message); else Log.Warn(message);
+        }
+    }
+}
+
+namespace Welririx.Core.Configuration
+{
+    using System.Globalization;
+
+    public interface ISysConfig
+    {
+        CultureInfo Culture { get; }
+        string LogDestinationFile { get; }
+        ResultSeverity LogMinSeverity { get; }
+    }
+
+    /// <summary>The system settings; a host sets them, each defaults to the process's own.</summary>
+    public interface IConfigContext
+    {
+        object GetConfig(string name);
+    }
+
+    public class SysConfig : ISysConfig
+    {
+        public SysConfig()
+        {
+            Culture = CultureInfo.CurrentCulture;
+            LogDestinationFile = System.IO.Path.Combine("logs", "Welririx.log");
+            LogMinSeverity = ResultSeverity.Warning;
+        }
+
+        public CultureInfo Culture { get; set; }
+        public string LogDestinationFile { get; set; }
+        public ResultSeverity LogMinSeverity { get; set; }
+    }
+}
