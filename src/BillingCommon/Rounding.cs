@@ -39,14 +39,14 @@ namespace Welririx.Billing.BillingCommon
         /// <returns>Rounded amount</returns>
         public double RoundAmount(double amountToRound, int roundUpToValue)
         {
-            // Only amounts above or below half a step are set. 250 rounded to 100 has modulus 150
-            // above 50 and gives 300, while 220 has modulus 20 and gives 200.
+            // Half a step or more rounds up: 250 rounded to 100 has modulus 50 and gives 300,
+            // while 220 has modulus 20 and gives 200.
             var result = 0.0;
 
             var modulus = amountToRound % roundUpToValue;
 
             // roundUpToValue / 2 is integer division, so with 100 the threshold is 50.
-            if (modulus > (roundUpToValue / 2))
+            if (modulus >= (roundUpToValue / 2))
             {
                 result = amountToRound - modulus + roundUpToValue;
             }

@@ -57,6 +57,12 @@ namespace Welririx.Core.Business
         Result RollBackTransaction(string context);
     }
 
+    /// <summary>Components and collections that run as a user; NewComponent sets it.</summary>
+    public interface IUserContext
+    {
+        IAccessUser UserInfo { get; set; }
+    }
+
     public interface IComponentCollection : IEnumerable
     {
         int Count { get; }
@@ -67,7 +73,7 @@ namespace Welririx.Core.Business
     /// Base of the components: LoadByKey reads the row of the key, Add inserts the values set
     /// (the database gives the key when none is set) and Update writes them back.
     /// </summary>
-    public abstract class Component : IComponent
+    public abstract class Component : IComponent, IUserContext
     {
         private readonly Dictionary<string, object> _values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, Component> _references = new Dictionary<string, Component>(StringComparer.OrdinalIgnoreCase);
@@ -215,7 +221,7 @@ namespace Welririx.Core.Business
     }
 
     /// <summary>Base of the component collections: the rows of one table as components.</summary>
-    public abstract class ComponentCollection<T> : IComponentCollection, IEnumerable<T> where T : Component, new()
+    public abstract class ComponentCollection<T> : IComponentCollection, IEnumerable<T>, IUserContext where T : Component, new()
     {
         protected readonly List<T> Items = new List<T>();
 

@@ -89,20 +89,4 @@ namespace Welririx.Core.Data.Paging
     {
         public IList<DataTablePager> Tables { get { throw new NotImplementedException(); } }
     }
-
-    public class ListPager<T> : IEnumerable<T>
-    {
-        private readonly List<T> _items;
-
-        public ListPager(List<T> items) { _items = items; }
-
-        public IEnumerator<T> GetEnumerator() { return _items.GetEnumerator(); }
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return _items.GetEnumerator(); }
-    }
-
-    public class FreeFormPager
-    {
-        public FreeFormPager(string selectColumns, string fromTables, string whereClause, string orderBy, IDBProvider provider) { throw new NotImplementedException(); }
-        public DBParameterCollection Params { get { throw new NotImplementedException(); } }
-    }
 }

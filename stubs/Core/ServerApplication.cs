@@ -101,7 +101,7 @@ namespace Welririx.Core
                 }
             }
             var instance = Activator.CreateInstance(concrete);
-            var component = instance as Component;
+            var component = instance as IUserContext;
             if (component != null) component.UserInfo = user;
             return instance;
         }
