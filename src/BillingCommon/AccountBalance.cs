@@ -1103,7 +1103,7 @@ namespace Welririx.Billing.BillingCommon
             if (LineItemKeys.Count > NullDefault.IntDefault)
             {
                 var listpager = new ListPager<long>(LineItemKeys);
-                var lstcollection = new List<int>(listpager.Cast<int>());
+                var lstcollection = new List<long>(listpager.Cast<long>());
                 var pagedAccounts = string.Join(",", lstcollection.Select(i => i.ToString()).ToArray());
 
                 balanceQuery.Append(" SELECT  " + _isNull + "(SUM(TranAmt), 0.0) As UnPaidDeposit ");
@@ -2173,7 +2173,7 @@ namespace Welririx.Billing.BillingCommon
             else
             {
                 balanceQuery.Append(" AND ");
-               balanceQuery.Append(dialect.RenderNullExpression("LineItemSetup.PROPERTYBASEDFLAG", "'Y'", ComparisonOperator.NotEqualTo,"'Y'"));
+               balanceQuery.Append(dialect.RenderNullExpression("LineItemSetup.PROPERTYBASEDFLAG", "'Y'", ComparisonOperator.NotEqualTo,"'N'"));
             }
 
             if (billTypeKey > Welririx.Core.Business.NullDefault.IntDefault)
@@ -2413,6 +2413,7 @@ namespace Welririx.Billing.BillingCommon
                 return GetAccountBalance(balanceQuery, _balanceParameters);
             }
 
+            _usesTransactionDate = true;
             return GetAccountBalance(balanceQuery, null);
         }
 

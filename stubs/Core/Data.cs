@@ -142,13 +142,25 @@ namespace Welririx.Core.Data
         /// <summary>The subclass of T marked for the provider's vendor.</summary>
         public static T ResolveFor<T>(IDBProvider provider) where T : QueryService
         {
-            var type = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(a => a.GetTypes())
+            var type = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(LoadableTypes)
                 .FirstOrDefault(t => typeof(T).IsAssignableFrom(t) && !t.IsAbstract
                     && t.GetCustomAttributes(typeof(QueryServiceProviderAttribute), false).Cast<QueryServiceProviderAttribute>().Any(a => a.Vendor == provider.PlatformVendor));
             if (type == null) throw new InvalidOperationException("No " + typeof(T).Name + " for " + provider.PlatformVendor);
             var service = (T)Activator.CreateInstance(type);
             service.Provider = provider;
             return service;
+        }
+
+        private static IEnumerable<Type> LoadableTypes(System.Reflection.Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (System.Reflection.ReflectionTypeLoadException e)
+            {
+                return e.Types.Where(t => t != null);
+            }
         }
     }
 
@@ -170,7 +182,10 @@ namespace Welririx.Core.Data
 
             public DataEngine(IDBProvider provider) { _provider = provider; }
 
-            /// <summary>Runs the commands in one transaction; each returns the key it inserted.</summary>
+            /// <summary>
+            /// Runs the inserts in one transaction. The key of each is the value the command returns
+            /// (INSERT ... RETURNING), else the identity it generated on this connection.
+            /// </summary>
             public Result InsertAndReturnKeys(DBStmtAndAll[] commands, string identityParameterName, out IEnumerable<int> keys)
             {
                 var list = new List<int>();
@@ -180,6 +195,7 @@ namespace Welririx.Core.Data
                 {
                     object key;
                     result += _provider.ExecuteScalar(command.Sql, command.Parameters, out key);
+                    if (result.IsSuccess && (key == null || key == DBNull.Value)) result += _provider.ExecuteScalar("SELECT scope_identity()", null, out key);
                     if (result.HasFailed) break;
                     list.Add(Convert.ToInt32(key));
                 }

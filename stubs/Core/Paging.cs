@@ -1,6 +1,7 @@
 // Stand-in for the Welririx.Core framework (not the real one): pagers over lists and free-form queries.
 using System;
 using System.Collections.Generic;
+using System.Data;
 using Welririx.Core.Data;
 using Welririx.Core.Data.Provider;
 
@@ -16,9 +17,30 @@ namespace Welririx.Core.Data.Paging
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return _items.GetEnumerator(); }
     }
 
+    /// <summary>Reads a query given in parts (select list, from, where, order by) one page at a time.</summary>
     public class FreeFormPager
     {
-        public FreeFormPager(string selectColumns, string fromTables, string whereClause, string orderBy, IDBProvider provider) { throw new NotImplementedException(); }
-        public DBParameterCollection Params { get { throw new NotImplementedException(); } }
+        private readonly string _selectColumns, _fromTables, _whereClause, _orderBy;
+        private readonly IDBProvider _provider;
+
+        public FreeFormPager(string selectColumns, string fromTables, string whereClause, string orderBy, IDBProvider provider)
+        {
+            _selectColumns = selectColumns;
+            _fromTables = fromTables;
+            _whereClause = whereClause;
+            _orderBy = orderBy;
+            _provider = provider;
+            Params = new DBParameterCollection();
+        }
+
+        public DBParameterCollection Params { get; private set; }
+
+        /// <summary>The rows of page pageNumber (from 1) of pageSize rows each.</summary>
+        public Result GetPage(int pageNumber, int pageSize, out DataTable page)
+        {
+            var parameters = Params;
+            var sql = _provider.GenerateStatement(null, _selectColumns, _fromTables, "", _whereClause, "", _orderBy, "", "", false, pageNumber, pageSize, true, ref parameters);
+            return _provider.Select(sql, parameters, out page);
+        }
     }
 }

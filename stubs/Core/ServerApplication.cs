@@ -106,13 +106,13 @@ namespace Welririx.Core
             return instance;
         }
 
-        public static ILocalStrings Strings { get { throw new NotImplementedException(); } }
+        public static ILocalStrings Strings { get { return LocalStrings.Default; } }
 
-        public static IConfigContext ConfigContext { get { throw new NotImplementedException(); } }
+        public static IConfigContext ConfigContext { get { return new SettingsFileConfigContext(); } }
 
-        public static SchemaLoader GetSchemaLoader(IDBProvider provider) { throw new NotImplementedException(); }
+        public static SchemaLoader GetSchemaLoader(IDBProvider provider) { return new SchemaLoader(provider); }
 
-        public static Result InvokeSpecificEvent<T>(IEventHandler handler, ref T returnValue, object parameters) { throw new NotImplementedException(); }
+        public static Result InvokeSpecificEvent<T>(IEventHandler handler, ref T returnValue, object parameters) { return EventHandlers.Invoke(handler, ref returnValue, parameters); }
 
         public static DateTime GetDateNow() { return DateTime.Now; }
 

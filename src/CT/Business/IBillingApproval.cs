@@ -9,6 +9,7 @@ namespace Welririx.CT.Business
         ApprovalStatus ApprovalStatus { get; set; }
         decimal ApprovalAmt { get; }
         IApprovalLevel TargetLevel { get; }
+        string SubmittedBy { get; }
         Result AddSubmittedEntity();
         Result AddApprovedEntity();
         Result AddRejectedEntity();

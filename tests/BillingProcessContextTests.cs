@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Welririx.Billing.BillingCommon;
+using Welririx.Core;
+using Xunit;
+
+namespace Welririx.Billing.Tests
+{
+    public class BillingProcessContextTests
+    {
+        [Fact]
+        public void RunInContextNestsContextsAndPublishesEnterAndExitToTheBillingLog()
+        {
+            // TestDatabase.Start sets LogDestinationFile to logs/Welririx.log before any logger exists.
+            TestDatabase.Start();
+            int key = new Random().Next(1000, int.MaxValue);
+            var outer = new PenaltyRunContext(key);
+            var inner = new ReconcileRunContext(key + 1);
+            var visited = new List<IBillingProcessContext>();
+
+            IBillingProcessContext afterInner = null;
+
+            Result result = BillingProcessContextService.RunInContext(outer, () =>
+            {
+                Result innerResult = BillingProcessContextService.RunInContext(inner, () =>
+                {
+                    Assert.Same(inner, BillingProcessContextService.CurrentContext);
+                    Assert.Equal(BillingSourceType.ReconcileRun, BillingProcessContextService.CurrentSourceType);
+                    Assert.Equal(key + 1, BillingProcessContextService.CurrentSourceKey);
+                    BillingProcessContextService.EvaluateAllContexts(visited.Add);
+                    return Result.Success;
+                });
+                afterInner = BillingProcessContextService.CurrentContext;
+                return innerResult;
+            });
+
+            Assert.True(result.IsSuccess, result.Description);
+            Assert.Same(outer, afterInner);
+            Assert.Equal(new IBillingProcessContext[] { inner, outer }, visited);
+            Assert.False(BillingProcessContextService.IsBillingProcessContextAvailable);
+
+            string log = File.ReadAllText(Path.GetFullPath("logs/BillingBatchProcessLog.txt"));
+            string prefix = " WARN [Welririx.Billing] <Welririx.Billing.BillingCommon.";
+            int enterOuter = log.IndexOf(prefix + "PenaltyRunContext>: Entering billing context for PenaltyRun process with batch run key#" + key + Environment.NewLine);
+            int enterInner = log.IndexOf(prefix + "ReconcileRunContext>: Entering billing context for ReconcileRun process with batch run key#" + (key + 1) + Environment.NewLine);
+            int exitInner = log.IndexOf(prefix + "ReconcileRunContext>: Exiting billing context for ReconcileRun process with batch run key#" + (key + 1) + Environment.NewLine);
+            int exitOuter = log.IndexOf(prefix + "PenaltyRunContext>: Exiting billing context for PenaltyRun process with batch run key#" + key + Environment.NewLine);
+            Assert.True(enterOuter >= 0 && enterOuter < enterInner && enterInner < exitInner && exitInner < exitOuter, log);
+        }
+
+        [Fact]
+        public void EnterAndExitContextKeepAStackAndAFailingProcessStillLeavesItsContext()
+        {
+            TestDatabase.Start();
+            Assert.Equal(BillingSourceType.None, BillingProcessContextService.CurrentSourceType);
+            Assert.Equal(0, BillingProcessContextService.CurrentSourceKey);
+            Assert.Throws<NullReferenceException>(() => BillingProcessContextService.CurrentContext);
+            BillingProcessContextService.ExitContext();
+
+            var penaltyRun = new PenaltyRunContext(7);
+            BillingProcessContextService.EnterContext(penaltyRun);
+            BillingProcessContextService.EnterContext(new ReconcileRunContext(8));
+            Assert.Equal(8, BillingProcessContextService.CurrentSourceKey);
+            BillingProcessContextService.ExitContext();
+            Assert.Same(penaltyRun, BillingProcessContextService.CurrentContext);
+
+            Result result = BillingProcessContextService.RunInContext(new ReconcileRunContext(9), () => { throw new InvalidOperationException("run failed"); });
+            Assert.True(result.HasFailed);
+            Assert.Equal("run failed", result.Description);
+            Assert.Equal(BillingSourceType.PenaltyRun, BillingProcessContextService.CurrentSourceType);
+            BillingProcessContextService.ExitContext();
+            Assert.False(BillingProcessContextService.IsBillingProcessContextAvailable);
+        }
+    }
+}

@@ -1,0 +1,50 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Welririx.Billing.BillingCommon;
+using Welririx.Core;
+using Welririx.Core.Data;
+using Welririx.Core.Data.Provider;
+using Xunit;
+
+namespace Welririx.Billing.Tests
+{
+    public class BillingSqlTests
+    {
+        [Fact]
+        public void BillRunStatementsSetOverageDepositDueFinalAndPriorAmounts()
+        {
+            var user = TestDatabase.Start();
+            int account = Db.Insert("BILLING.ACCOUNT", "ACCOUNTKEY", "ACCOUNTNUMBER", "RUN-1");
+            int billType = Db.Insert("BILLING.BILLTYPE", "BILLTYPEKEY", "BILLTYPE", "RUN");
+            int billRun = Convert.ToInt32(TestDatabase.Scalar("INSERT INTO BILLING.BILLRUN DEFAULT VALUES RETURNING BILLRUNKEY"));
+            const string billColumns = "ACCOUNTKEY, BILLTYPEKEY, BILLRUNKEY, BATCHIDENTIFIER, BILLAMT, PREVIOUSBILLKEY";
+            int previous = Db.Insert("BILLING.BILL", "BILLKEY", billColumns, account, billType, 1, 1, 40m, 1);
+            // BILLAMT as the SQL Server-only bucket statement would have set it.
+            int bill = Db.Insert("BILLING.BILL", "BILLKEY", billColumns, account, billType, billRun, 7, 100m, previous);
+            int deposit = Db.Insert("BILLING.LINEITEM", "LINEITEMKEY", "BILLKEY", bill);
+            var tranDate = new DateTime(2020, 1, 1);
+            Db.Insert("BILLING.DEPTRAN", "DEPTRANNO", "ACCOUNTKEY, LINEITEMKEY, TRANSACTIONDESIGNATOR, TRANAMT, TRANDTTM", account, deposit, 3, 20m, tranDate);
+            int over = Db.Insert("BILLING.PAYMENT", "PAYKEY", "ACCOUNTKEY, STATUS", account, "OVER");
+            Db.Insert("BILLING.ACCTTRAN", "TRANNO", "ACCOUNTKEY, PAYKEY, TRANSACTIONDESIGNATOR, TRANAMT, TRANDATE", account, over, 6, -30m, tranDate);
+
+            var statements = new AccountBalance(user).FetchUpdateBillBalanceQueries(DateTime.Now, new List<int> { billType }, 7, billRun);
+
+            Assert.Equal(5, statements.Length);
+            // The bucket statement is SQL Server's UPDATE ... FROM with the target repeated: not run here.
+            Assert.Contains("FROM   BILLING.BILL", statements[2].Sql);
+            foreach (var statement in statements.Where((s, i) => i != 2)) DatabaseOperations.ExecuteNonSelectQuery(statement, user).Assert();
+            var row = Db.Select("SELECT OVERAMT, DEPDUEAMT, BILLAMT, PRIORBILLAMT FROM BILLING.BILL WHERE BILLKEY = @Bill", "@Bill", bill).Rows[0];
+            Assert.Equal(new object[] { -30m, 20m, 90m, 40m }, row.ItemArray);
+        }
+
+        [Fact]
+        public void BillingSqlIsTheProvidersVendors()
+        {
+            TestDatabase.Start();
+            Assert.IsType<SqlServerBillingQueryService>(QueryService.ResolveFor<BillingQueryService>());
+            var oracle = new PgSqlProvider(Environment.GetEnvironmentVariable("WELRIRIX_DB"), PlatformVendor.Oracle);
+            Assert.IsType<OracleBillingQueryService>(QueryService.ResolveFor<BillingQueryService>(oracle));
+        }
+    }
+}

@@ -1,0 +1,59 @@
+using System;
+using System.Data;
+using Welririx.Billing.BillingCommon;
+using Welririx.Core;
+using Welririx.Core.BatchProcessing;
+using Welririx.Core.Business;
+using Xunit;
+
+namespace Welririx.Billing.Tests
+{
+    public class ProcessLogTests
+    {
+        [Fact]
+        public void SavedSystemExceptionsAreCountedPagedLoadedAndDeletedPerProcessType()
+        {
+            var user = TestDatabase.Start();
+            int process = Convert.ToInt32(TestDatabase.Scalar("INSERT INTO Billing.BillType (BillType) VALUES ('PL') RETURNING BillTypeKey"));
+            var penalties = UserExceptionProcessType.Penalties;
+            var failure = new Result(4711, ResultSeverity.Error, "Rate missing");
+
+            ProcessLog.Save(1001, new string('x', 2500), "BillingFinance", process, user, penalties, 7);
+            ProcessLog.Save(1002, failure, "BillingSupply", process, user, penalties, 7);
+            ProcessLog.Save(1003, failure, ServerApplication.NewComponent<IAccountService>(user), process, user, penalties, 7);
+            ProcessLog.Save(1004, "Meter not read", new Uri("http://meter/4"), process, user, penalties, 7);
+            ProcessLog.Save(1005, "Other run", "BillingFinance", process, user, UserExceptionProcessType.Billing, 7);
+
+            Assert.Equal(4, ProcessLog.GetSystemExceptionsCount(process, penalties, user));
+            var rows = (IComponentCollection)ProcessLog.LoadSystemExceptions(process, penalties, user);
+            var first = (Component)rows[0];
+            Assert.Equal(2500, ((string)first["ErrorMessage"]).Length);
+            Assert.Equal(2000, ((string)first["ErrorMessage_Search"]).Length);
+            Assert.Contains("Rate missing", (string)((Component)rows[1])["ErrorMessage"]);
+            Assert.Equal("AccountService", ((Component)rows[2])["ObjectName"]);
+            Assert.Equal("http://meter/4", ((Component)rows[3])["ObjectName"]);
+
+            DataTable page;
+            ProcessLog.GetSystemExceptions(process, penalties).GetPage(2, 3, out page).Assert();
+            Assert.Equal(1004, Convert.ToInt32(((DataRow)Assert.Single(page.Rows))["EntityKey"]));
+
+            Assert.True(ProcessLog.Delete(process, penalties, user).IsSuccess);
+            Assert.Equal(0, ProcessLog.GetSystemExceptionsCount(process, penalties, user));
+            Assert.Equal(1, ProcessLog.GetSystemExceptionsCount(process, UserExceptionProcessType.Billing, user));
+        }
+
+        [Fact]
+        public void BatchManagerLogHoldsTheTaskLogsOfTheSchedule()
+        {
+            var user = TestDatabase.Start();
+            int schedule = Convert.ToInt32(TestDatabase.Scalar("INSERT INTO Core_BatchProcessing.Schedule DEFAULT VALUES RETURNING ScheduleKey"));
+            int other = Convert.ToInt32(TestDatabase.Scalar("INSERT INTO Core_BatchProcessing.Schedule DEFAULT VALUES RETURNING ScheduleKey"));
+            TestDatabase.Scalar("INSERT INTO Core_BatchProcessing.TaskLog (ScheduleKey, Message) VALUES (@p0, 'Started'), (@p0, 'Finished'), (@p1, 'Started')", schedule, other);
+
+            var log = (IComponentCollection)ProcessLog.LoadBatchManagerLog(schedule, user);
+
+            Assert.Equal(2, log.Count);
+            Assert.Equal("Finished", ((Component)log[1])["Message"]);
+        }
+    }
+}
