@@ -51,6 +51,8 @@ namespace Welririx.Billing.Tests
             int setup = Db.Insert("BILLING.LINEITEMSETUP", "LINEITEMSETUPKEY", setupColumns, "WATER", 1, "N", "N");
             int nonPropertySetup = Db.Insert("BILLING.LINEITEMSETUP", "LINEITEMSETUPKEY", setupColumns, "SEWER", 1, "Y", "N");
             int exemptSetup = Db.Insert("BILLING.LINEITEMSETUP", "LINEITEMSETUPKEY", setupColumns, "DEPOSIT", 1, "N", "Y");
+            int depositSetup = Db.Insert("BILLING.LINEITEMSETUP", "LINEITEMSETUPKEY", setupColumns + ", TYPEINDICATOR", "DEPOSIT", 1, "N", "N",
+                (int)LineItemSetupTypeIndicator.UtilityDeposit);
             TestDatabase.Scalar("INSERT INTO BILLING.BILLTYPELINEITEMSETUP (BILLTYPEKEY, LINEITEMSETUPKEY) VALUES (@p0, @p1)", BillType, setup);
 
             const string billColumns = "ACCOUNTKEY, BILLTYPEKEY, DUEDATE, DELINQUENTDATE, BILLAMT, PREVIOUSBILLKEY";
@@ -62,8 +64,8 @@ namespace Welririx.Billing.Tests
             Current = lineItem(CurrentBill, setup, "N");
             Pending = lineItem(PastBill, setup, "C");
             NonProperty = lineItem(CurrentBill, nonPropertySetup, "N");
-            Deposit = lineItem(PastBill, setup, "N");
-            CurrentDeposit = lineItem(CurrentBill, setup, "N");
+            Deposit = lineItem(PastBill, depositSetup, "N");
+            CurrentDeposit = lineItem(CurrentBill, depositSetup, "N");
             long pendingDeposit = lineItem(PastBill, exemptSetup, "C");
 
             const string payColumns = "ACCOUNTKEY, BILLTYPE, STATUS";
@@ -129,6 +131,14 @@ namespace Welririx.Billing.Tests
             _balance = new AccountBalance(TestDatabase.Start());
         }
 
+        private static ILineItem LineItem(long key)
+        {
+            var lineItem = ServerApplication.NewComponent<ILineItem>();
+            lineItem.LineItemKey = key;
+            lineItem.LoadByKey().Assert();
+            return lineItem;
+        }
+
         [Fact]
         public void DepositBalances()
         {
@@ -146,7 +156,7 @@ namespace Welririx.Billing.Tests
             Assert.Equal(1m, _balance.GetCDepositInterestBalance(_account));
             Assert.Equal(30m, _balance.GetPastDueDepositBalance(_account));
             Assert.Equal(64m, _balance.GetUnpaidDepositAmountForLineItem(new List<long> { _seed.Deposit, _seed.CurrentDeposit }));
-            Assert.Equal(33m, Db.Select(_balance.FetchDepositUnPaidLineItemBalanceQuery(), "@LineItemKey", _seed.Deposit).Rows[0][0]);
+            Assert.Equal(33m, _balance.GetUnpaidLineItemBalance(LineItem(_seed.Deposit)));
 
             var unapplied = Db.Select(_balance.FetchAccountUnappliedDepositsQuery(_account, true));
             Assert.Equal(new object[] { -20m, "Y", -5m, "N" }, unapplied.Rows.Cast<DataRow>().SelectMany(r => new[] { r["TRANAMT"], r["ISBILLED"] }));
@@ -171,7 +181,7 @@ namespace Welririx.Billing.Tests
             Assert.Equal(75m, _balance.GetPastDueBalance(_account));
             Assert.Equal(80m, _balance.GetPastDueBalance(_account, _seed.BillType, true));
             Assert.Equal(115m, _balance.GetUnpaidAccountBalance(new List<long> { _seed.Charge, _seed.Pending }));
-            Assert.Equal(75m, Db.Select(_balance.FetchUnPaidLineItemBalanceQuery(), "@LineItemKey", _seed.Charge).Rows[0][0]);
+            Assert.Equal(75m, _balance.GetUnpaidLineItemBalance(LineItem(_seed.Charge)));
 
             var summary = _balance.GetAccountSummaryBalances(_account).Tables[0].Rows[0];
             Assert.Equal(new object[] { 69m, 75m, 14m, 70m, 38m, -25m, 4m, 40m, 40m }, summary.ItemArray);
@@ -227,6 +237,10 @@ namespace Welririx.Billing.Tests
             Assert.Equal(new object[] { 60m, 9m, 85m, 0m, 5m, 0m, 12m, 0m, 0m, 0m }, transfer.ItemArray);
 
             BudgetBillingBalances budget;
+            var account = ServerApplication.NewComponent<IAccount>();
+            account.AccountKey = _account;
+            Assert.True(_balance.GetBudgetBillingBalancesForAccount(account, out budget).IsSuccess);
+            Assert.Equal(30m, budget.VarianceAmount);
             Assert.True(_balance.GetBudgetBillingBalancesForBillType(_account, billType, out budget).IsSuccess);
             Assert.Equal(new object[] { _account, 30m, 10m, 0m, 70m, 50m, 5m, 25m }, new object[] { budget.AccountKey, budget.VarianceAmount,
                 budget.VariantActualTotal, budget.VariantBudgetedTotal, budget.BudgetedActualTotal, budget.BudgetedAmount, budget.SettlementAmount, budget.VarianceBalance });

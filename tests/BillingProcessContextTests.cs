@@ -12,7 +12,8 @@ namespace Welririx.Billing.Tests
         [Fact]
         public void RunInContextNestsContextsAndPublishesEnterAndExitToTheBillingLog()
         {
-            // TestDatabase.Start sets LogDestinationFile to logs/Welririx.log before any logger exists.
+            // Every test starts with LogDestinationFile logs/Welririx.log, so whichever test creates the
+            // (once per process) billing logger, it writes logs/BillingBatchProcessLog.txt; the key is unique.
             TestDatabase.Start();
             int key = new Random().Next(1000, int.MaxValue);
             var outer = new PenaltyRunContext(key);
@@ -71,6 +72,39 @@ namespace Welririx.Billing.Tests
             Assert.Equal(BillingSourceType.PenaltyRun, BillingProcessContextService.CurrentSourceType);
             BillingProcessContextService.ExitContext();
             Assert.False(BillingProcessContextService.IsBillingProcessContextAvailable);
+        }
+
+        [Fact]
+        public void PaymentReversalContextMakesOnlyReversalTransactionsNotInternal()
+        {
+            TestDatabase.Start();
+            var reversal = ServerApplication.NewComponent<IAccountTransaction>();
+            reversal.TransactionType = TransactionType.Reversal;
+            reversal.IsInternal = true;
+            var payment = ServerApplication.NewComponent<IAccountTransaction>();
+            payment.TransactionType = TransactionType.Payment;
+            payment.IsInternal = true;
+            var skipped = ServerApplication.NewComponent<IAccountTransaction>();
+            skipped.TransactionType = TransactionType.Reversal;
+            skipped.IsInternal = true;
+
+            Result result = BillingProcessContextService.RunInContext(new PaymentReversalContext(), () =>
+            {
+                Assert.Equal(BillingSourceType.None, BillingProcessContextService.CurrentSourceType);
+                Result rules = Result.Success;
+                BillingProcessContextService.EvaluateAllContexts(context =>
+                {
+                    rules += context.ExecuteRulesByType<TransactionRule>(reversal);
+                    rules += context.ExecuteRules(payment);
+                    rules += context.ExecuteRules(rule => false, skipped);
+                });
+                return rules;
+            });
+
+            Assert.True(result.IsSuccess, result.Description);
+            Assert.False(reversal.IsInternal);
+            Assert.True(payment.IsInternal);
+            Assert.True(skipped.IsInternal);
         }
     }
 }

@@ -31,9 +31,18 @@ namespace Welririx.Billing.Tests
         [Fact]
         public void KeyedCachesLoadOnAMissKeepTheComponentAndRejectAnUnknownKey()
         {
-            TestDatabase.Start();
+            var user = TestDatabase.Start();
             var caches = new CacheManager();
+            var lineItemSetups = new LineItemSetupCache();
 
+            AssertCaches<IAccount>(caches.AccountProxyCache.TryGetValue,
+                Insert("INSERT INTO Billing.Account (AccountNumber) VALUES ('C-1') RETURNING AccountKey"), c => c.AccountKey);
+            AssertCaches<IBill>(caches.BillProxyCache.TryGetValue,
+                Insert("INSERT INTO Billing.Bill DEFAULT VALUES RETURNING BillKey"), c => c.BillKey);
+            AssertCaches<IBillType>(caches.BillTypeProxyCache.TryGetValue,
+                Insert("INSERT INTO Billing.BillType (BillType) VALUES ('C') RETURNING BillTypeKey"), c => c.BillTypeKey);
+            AssertCaches((int key, out ILineItemSetup c) => lineItemSetups.TryGetValue(key, user, out c),
+                Insert("INSERT INTO Billing.LineItemSetup (LineItem) VALUES ('C') RETURNING LineItemSetupKey"), c => c.LineItemSetupKey);
             AssertCaches<IAccountService>(caches.AccountServiceProxyCache.TryGetValue,
                 Insert("INSERT INTO Billing.AccountService DEFAULT VALUES RETURNING AccountServiceKey"), c => c.AccountServiceKey);
             AssertCaches<IRateTableDetail>(caches.RateTableDetailProxyCache.TryGetValue,

@@ -4,6 +4,7 @@ using System.Data;
 using System.Linq;
 using Welririx.Billing.Debits;
 using Welririx.Core;
+using Welririx.Core.Business;
 using Xunit;
 
 namespace Welririx.Billing.Tests
@@ -92,6 +93,45 @@ namespace Welririx.Billing.Tests
 
             Assert.Throws<ResultException>(() => PaymentService.RunInContext(new PaymentContext(), () => { throw new InvalidOperationException(); }));
             Assert.Null(PaymentService.Context);
+        }
+
+        [Fact]
+        public void DebitsAreOrderedByBillTypePayOrderAndFilteredByRuleBillPendingStateAndDepositFirst()
+        {
+            TestDatabase.Start();
+            var billType = ServerApplication.NewComponent<IBillType>();
+            billType.BillTypeKey = 1003;
+            var anyBill = ServerApplication.NewComponent<IBillType>();
+            anyBill.BillTypeKey = 1;
+            var a = new UnbilledOneOffCharge { BillTypeKey = 1, BillKey = 2001, PendingState = LineItemPendingStatus.Not_Pending };
+            var b = new UnbilledOneOffCharge { BillTypeKey = 1005, BillTypePayOrder = 2, PendingState = LineItemPendingStatus.Arranged };
+            var c = new UnbilledOneOffCharge { BillTypeKey = 1003, BillKey = 2001, PendingState = LineItemPendingStatus.Bill, Designator = TransactionDesignator.Deposits, PayDepositFirst = true };
+            var d = new UnbilledOneOffCharge { BillTypeKey = 1004, BillTypePayOrder = 1, PendingState = LineItemPendingStatus.Non_Pending, PaymentApplicationRule = PaymentApplicationRule.DoNotDistributePayment };
+            var e = new UnbilledOneOffCharge { BillTypeKey = 0, PendingState = LineItemPendingStatus.Collections, Designator = TransactionDesignator.Deposits, PayDepositFirst = true };
+            var f = new UnbilledOneOffCharge { BillTypeKey = 1003, PendingState = LineItemPendingStatus.Not_Pending, PaymentApplicationRule = PaymentApplicationRule.DoNotDistributePayment, Designator = TransactionDesignator.Deposits };
+            var debits = new IBillingDebit[] { a, b, c, d, e, f };
+
+            Assert.Equal(new IBillingDebit[] { c, f, d, b, a }, DebitService.SortUnpaidDebitsPerBillTypePayOrder(billType, debits));
+            Assert.Equal(debits, DebitService.SortUnpaidDebitsPerBillTypePayOrder(anyBill, debits));
+            Assert.Equal(new IBillingDebit[] { a, b, c, e }, DebitService.FilterPaymentRulesByBillType(billType, debits));
+            Assert.Equal(new IBillingDebit[] { a, c }, DebitService.FilterDebitsForBill(2001, debits));
+            Assert.Equal(new IBillingDebit[] { b, c, e }, DebitService.FilterPendingDebits(debits));
+            Assert.Equal(new IBillingDebit[] { a, b, d, f }, DebitService.FilterNonPendingAndArrangedDebits(debits));
+            Assert.Equal(new IBillingDebit[] { c }, DebitService.FilterPayDepositsFirstDebits(billType, debits));
+            Assert.Equal(new IBillingDebit[] { c, e }, DebitService.FilterPayDepositsFirstDebits(anyBill, debits));
+
+            List<IBillingDebit> byRule = null, byPendingState = null;
+            PaymentService.RunInContext(new PaymentContext { OverridePaymentRuleFilter = x => x == f, OverridePendingStateFilter = x => x == c }, () =>
+            {
+                byRule = DebitService.FilterPaymentRulesByBillType(billType, debits).ToList();
+                byPendingState = DebitService.FilterNonPendingAndArrangedDebits(debits).ToList();
+            });
+            Assert.Equal(new IBillingDebit[] { a, b, c, e, f }, byRule);
+            Assert.Equal(new IBillingDebit[] { a, b, c, d, f }, byPendingState);
+
+            // A bill type paying only its own debits when the whole amount is due drops every other bill type.
+            ((Component)billType)["PayAppRule"] = (int)PaymentApplicationRule.TotalPaymentDue;
+            Assert.Equal(new IBillingDebit[] { c }, DebitService.FilterPaymentRulesByBillType(billType, debits));
         }
     }
 }

@@ -432,7 +432,7 @@ namespace Welririx.Core.Data
                 {
                     result += Condition(schema, nest.Operatives, nest.Inner, parameters, out text);
                     if (text.Length > 0) text = "(" + text + ")";
-                    if (false) joiner = nest.Outer == Concatinator.Or ? " OR " : " AND ";
+                    if (nest.Outer != Concatinator.None) joiner = nest.Outer == Concatinator.Or ? " OR " : " AND ";
                 }
                 else if (free != null)
                 {

@@ -18,7 +18,7 @@ namespace Welririx.Core
 
     /// <summary>
     /// A list of coded messages. Entries of severity Error or worse make the result a failure;
-    /// results are combined with +.
+    /// results are combined with +. Success gives a new, empty result each time.
     /// </summary>
     public class Result
     {
@@ -72,11 +72,12 @@ namespace Welririx.Core
 
         public string Description { get { return string.Join("; ", _entries.Where(e => e.Description != null).Select(e => e.Description)); } }
 
+        /// <summary>Adds the entries of right to left and returns left, so a result handed to a
+        /// method collects what that method adds to it.</summary>
         public static Result operator +(Result left, Result right)
         {
-            var sum = new Result();
-            if (left != null) sum._entries.AddRange(left._entries);
-            if (right != null) sum._entries.AddRange(right._entries);
+            var sum = left ?? new Result();
+            if (right != null && right != sum) sum._entries.AddRange(right._entries);
             return sum;
         }
 
