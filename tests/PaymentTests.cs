@@ -53,28 +53,33 @@ namespace Welririx.Billing.Tests
                     account, billType, DateTime.Today, date, amount);
         }
 
-        /// <summary>A billed line item with its charge; its debit row is added.</summary>
-        private int LineItem(int account, int bill, int billType, decimal amount, TransactionDesignator designator = TransactionDesignator.Charge, string pending = "N", int penaltyKey = 1)
+        /// <summary>A billed line item with its charge (a one-off charge when given); its debit row is added.</summary>
+        private int LineItem(int account, int bill, int billType, decimal amount, TransactionDesignator designator = TransactionDesignator.Charge, string pending = "N",
+            int penaltyKey = 1, int oneoffCharge = 1)
         {
             int lineItem = Key("INSERT INTO Billing.LineItem (BillKey, LineItemAmt, PendType) VALUES (@p0, @p1, @p2) RETURNING LineItemKey", bill, amount, pending);
-            TestDatabase.Scalar("INSERT INTO Billing.AcctTran (AccountKey, LineItemKey, TranAmt, TranDate, TransactionDesignator, TransactionType) VALUES (@p0, @p1, @p2, @p3, @p4, 1)",
-                account, lineItem, amount, Yesterday, (int)designator);
+            TestDatabase.Scalar("INSERT INTO Billing.AcctTran (AccountKey, LineItemKey, OneoffChargeKey, TranAmt, TranDate, TransactionDesignator, TransactionType) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, 1)",
+                account, lineItem, oneoffCharge, amount, Yesterday, (int)designator);
             _debits.Add(new object[] { null, lineItem, penaltyKey, account, lineItem, billType, (int)designator, null, bill, null, pending, amount, amount, "N" });
             return lineItem;
         }
 
-        /// <summary>An unbilled one-off charge with its transaction; its debit row is added.</summary>
-        private int OneoffCharge(int account, decimal amount)
+        /// <summary>An unbilled one-off charge or adjustment (the table) with its transaction; its debit row is added.</summary>
+        private int Unbilled(string table, int account, decimal amount)
         {
-            int charge = Key("INSERT INTO Billing.OneoffCharge (AccountKey, Amount) VALUES (@p0, @p1) RETURNING OneoffChargeKey", account, amount);
-            TestDatabase.Scalar("INSERT INTO Billing.AcctTran (AccountKey, OneoffChargeKey, TranAmt, TranDate, TransactionDesignator, TransactionType) VALUES (@p0, @p1, @p2, @p3, 10, 1)",
-                account, charge, amount, Yesterday);
-            _debits.Add(new object[] { "1", 1, 1, account, charge, 1, 10, null, 1, null, null, amount, amount, "N" });
-            return charge;
+            int key = Key("INSERT INTO Billing." + table + " (AccountKey, Amount) VALUES (@p0, @p1) RETURNING " + table + "Key", account, amount);
+            var designator = table == "Adjustment" ? TransactionDesignator.Adjustment : TransactionDesignator.Charge;
+            TestDatabase.Scalar("INSERT INTO Billing.AcctTran (AccountKey, " + table + "Key, TranAmt, TranDate, TransactionDesignator, TransactionType) VALUES (@p0, @p1, @p2, @p3, @p4, 1)",
+                account, key, amount, Yesterday, (int)designator);
+            _debits.Add(new object[] { table == "Adjustment" ? "3" : "1", 1, 1, account, key, 1, (int)designator, null, 1, null, null, amount, amount, "N" });
+            return key;
         }
 
-        /// <summary>Receives a payment and applies it to the debits seeded, sorted and filtered for the bill type.</summary>
-        private Result Pay(int account, decimal amount, int billTypeKey, List<int> appliedBillTypes, out int payKey, string method = "Check")
+        /// <summary>
+        /// Receives a payment and applies it, under the culture given, to the debits seeded, sorted
+        /// and filtered for the bill type.
+        /// </summary>
+        private Result Pay(int account, decimal amount, int billTypeKey, List<int> appliedBillTypes, out int payKey, string method = "Check", string culture = "en-US")
         {
             payKey = Key("INSERT INTO Billing.Payment (AccountKey, Amount, ReceivedDttm, Method) VALUES (@p0, @p1, @p2, @p3) RETURNING PayKey", account, amount, DateTime.Today, method);
             var payment = ServerApplication.NewComponent<IPayment>();
@@ -86,19 +91,22 @@ namespace Welririx.Billing.Tests
 
             // The debit rows as the database has them now: what is owed on each line item or charge.
             foreach (var row in _debits)
-                row[12] = TestDatabase.Scalar("SELECT SUM(TranAmt) FROM Billing.AcctTran WHERE " + ((int)row[1] > 1 ? "LineItemKey" : "OneoffChargeKey") + " = @p0", (int)row[1] > 1 ? row[1] : row[4]);
+                row[12] = TestDatabase.Scalar("SELECT SUM(TranAmt) FROM Billing.AcctTran WHERE "
+                    + ((int)row[1] > 1 ? "LineItemKey" : Equals(row[0], "3") ? "AdjustmentKey" : "OneoffChargeKey") + " = @p0", (int)row[1] > 1 ? row[1] : row[4]);
             var table = new DataTable();
             foreach (var column in DebitColumns) table.Columns.Add(column, typeof(object));
             foreach (var row in _debits) table.Rows.Add(DebitColumns.Select((c, i) => i < row.Length && row[i] != null ? row[i] : DBNull.Value).ToArray());
             var debits = DebitService.FilterPaymentRulesByBillType(billType, DebitService.SortUnpaidDebitsPerBillTypePayOrder(billType, DebitService.LoadDebits(table)));
 
+            // Seeding starts the test database under its default culture, so the payment's is set last.
+            TestDatabase.Start(culture);
             return PaymentService.ApplyCreditToDebits(new PaymentCredit(payment), debits, appliedBillTypes);
         }
 
-        /// <summary>The debt payments of a payment in order, as L(ine item) or C(harge) key = amount.</summary>
+        /// <summary>The debt payments of a payment in order, as L(ine item), A(djustment) or C(harge) key = amount.</summary>
         private static string DebtPayments(int payKey)
         {
-            return (string)TestDatabase.Scalar("SELECT string_agg(CASE WHEN LineItemKey > 1 THEN 'L' || LineItemKey ELSE 'C' || OneoffChargeKey END || '=' || TranAmt::numeric(18,2), ' ' ORDER BY TranNo)"
+            return (string)TestDatabase.Scalar("SELECT string_agg(CASE WHEN LineItemKey > 1 THEN 'L' || LineItemKey WHEN AdjustmentKey > 1 THEN 'A' || AdjustmentKey ELSE 'C' || OneoffChargeKey END || '=' || TranAmt::numeric(18,2), ' ' ORDER BY TranNo)"
                 + " FROM Billing.AcctTran WHERE PayKey = @p0 AND TransactionType = 9", payKey);
         }
 
@@ -119,25 +127,27 @@ namespace Welririx.Billing.Tests
             int account = Account(), billType = BillType(), bill = Bill(account, billType);
             int disputed = LineItem(account, bill, billType, 50m, pending: "D");
             TestDatabase.Scalar("INSERT INTO Billing.LineItemPendingStates (LineItemKey, DisputeKey, AddedDateTime) VALUES (@p0, 2, @p1)", disputed, Yesterday);
-            int service = LineItem(account, bill, billType, 100m);
+            int billedCharge = Key("INSERT INTO Billing.OneoffCharge (AccountKey, Amount) VALUES (@p0, 100) RETURNING OneoffChargeKey", account);
+            int service = LineItem(account, bill, billType, 100m, oneoffCharge: billedCharge);
             // A late fee (PE debit) whose dispute was released: the newest pending state holds nothing.
             int lateFee = LineItem(account, bill, billType, 10m, TransactionDesignator.LateFee, penaltyKey: Key("INSERT INTO Billing.Penalty DEFAULT VALUES RETURNING PenaltyKey"));
             TestDatabase.Scalar("INSERT INTO Billing.LineItemPendingStates (LineItemKey, DisputeKey, AddedDateTime) VALUES (@p0, 2, @p1)", lateFee, Yesterday);
             TestDatabase.Scalar("INSERT INTO Billing.LineItemPendingStates (LineItemKey, AddedDateTime) VALUES (@p0, @p1)", lateFee, Yesterday);
-            int charge = OneoffCharge(account, 30m);
-            Assert.Equal(140m, Balance(user, account));
+            int adjustment = Unbilled("Adjustment", account, 20m), charge = Unbilled("OneoffCharge", account, 30m);
+            Assert.Equal(160m, Balance(user, account));
 
             var applied = new List<int>();
             int payKey;
-            var result = Pay(account, 125m, billType, applied, out payKey);
+            var result = Pay(account, 140m, billType, applied, out payKey);
 
             Assert.True(result.IsSuccess, result.ToString());
             Assert.Contains("(" + disputed + ") held by Dispute", result.Description);
-            Assert.Equal("L" + service + "=-100.00 L" + lateFee + "=-10.00 C" + charge + "=-15.00", DebtPayments(payKey));
+            Assert.Equal("L" + service + "=-100.00 L" + lateFee + "=-10.00 A" + adjustment + "=-20.00 C" + charge + "=-10.00", DebtPayments(payKey));
             Assert.Equal("NYY", Value("SELECT string_agg(PaidStat, '' ORDER BY LineItemKey) FROM Billing.LineItem WHERE BillKey = @p0", bill));
-            Assert.Equal("N", Value("SELECT FullyPaidStat FROM Billing.OneoffCharge WHERE OneoffChargeKey = @p0", charge));
+            Assert.Equal("YYN", Value("SELECT o.FullyPaidStat || a.FullyPaidStat || c.FullyPaidStat FROM Billing.OneoffCharge o, Billing.Adjustment a, Billing.OneoffCharge c"
+                + " WHERE o.OneoffChargeKey = @p0 AND a.AdjustmentKey = @p1 AND c.OneoffChargeKey = @p2", billedCharge, adjustment, charge));
             Assert.Equal(new[] { billType }, applied);
-            Assert.Equal(15m, Balance(user, account));
+            Assert.Equal(20m, Balance(user, account));
         }
 
         [Fact]
@@ -182,10 +192,10 @@ namespace Welririx.Billing.Tests
         [Fact]
         public void CashPaymentInNewZealandWritesOffTheCentsLeftOnTheLastDebit()
         {
-            var user = TestDatabase.Start("en-NZ");
-            int account = Account(), charge = OneoffCharge(account, 10.03m), payKey;
+            var user = TestDatabase.Start();
+            int account = Account(), charge = Unbilled("OneoffCharge", account, 10.03m), payKey;
 
-            Assert.True(Pay(account, 10m, 1, new List<int>(), out payKey, "Cash").IsSuccess);
+            Assert.True(Pay(account, 10m, 1, new List<int>(), out payKey, "Cash", "en-NZ").IsSuccess);
 
             Assert.Equal("C" + charge + "=-10.00 C" + charge + "=-0.03", DebtPayments(payKey));
             Assert.Equal("Y", Value("SELECT FullyPaidStat FROM Billing.OneoffCharge WHERE OneoffChargeKey = @p0", charge));

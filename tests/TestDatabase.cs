@@ -6,6 +6,7 @@ using Welririx.Core.AccessControl;
 using Welririx.Core.Configuration;
 using Welririx.Core.Data;
 using Welririx.Core.Data.Provider;
+using Welririx.Core.Security;
 using Welririx.Resources;
 using Xunit;
 
@@ -40,7 +41,7 @@ namespace Welririx.Billing.Tests
             var parameters = new DBParameterCollection();
             for (int i = 0; i < values.Length; i++) parameters.Add(new DBParameter("@p" + i, values[i], DbType.Object));
             object value;
-            Start().UsersDefaultProvider.ExecuteScalar(sql, parameters, out value).Assert();
+            (UserSecurityService.CurrentUser ?? Start()).UsersDefaultProvider.ExecuteScalar(sql, parameters, out value).Assert();
             return value;
         }
     }

@@ -13,7 +13,7 @@ namespace Welririx.Core
 
         public static long ConvertToInt64(object value) { return IsNull(value) ? 0 : Convert.ToInt64(value, CultureInfo.InvariantCulture); }
 
-        public static string CastToString(object value) { return IsNull(value) ? string.Empty : Convert.ToString(value, CultureInfo.InvariantCulture); }
+        public static string CastToString(object value) { return IsNull(value) ? string.Empty : Convert.ToString(value); }
 
         public static double CastToDouble(object value) { return IsNull(value) ? 0 : Convert.ToDouble(value, CultureInfo.InvariantCulture); }
 
