@@ -1,13 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.Linq;
-using Welririx.Billing;
 using Welririx.Billing.BillingCommon;
 using Welririx.Billing.Debits;
 using Welririx.Core;
 using Welririx.Core.AccessControl;
 using Welririx.Core.Configuration;
+using Welririx.Core.Data;
 using Welririx.Core.Data.Provider;
 using Welririx.Resources;
 
@@ -15,13 +16,17 @@ namespace Welririx.Billing.Example
 {
     /// <summary>
     /// Starts the server application stand-in on the database that WELRIRIX_DB names and calls the
-    /// billing libraries.
+    /// billing libraries: cash rounding, a billing context, then a payment applied to the debits of
+    /// a new account.
     /// </summary>
     public static class Program
     {
+        private static IDBProvider _database;
+
         public static int Main()
         {
-            var user = new AccessUser(new Employee { EmployeeID = "EXAMPLE" }, new PgSqlProvider(Environment.GetEnvironmentVariable("WELRIRIX_DB")));
+            _database = new PgSqlProvider(Environment.GetEnvironmentVariable("WELRIRIX_DB"));
+            var user = new AccessUser(new Employee { EmployeeID = "EXAMPLE" }, _database);
             ServerApplication.Start(new SysConfig { Culture = new CultureInfo("en-NZ"), LogDestinationFile = "logs/Welririx.log" }, user);
 
             decimal cash = 12.34m, rounding;
@@ -35,17 +40,47 @@ namespace Welririx.Billing.Example
             });
             Console.WriteLine("Context run: {0}", result.IsSuccess ? "success" : result.ToString());
 
+            // An account with a billed charge of 100.00 and an unbilled one-off charge of 30.00.
+            int account = Key("INSERT INTO Billing.Account (AccountNumber) VALUES ('EX-1') RETURNING AccountKey");
+            int billTypeKey = Key("INSERT INTO Billing.BillType (BillType) VALUES ('WATER') RETURNING BillTypeKey");
+            int bill = Key("INSERT INTO Billing.Bill (AccountKey, BillTypeKey, DueDate) VALUES (@p0, @p1, @p2) RETURNING BillKey", account, billTypeKey, DateTime.Today);
+            int lineItem = Key("INSERT INTO Billing.LineItem (BillKey, LineItemAmt) VALUES (@p0, 100) RETURNING LineItemKey", bill);
+            int charge = Key("INSERT INTO Billing.OneoffCharge (AccountKey, Amount) VALUES (@p0, 30) RETURNING OneoffChargeKey", account);
+            Key("INSERT INTO Billing.AcctTran (AccountKey, LineItemKey, TranAmt, TranDate, TransactionDesignator, TransactionType) VALUES (@p0, @p1, 100, @p2, 10, 1) RETURNING TranNo", account, lineItem, DateTime.Today.AddDays(-1));
+            Key("INSERT INTO Billing.AcctTran (AccountKey, OneoffChargeKey, TranAmt, TranDate, TransactionDesignator, TransactionType) VALUES (@p0, @p1, 30, @p2, 10, 1) RETURNING TranNo", account, charge, DateTime.Today.AddDays(-1));
+            int payKey = Key("INSERT INTO Billing.Payment (AccountKey, Amount, ReceivedDttm, Method) VALUES (@p0, 120, @p1, 'Check') RETURNING PayKey", account, DateTime.Today);
+
             var debits = new DataTable();
             foreach (var column in new[] { "TypeIndicator", "LineItemKey", "PenaltyKey", "AccountKey", "DebitKey", "BillTypeKey", "DesigType", "BillingFamily", "BillKey", "BillDueDate", "LineItemPending", "AllocatedAmount", "UnpaidAmount", "PaidStatus", "AddDateTime", "PaySpecificOrder", "BillTypePayOrder", "PayOrder", "PayAppRule", "PayDepositFirst" })
-                debits.Columns.Add(column);
-            debits.Rows.Add("10", "1001", "1", "1000", "5", "3", "10", null, "1001", null, null, "0", "40.00", "N", null, "0", "2", "0", null, "N");
-            debits.Rows.Add("1", "1", "1", "1000", "6", "2", "10", null, "1", null, null, "0", "15.00", "N", null, "0", "1", "0", null, "N");
-            debits.Rows.Add("10", "1002", "4", "1000", "7", "1", "8", null, "1002", null, null, "0", "2.50", "N", null, "0", "0", "0", null, "N");
+                debits.Columns.Add(column, typeof(object));
+            debits.Rows.Add(DBNull.Value, lineItem, 1, account, lineItem, billTypeKey, 10, DBNull.Value, bill, DateTime.Today, "N", 100m, 100m, "N");
+            debits.Rows.Add("1", 1, 1, account, charge, 1, 10, DBNull.Value, 1, DBNull.Value, DBNull.Value, 30m, 30m, "N");
+
+            var payment = ServerApplication.NewComponent<IPayment>();
+            payment.PaymentKey = payKey;
             var billType = ServerApplication.NewComponent<IBillType>();
-            billType.BillTypeKey = 2;
-            foreach (var debit in DebitService.SortUnpaidDebitsPerBillTypePayOrder(billType, DebitService.LoadDebits(debits)))
-                Console.WriteLine("Debit {0} ({1}) bill type {2}: {3}", debit.DebitKey, debit.GetType().Name, debit.BillTypeKey, debit.UnpaidAmount);
-            return 0;
+            billType.BillTypeKey = billTypeKey;
+            result = payment.LoadByKey() + billType.LoadByKey();
+
+            Console.WriteLine("Balance before the payment: {0:0.00}", new AccountBalance(user).GetAccountTotalBalance(account, 1));
+            var ordered = DebitService.FilterPaymentRulesByBillType(billType, DebitService.SortUnpaidDebitsPerBillTypePayOrder(billType, DebitService.LoadDebits(debits))).ToList();
+            foreach (var debit in ordered)
+                Console.WriteLine("Debit {0} ({1}): {2:0.00}", debit.DebitKey, debit.GetType().Name, debit.UnpaidAmount);
+            var appliedBillTypes = new List<int>();
+            if (result.IsSuccess) result += PaymentService.ApplyCreditToDebits(new PaymentCredit(payment), ordered, appliedBillTypes);
+            Console.WriteLine("Payment of 120.00: {0}, bill types paid: {1}", result.IsSuccess ? "applied" : result.ToString(), string.Join(", ", appliedBillTypes));
+            Console.WriteLine("Balance after the payment: {0:0.00}", new AccountBalance(user).GetAccountTotalBalance(account, 1));
+            return result.IsSuccess ? 0 : 1;
+        }
+
+        /// <summary>Runs one seeding statement; values go in as @p0, @p1, ...</summary>
+        private static int Key(string sql, params object[] values)
+        {
+            var parameters = new DBParameterCollection();
+            for (int i = 0; i < values.Length; i++) parameters.Add(new DBParameter("@p" + i, values[i], DbType.Object));
+            object key;
+            _database.ExecuteScalar(sql, parameters, out key).Assert();
+            return Convert.ToInt32(key);
         }
     }
 }
