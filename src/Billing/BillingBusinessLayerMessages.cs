@@ -1,5 +1,8 @@
 namespace Welririx.Billing
 {
+    /// <summary>
+    /// Message codes of the billing components, used as Result codes.
+    /// </summary>
     public enum BillingBusinessLayerMessages : long
     {
         NO_ACCOUNT_FOUND_FOR_ACCOUNTKEY,

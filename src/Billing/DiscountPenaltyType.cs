@@ -1,5 +1,8 @@
 namespace Welririx.Billing
 {
+    /// <summary>
+    /// Whether a bill type gives an early-payment discount or charges a deferred penalty.
+    /// </summary>
     public enum DiscountPenaltyType
     {
         EarlyPaymentDiscount,

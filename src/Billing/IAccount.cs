@@ -3,6 +3,9 @@ using Welririx.Core.Business;
 
 namespace Welririx.Billing
 {
+    /// <summary>
+    /// A customer account.
+    /// </summary>
     public interface IAccount : IComponent
     {
         int AccountKey { get; set; }

@@ -1,11 +1,13 @@
 using System;
 using Welririx.CDR;
 using Welririx.Core;
-using Welririx.Core.Business;
 using Welririx.Resources;
 
 namespace Welririx.Billing
 {
+    /// <summary>
+    /// An account transaction (Billing.AcctTran): a charge, payment or credit on an account.
+    /// </summary>
     public interface IAccountTransaction : IBillingTransaction, IAccountTransactionBase
     {
         IAccountTransaction ReferenceTransaction { get; set; }

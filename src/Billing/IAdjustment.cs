@@ -5,6 +5,9 @@ using Welririx.Resources;
 
 namespace Welririx.Billing
 {
+    /// <summary>
+    /// An adjustment of an account.
+    /// </summary>
     public interface IAdjustment : IComponent
     {
         int AdjustmentKey { get; set; }

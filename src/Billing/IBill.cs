@@ -1,9 +1,11 @@
 using System;
-using Welririx.Core;
 using Welririx.Core.Business;
 
 namespace Welririx.Billing
 {
+    /// <summary>
+    /// A bill, with its discount and penalty dates and amounts.
+    /// </summary>
     public interface IBill : IComponent
     {
         int BillKey { get; set; }

@@ -1,8 +1,10 @@
-using Welririx.Core;
 using Welririx.Core.Business;
 
 namespace Welririx.Billing
 {
+    /// <summary>
+    /// A bill type with its payment and discount or penalty settings.
+    /// </summary>
     public interface IBillType : IComponent
     {
         int BillTypeKey { get; set; }

@@ -1,8 +1,10 @@
 using Welririx.Core.Business;
-using Welririx.Core;
 
 namespace Welririx.Billing
 {
+    /// <summary>
+    /// What account and deposit transactions share when a credit pays a debit.
+    /// </summary>
     public interface IBillingTransaction : IComponent
     {
         TransactionType TransactionType { get; set; }

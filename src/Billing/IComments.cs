@@ -1,5 +1,8 @@
 namespace Welririx.Billing
 {
+    /// <summary>
+    /// The comments of an adjustment.
+    /// </summary>
     public interface IComments
     {
         string Text { get; set; }

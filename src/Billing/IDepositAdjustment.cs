@@ -1,5 +1,8 @@
 namespace Welririx.Billing
 {
+    /// <summary>
+    /// An adjustment of a deposit.
+    /// </summary>
     public interface IDepositAdjustment
     {
         int DepositAdjustmentKey { get; set; }

@@ -1,8 +1,10 @@
 using Welririx.CDR;
-using Welririx.Core.Business;
 
 namespace Welririx.Billing
 {
+    /// <summary>
+    /// A deposit transaction (Billing.DepTran).
+    /// </summary>
     public interface IDepositTransaction : IBillingTransaction, IDepositTransactionBase
     {
         ILineItem LineItem { get; }

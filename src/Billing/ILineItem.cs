@@ -3,6 +3,9 @@ using Welririx.Core.Business;
 
 namespace Welririx.Billing
 {
+    /// <summary>
+    /// A line item of a bill.
+    /// </summary>
     public interface ILineItem : IComponent
     {
         long LineItemKey { get; set; }

@@ -4,6 +4,9 @@ using Welririx.Core.Data;
 
 namespace Welririx.Billing
 {
+    /// <summary>
+    /// The pending states (holds) recorded for a line item.
+    /// </summary>
     public interface ILineItemPendingStatesCollection : IComponentCollection
     {
         Result Load(DBOperativeCollection select, DBOperativeCollection where, DBOperativeCollection orderBy);

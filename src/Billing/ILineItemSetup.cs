@@ -1,8 +1,10 @@
-using Welririx.Core;
 using Welririx.Core.Business;
 
 namespace Welririx.Billing
 {
+    /// <summary>
+    /// The setup of a kind of line item.
+    /// </summary>
     public interface ILineItemSetup : IComponent
     {
         int LineItemSetupKey { get; set; }

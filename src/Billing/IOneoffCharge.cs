@@ -5,6 +5,9 @@ using Welririx.Resources;
 
 namespace Welririx.Billing
 {
+    /// <summary>
+    /// A one-off charge to an account.
+    /// </summary>
     public interface IOneoffCharge : IComponent
     {
         int OneoffChargeKey { get; set; }

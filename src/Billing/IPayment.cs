@@ -3,6 +3,9 @@ using Welririx.Core.Business;
 
 namespace Welririx.Billing
 {
+    /// <summary>
+    /// A payment received for an account.
+    /// </summary>
     public interface IPayment : IComponent
     {
         int PaymentKey { get; set; }

@@ -4,6 +4,9 @@ using Welririx.Core.Business;
 
 namespace Welririx.Billing
 {
+    /// <summary>
+    /// A payment arrangement of an account for a bill type.
+    /// </summary>
     public interface IPaymentArrangement : IComponent
     {
         int PaymentArrangementKey { get; }

@@ -4,6 +4,9 @@ using Welririx.Core.Data;
 
 namespace Welririx.Billing
 {
+    /// <summary>
+    /// The penalty tables of a penalty code.
+    /// </summary>
     public interface IPenaltyTableCollection
     {
         ComponentBatchFlags BatchFlags { get; set; }

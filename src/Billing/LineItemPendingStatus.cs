@@ -1,5 +1,8 @@
 namespace Welririx.Billing
 {
+    /// <summary>
+    /// The pending state of a line item (LINEITEM.PENDTYPE); each value is the character code the column holds.
+    /// </summary>
     public enum LineItemPendingStatus
     {
         Normal = 'N',

@@ -1,5 +1,8 @@
 namespace Welririx.Billing
 {
+    /// <summary>
+    /// The kind of charge a line item setup makes (LINEITEMSETUP.TYPEINDICATOR).
+    /// </summary>
     public enum LineItemSetupTypeIndicator
     {
         None = 0,

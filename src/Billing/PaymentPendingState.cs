@@ -1,5 +1,8 @@
 namespace Welririx.Billing
 {
+    /// <summary>
+    /// The pending state of a payment.
+    /// </summary>
     public enum PaymentPendingState
     {
         Available,

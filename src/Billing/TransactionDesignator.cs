@@ -1,5 +1,8 @@
 namespace Welririx.Billing
 {
+    /// <summary>
+    /// What a transaction is for (TRANSACTIONDESIGNATOR); the values are the database codes.
+    /// </summary>
     public enum TransactionDesignator
     {
         Adjustment = 1,

@@ -1,5 +1,8 @@
 namespace Welririx.Billing
 {
+    /// <summary>
+    /// The kind of a transaction (TRANSACTIONTYPE); the values are the database codes.
+    /// </summary>
     public enum TransactionType
     {
         DebtPayment = 9,

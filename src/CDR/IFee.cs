@@ -3,6 +3,9 @@ using Welririx.Core.Business;
 
 namespace Welririx.CDR
 {
+    /// <summary>
+    /// An application fee.
+    /// </summary>
     public interface IFee : IComponent
     {
         int ApplicationFeeKey { get; set; }

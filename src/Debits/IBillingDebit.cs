@@ -3,6 +3,9 @@ using Welririx.Core;
 
 namespace Welririx.Billing.Debits
 {
+    /// <summary>
+    /// A billing debit as the payment code sorts, filters and pays it.
+    /// </summary>
     public interface IBillingDebit : IDebit
     {
         int AccountKey { get; set; }

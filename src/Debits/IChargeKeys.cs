@@ -1,5 +1,8 @@
 namespace Welririx.Billing.Debits
 {
+    /// <summary>
+    /// The keys of the charges behind a debit.
+    /// </summary>
     public interface IChargeKeys
     {
         int FeeKey { get; set; }

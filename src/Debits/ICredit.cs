@@ -3,6 +3,9 @@ using Welririx.Core.AccessControl;
 
 namespace Welririx.Billing.Debits
 {
+    /// <summary>
+    /// A credit to distribute over debits.
+    /// </summary>
     public interface ICredit
     {
         IAccessUser User { get; }

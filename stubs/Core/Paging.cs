@@ -1,8 +1,6 @@
 // Stand-in for the Welririx.Core framework (not the real one): pagers over lists and free-form queries.
-using System;
 using System.Collections.Generic;
 using System.Data;
-using Welririx.Core.Data;
 using Welririx.Core.Data.Provider;
 
 namespace Welririx.Core.Data.Paging

@@ -2,6 +2,9 @@ using Welririx.Core;
 
 namespace Welririx.CT.Business
 {
+    /// <summary>
+    /// The approval group of a line item type; group 1 has no workflow.
+    /// </summary>
     public interface IApprovalGroup
     {
         int ApprovalGroupKey { get; }

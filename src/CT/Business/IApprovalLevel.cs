@@ -2,6 +2,9 @@ using Welririx.Core;
 
 namespace Welririx.CT.Business
 {
+    /// <summary>
+    /// A level of an approval scheme.
+    /// </summary>
     public interface IApprovalLevel
     {
         int ApprovalLevelKey { get; set; }

@@ -2,6 +2,9 @@ using Welririx.Core;
 
 namespace Welririx.CT.Business
 {
+    /// <summary>
+    /// An approval scheme: its levels, style and formulas.
+    /// </summary>
     public interface IApprovalScheme
     {
         ApprovalStyle ApprovalStyle { get; }

@@ -3,6 +3,9 @@ using Welririx.Core.Business;
 
 namespace Welririx.CT.Business
 {
+    /// <summary>
+    /// A billing entity awaiting approval.
+    /// </summary>
     public interface IBillingApproval
     {
         IApprovalLineItemType LineItemType { get; }

@@ -1,8 +1,10 @@
-using Welririx.Core;
 using Welririx.Core.Business;
 
 namespace Welririx.Resources.RateTable
 {
+    /// <summary>
+    /// A rate table detail.
+    /// </summary>
     public interface IRateTableDetail : IComponent
     {
         int RateTableDetailKey { get; set; }
