@@ -1,4 +1,4 @@
-using System;
+using Welririx.Billing.BillingCommon;
 using Welririx.Core;
 using Welririx.Core.Business;
 
@@ -21,8 +21,24 @@ namespace Welririx.Billing
         public bool IsArranged { get { return GetFlag("ArrangedFlag"); } }
 
         /// <summary>
-        /// Deposit debts are the deposits issue's; not yet written.
+        /// Loads the account and saves whether its deposit debt is fully paid: it is once nothing
+        /// is left to pay off on its deposits (DepositFullyPaidStat Y, from now on in
+        /// DepositFullyPaidDttm), and it is not again when a later debt leaves something owing.
         /// </summary>
-        public Result VerifyFullyPaidStatusOnDepositDebt() { throw new NotImplementedException(); }
+        public Result VerifyFullyPaidStatusOnDepositDebt()
+        {
+            Result result = LoadByKey();
+            if (result.IsSuccess && !result.IsNoDataFound)
+            {
+                bool isFullyPaid = HelperMethods.VerifyDepositPayoffAmount(UserInfo, AccountKey, double.MaxValue) <= 0;
+                if (isFullyPaid != GetFlag("DepositFullyPaidStat"))
+                {
+                    SetFlag("DepositFullyPaidStat", isFullyPaid);
+                    this["DepositFullyPaidDttm"] = isFullyPaid ? (object)ServerApplication.GetDateNow() : null;
+                    result += Update();
+                }
+            }
+            return result;
+        }
     }
 }

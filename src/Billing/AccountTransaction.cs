@@ -48,14 +48,26 @@ namespace Welririx.Billing
         }
 
         /// <summary>
-        /// The deposit transaction link is the deposits issue's; not yet written.
+        /// The deposit transaction (DepTranNo) whose deposit debt this transaction's credit paid.
         /// </summary>
-        public IDepositTransactionBase DepositTransaction { get { throw new NotImplementedException(); } }
+        public IDepositTransactionBase DepositTransaction { get { return Ref<IDepositTransaction>("DepTranNo"); } }
 
         /// <summary>
-        /// Over-payment credits are the other credits issue's; not yet written.
+        /// What is left to apply, as of the date given, of this over-payment (a negative amount):
+        /// the over-payment less what the transactions referring to it (its applies and transfers,
+        /// positive) have taken of it, as a positive amount.
         /// </summary>
-        public Result CalculateUnappliedOverPaymentAmount(DateTime asOfDate, out double amount) { throw new NotImplementedException(); }
+        public Result CalculateUnappliedOverPaymentAmount(DateTime asOfDate, out double amount)
+        {
+            double sum = 0;
+            Result result = SumAmounts(UserInfo, "(TranNo = @TranNo OR RefTranNo = @TranNo) AND TranDate <= @AsOfDate", new DBParameterCollection
+            {
+                new DBParameter("@TranNo", TransactionNumber, DbType.Int64),
+                new DBParameter("@AsOfDate", asOfDate, DbType.DateTime)
+            }, ref sum);
+            amount = -sum;
+            return result;
+        }
 
         public override Result Add()
         {

@@ -1,0 +1,75 @@
+using System;
+using System.Data;
+using Welririx.CDR;
+using Welririx.Core;
+using Welririx.Core.AccessControl;
+using Welririx.Core.Business;
+using Welririx.Core.Data;
+
+namespace Welririx.Billing
+{
+    /// <summary>
+    /// A deposit transaction, one row of Billing.DepTran. Deposit debts are positive and their
+    /// payments and credits negative; the key columns tie the row to its payment, line item and
+    /// the deposit charge, deposit adjustment or initial deposit fee it is for (1 = none). A
+    /// transaction added without a date gets now.
+    /// </summary>
+    public class DepositTransaction : Component, IDepositTransaction
+    {
+        public DepositTransaction() : base("Billing.DepTran", "DepTranNo") { }
+
+        public long TransactionNumber { get { return Get<long>("DepTranNo"); } set { this["DepTranNo"] = value; } }
+        public long DepositTransactionNumber { get { return TransactionNumber; } set { TransactionNumber = value; } }
+        public TransactionType TransactionType { get { return Get<TransactionType>("TransactionType"); } set { this["TransactionType"] = (int)value; } }
+        public TransactionDesignator TransactionDesignator { get { return Get<TransactionDesignator>("TransactionDesignator"); } set { this["TransactionDesignator"] = (int)value; } }
+        public bool IsInternal { get { return GetFlag("InternalFlag"); } set { SetFlag("InternalFlag", value); } }
+        public decimal Amount { get { return Get<decimal>("TranAmt"); } set { this["TranAmt"] = value; } }
+        public long ReferenceTransactionNumber { get { return Get<long>("RefTranNo"); } set { this["RefTranNo"] = value; } }
+        public IAccount Account { get { return Ref<IAccount>("AccountKey"); } set { SetRef("AccountKey", value); } }
+        public IPayment Payment { get { return Ref<IPayment>("PayKey"); } }
+        public ILineItem LineItem { get { return Ref<ILineItem>("LineItemKey"); } }
+        public IFee ApplicationFee { get { return Ref<IFee>("AppFeeKey"); } }
+        public IDepositAdjustment DepositAdjustment { get { return Ref<IDepositAdjustment>("DepositAdjustmentKey"); } }
+        public IDepositCharge DepositCharge { get { return Ref<IDepositCharge>("DepositChargeKey"); } }
+
+        public override Result Add()
+        {
+            if (this["TranDttm"] == null) this["TranDttm"] = ServerApplication.GetDateNow();
+            return base.Add();
+        }
+
+        /// <summary>
+        /// The sum of the amounts of the deposit transactions that the condition selects: what is
+        /// still owed on the deposit they belong to.
+        /// </summary>
+        internal static Result SumAmounts(IAccessUser user, string condition, DBParameterCollection parameters, ref double amount)
+        {
+            object sum;
+            Result result = user.UsersDefaultProvider.ExecuteScalar("SELECT COALESCE(SUM(TranAmt), 0) FROM Billing.DepTran WHERE " + condition, parameters, out sum);
+            if (result.IsSuccess)
+            {
+                amount = Convert.ToDouble(sum);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The line item a deposit charge was billed on: the line item of its first deposit
+        /// transaction that has one. A deposit not billed yet gives a line item with key 1.
+        /// </summary>
+        internal static Result GetBilledLineItem(IAccessUser user, string chargeKeyColumn, int chargeKey, out ILineItem lineItem)
+        {
+            DataTable table;
+            Result result = user.UsersDefaultProvider.Select("SELECT LineItemKey FROM Billing.DepTran WHERE " + chargeKeyColumn + " = @ChargeKey AND LineItemKey > 1 ORDER BY DepTranNo",
+                new DBParameterCollection { new DBParameter("@ChargeKey", chargeKey, DbType.Int32) }, out table);
+            lineItem = ServerApplication.NewComponent<ILineItem>(user);
+            lineItem.LineItemKey = 1;
+            if (result.IsSuccess && table.Rows.Count > 0)
+            {
+                lineItem.LineItemKey = Convert.ToInt64(table.Rows[0][0]);
+                result += lineItem.LoadByKey();
+            }
+            return result;
+        }
+    }
+}
