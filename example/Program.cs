@@ -1,14 +1,18 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.Linq;
 using Welririx.Billing.BillingCommon;
+using Welririx.Billing.BillingCommon.Cache;
 using Welririx.Billing.Debits;
 using Welririx.Core;
 using Welririx.Core.AccessControl;
+using Welririx.Core.BatchProcessing;
 using Welririx.Core.Configuration;
 using Welririx.Core.Data;
+using Welririx.Core.Data.Paging;
 using Welririx.Core.Data.Provider;
 using Welririx.Resources;
 
@@ -16,8 +20,8 @@ namespace Welririx.Billing.Example
 {
     /// <summary>
     /// Starts the server application stand-in on the database that WELRIRIX_DB names and calls the
-    /// billing libraries: cash rounding, a billing context, then a payment applied to the debits of
-    /// a new account.
+    /// billing libraries: cash rounding, a billing context, a payment applied to the debits of a new
+    /// account, then a line for each of the other services.
     /// </summary>
     public static class Program
     {
@@ -70,6 +74,21 @@ namespace Welririx.Billing.Example
             if (result.IsSuccess) result += PaymentService.ApplyCreditToDebits(new PaymentCredit(payment), ordered, appliedBillTypes);
             Console.WriteLine("Payment of 120.00: {0}, bill types paid: {1}", result.IsSuccess ? "applied" : result.ToString(), string.Join(", ", appliedBillTypes));
             Console.WriteLine("Balance after the payment: {0:0.00}", new AccountBalance(user).GetAccountTotalBalance(account, 1));
+
+            // The other services, a line each.
+            Console.WriteLine("Billing SQL for this database: {0}", QueryService.ResolveFor<BillingQueryService>().GetType().Name);
+            IAccount cachedAccount;
+            Console.WriteLine("Account cache: {0}", new CacheManager().AccountProxyCache.TryGetValue(account, out cachedAccount).IsSuccess ? "account " + cachedAccount.AccountKey : "not found");
+            var directDebits = new DirectDebitSetupCache();
+            directDebits.LoadDirectDebitSetupCycleDays(user, DateTime.Today, DateTime.Today.AddMonths(1));
+            Console.WriteLine("Direct debit extract date for a bill due {0:d}: {1:d}", DateTime.Today.AddDays(14), directDebits.CalculateExtractDate(user, DateTime.Today, DateTime.Today.AddDays(14), 3));
+            result += ProcessLog.Save(account, "Example exception", "Example", 1, user, UserExceptionProcessType.Billing, 1);
+            Console.WriteLine("Batch process exceptions logged: {0}", ProcessLog.GetSystemExceptionsCount(1, UserExceptionProcessType.Billing, user));
+            Hashtable batchManagerInfo;
+            Console.WriteLine("Batch manager for billing: {0}", new BatchManager(user).GetBillingBatchManagerConfigInfo("Billing", out batchManagerInfo).IsSuccess ? batchManagerInfo.Count + " settings" : "no default server");
+            DataTablePager reviewed;
+            result += CustomViews.Adjustments.GetReviewedAdjustments(out reviewed);
+            Console.WriteLine("Reviewed adjustments: {0}, WelririxDecimals {1}", reviewed.Table.Rows.Count, HelperMethods.IsFeatureSwitchActivated(BillingFeatureSwitches.WelririxDecimals) ? "on" : "off");
             return result.IsSuccess ? 0 : 1;
         }
 
