@@ -5,32 +5,10 @@ using System.Data;
 using System.Linq;
 using Welririx.Billing.BillingCommon;
 using Welririx.Core;
-using Welririx.Core.Data;
 using Xunit;
 
 namespace Welririx.Billing.Tests
 {
-    /// <summary>Seeding and reading helpers of the database tests.</summary>
-    internal static class Db
-    {
-        /// <summary>Inserts one row and returns the key the database gave it.</summary>
-        public static int Insert(string table, string key, string columns, params object[] values)
-        {
-            var names = string.Join(", ", values.Select((v, i) => "@p" + i));
-            return Convert.ToInt32(TestDatabase.Scalar("INSERT INTO " + table + " (" + columns + ") VALUES (" + names + ") RETURNING " + key, values));
-        }
-
-        /// <summary>The rows of a query run through DatabaseOperations; values go in by name.</summary>
-        public static DataTable Select(string sql, params object[] namesAndValues)
-        {
-            var parameters = new DBParameterCollection();
-            for (int i = 0; i < namesAndValues.Length; i += 2) parameters.Add(new DBParameter((string)namesAndValues[i], namesAndValues[i + 1], DbType.Object));
-            var data = new DataSet();
-            DatabaseOperations.ExecuteSelectQuery(sql, parameters, TestDatabase.Start(), ref data).Assert();
-            return data.Tables[0];
-        }
-    }
-
     /// <summary>
     /// One account with a past bill (due 2020) and a current bill (due 2099) of one bill type,
     /// charges, a late fee, an adjustment, a payment, an overpayment, unbilled charges, deposits

@@ -22,7 +22,7 @@ namespace Welririx.Billing.Tests
         {
             TestDatabase.Start("en-NZ");
             TestDatabase.Scalar("INSERT INTO Resources.Employee (EmployeeID) VALUES ('TESTER'), ('OTHER') ON CONFLICT DO NOTHING");
-            _account = Key("INSERT INTO Billing.Account (AccountNumber, BillingCycle) VALUES ('ADJ-VIEWS', 3) RETURNING AccountKey");
+            _account = Db.Key("INSERT INTO Billing.Account (AccountNumber, BillingCycle) VALUES ('ADJ-VIEWS', 3) RETURNING AccountKey");
         }
 
         [Fact]
@@ -34,11 +34,11 @@ namespace Welririx.Billing.Tests
             Seed("a4", false, "OTHER", 'S', 'S', 10m, 10m, "N");
             Seed("d1", true, "OTHER", 'S', 'S', 10m, 0m);
             Seed("d2", true, "OTHER", 'E', 'E', 10m, 0m);
-            var water = Key("INSERT INTO Billing.BillType (BillType) VALUES ('WATER') RETURNING BillTypeKey");
-            var sewer = Key("INSERT INTO Billing.BillType (BillType) VALUES ('SEWER') RETURNING BillTypeKey");
-            var bill = Key("INSERT INTO Billing.Bill (AccountKey, BillTypeKey, BillNumber) VALUES (@p0, @p1, 'B-77') RETURNING BillKey", _account, water);
-            var lineItem = Key("INSERT INTO Billing.LineItem (BillKey) VALUES (@p0) RETURNING LineItemKey", bill);
-            var comment = Key("INSERT INTO Billing.Comments (Text) VALUES ('please') RETURNING CommentsKey");
+            var water = Db.Key("INSERT INTO Billing.BillType (BillType) VALUES ('WATER') RETURNING BillTypeKey");
+            var sewer = Db.Key("INSERT INTO Billing.BillType (BillType) VALUES ('SEWER') RETURNING BillTypeKey");
+            var bill = Db.Key("INSERT INTO Billing.Bill (AccountKey, BillTypeKey, BillNumber) VALUES (@p0, @p1, 'B-77') RETURNING BillKey", _account, water);
+            var lineItem = Db.Key("INSERT INTO Billing.LineItem (BillKey) VALUES (@p0) RETURNING LineItemKey", bill);
+            var comment = Db.Key("INSERT INTO Billing.Comments (Text) VALUES ('please') RETURNING CommentsKey");
             TestDatabase.Scalar("UPDATE Billing.Adjustment SET LineItemKey = @p0, BillTypeKey = @p1 WHERE AdjustmentKey = @p2", lineItem, sewer, lineItemAdjustment);
             TestDatabase.Scalar("UPDATE Billing.AdjustmentApproval SET SubmissionCommentsKey = @p0 WHERE AdjustmentKey = @p1", comment, lineItemAdjustment);
 
@@ -108,18 +108,13 @@ namespace Welririx.Billing.Tests
             SetDecimals(false);
         }
 
-        private static int Key(string sql, params object[] values)
-        {
-            return Convert.ToInt32(TestDatabase.Scalar(sql, values));
-        }
-
         /// <summary>An adjustment of the account (or a deposit adjustment) with its approval record.</summary>
         private int Seed(string label, bool deposit, string submittedBy, char approvalStatus, char status, decimal amount, decimal approvalAmount, string displayed = "Y")
         {
             var entity = deposit ? "DepositAdjustment" : "Adjustment";
             var key = deposit
-                ? Key("INSERT INTO Billing.DepositAdjustment (AccountKey, Amount, Status) VALUES (@p0, @p1, @p2) RETURNING DepositAdjustmentKey", _account, amount, status)
-                : Key("INSERT INTO Billing.Adjustment (AccountKey, Amount, Status, ApprovalAmount, TransactionDesignator) VALUES (@p0, @p1, @p2, @p3, 1) RETURNING AdjustmentKey", _account, amount, status, approvalAmount);
+                ? Db.Key("INSERT INTO Billing.DepositAdjustment (AccountKey, Amount, Status) VALUES (@p0, @p1, @p2) RETURNING DepositAdjustmentKey", _account, amount, status)
+                : Db.Key("INSERT INTO Billing.Adjustment (AccountKey, Amount, Status, ApprovalAmount, TransactionDesignator) VALUES (@p0, @p1, @p2, @p3, 1) RETURNING AdjustmentKey", _account, amount, status, approvalAmount);
             TestDatabase.Scalar("INSERT INTO Billing." + entity + "Approval (" + entity + "Key, Status, IsDisplayed, SubmittedBy) VALUES (@p0, @p1, @p2, @p3)",
                 key, approvalStatus, displayed, submittedBy);
             _labels[(deposit ? "D" : "A") + key] = label;
@@ -140,9 +135,7 @@ namespace Welririx.Billing.Tests
 
         private static void SetDecimals(bool on)
         {
-            TestDatabase.Scalar("INSERT INTO Billing.FeatureSwitch (FeatureSwitchKey, ActiveFlag) VALUES (@p0, @p1) ON CONFLICT (FeatureSwitchKey) DO UPDATE SET ActiveFlag = EXCLUDED.ActiveFlag",
-                (int)BillingFeatureSwitches.WelririxDecimals, on ? "Y" : "N");
-            HelperMethods.ClearFeatureSwitchCollectionCache();
+            Db.FeatureSwitch(BillingFeatureSwitches.WelririxDecimals, on);
         }
     }
 }

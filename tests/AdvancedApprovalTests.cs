@@ -14,36 +14,31 @@ namespace Welririx.Billing.Tests
         private static IAccessUser Switches(bool advancedApproval)
         {
             var user = TestDatabase.Start();
-            foreach (var featureSwitch in new[] { BillingFeatureSwitches.AdvancedApproval, BillingFeatureSwitches.AdvancedApprovalAndDemandGeneration })
-            {
-                TestDatabase.Scalar("INSERT INTO Billing.FeatureSwitch (FeatureSwitchKey, ActiveFlag) VALUES (@p0, @p1) "
-                    + "ON CONFLICT (FeatureSwitchKey) DO UPDATE SET ActiveFlag = excluded.ActiveFlag",
-                    (int)featureSwitch, advancedApproval && featureSwitch == BillingFeatureSwitches.AdvancedApproval ? "Y" : "N");
-            }
-            HelperMethods.ClearFeatureSwitchCollectionCache();
+            Db.FeatureSwitch(BillingFeatureSwitches.AdvancedApproval, advancedApproval);
+            Db.FeatureSwitch(BillingFeatureSwitches.AdvancedApprovalAndDemandGeneration, false);
             return user;
         }
 
         /// <summary>A scheme and the line item type it reviews: returns the scheme key, the type key through typeKey.</summary>
         private static int Scheme(char style, out int typeKey, int earlyRejection = 1, int earlyApproval = 1, int postRejection = 1, int postApproval = 1)
         {
-            int scheme = Convert.ToInt32(TestDatabase.Scalar("INSERT INTO CT.ApprovalScheme (ApprovalStyle, EarlyRejectionFormulaKey, EarlyFinalApprovalFormulaKey, "
+            int scheme = Db.Key("INSERT INTO CT.ApprovalScheme (ApprovalStyle, EarlyRejectionFormulaKey, EarlyFinalApprovalFormulaKey, "
                 + "PostRejectionFormulaKey, PostFinalApprovalFormulaKey) VALUES (@p0, @p1, @p2, @p3, @p4) RETURNING ApprovalSchemeKey",
-                style.ToString(), earlyRejection, earlyApproval, postRejection, postApproval));
-            typeKey = Type(Convert.ToInt32(TestDatabase.Scalar("INSERT INTO CT.ApprovalGroup (ApprovalSchemeKey) VALUES (@p0) RETURNING ApprovalGroupKey", scheme)));
+                style.ToString(), earlyRejection, earlyApproval, postRejection, postApproval);
+            typeKey = Type(Db.Key("INSERT INTO CT.ApprovalGroup (ApprovalSchemeKey) VALUES (@p0) RETURNING ApprovalGroupKey", scheme));
             return scheme;
         }
 
         private static int Type(int groupKey)
         {
-            return Convert.ToInt32(TestDatabase.Scalar("INSERT INTO CT.ApprovalLineItemType (ApprovalGroupKey) VALUES (@p0) RETURNING ApprovalLineItemTypeKey", groupKey));
+            return Db.Key("INSERT INTO CT.ApprovalLineItemType (ApprovalGroupKey) VALUES (@p0) RETURNING ApprovalLineItemTypeKey", groupKey);
         }
 
         private static int Level(int scheme, int sequence, decimal upTo, string holder, bool coSign = false, int rejectionLevel = 1)
         {
-            int level = Convert.ToInt32(TestDatabase.Scalar("INSERT INTO CT.ApprovalLevel (ApprovalSchemeKey, ApprovalLevelName, LevelSequence, ApproveUptoAmt, "
+            int level = Db.Key("INSERT INTO CT.ApprovalLevel (ApprovalSchemeKey, ApprovalLevelName, LevelSequence, ApproveUptoAmt, "
                 + "CoSignRequiredFlag, RejectionLevelKey) VALUES (@p0, @p1, @p2, @p3, @p4, @p5) RETURNING ApprovalLevelKey",
-                scheme, "L" + sequence, sequence, upTo, coSign ? "Y" : "N", rejectionLevel));
+                scheme, "L" + sequence, sequence, upTo, coSign ? "Y" : "N", rejectionLevel);
             foreach (var employee in holder.Split(','))
             {
                 TestDatabase.Scalar("INSERT INTO CT.ApprovalLevelUser (ApprovalLevelKey, EmployeeID) VALUES (@p0, @p1)", level, employee);
@@ -57,10 +52,10 @@ namespace Welririx.Billing.Tests
         }
 
         /// <summary>Submits a new item; gives the result and the saved status and target level ("" when nothing was saved).</summary>
-        private static string Submit(IAccessUser user, int typeKey, decimal amount, out Result result, bool prompt = false)
+        private static string Submit(IAccessUser user, int typeKey, decimal amount, out Result result)
         {
             var item = Item(user, typeKey, amount);
-            result = new AdvancedApproval(item).Submit(prompt);
+            result = new AdvancedApproval(item).Submit();
             return item.BillingApprovalKey == 0 ? "" : Saved(item.BillingApprovalKey);
         }
 
@@ -89,13 +84,8 @@ namespace Welririx.Billing.Tests
             var user = Switches(true);
             Result result;
 
-            // No workflow: group 1 saves the adjustment as approved.
-            int adjustment = Convert.ToInt32(TestDatabase.Scalar("INSERT INTO Billing.Adjustment (Amount) VALUES (-75) RETURNING AdjustmentKey"));
-            var free = Item(user, Type(1), 75m);
-            free.AdjustmentKey = adjustment;
-            Assert.True(new AdvancedApproval(free).Submit().IsSuccess);
-            Assert.Equal("A1", Saved(free.BillingApprovalKey));
-            Assert.Equal(adjustment, Convert.ToInt32(TestDatabase.Scalar("SELECT AdjustmentKey FROM CT.BillingApproval WHERE BillingApprovalKey = @p0", free.BillingApprovalKey)));
+            // No workflow: group 1 saves the item as approved.
+            Assert.Equal("A1", Submit(user, Type(1), 75m, out result));
 
             // Walking up: TESTER holds L1 and L2, so L2's limit counts; above that the item waits at L3.
             int walk;

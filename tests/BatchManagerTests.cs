@@ -11,14 +11,14 @@ namespace Welririx.Billing.Tests
         public void HaltThisRunHaltsARunningTaskAndRefusesOneThatIsNotRunning()
         {
             var manager = new BatchManager(TestDatabase.Start());
-            int schedule = Convert.ToInt32(TestDatabase.Scalar("INSERT INTO Core_BatchProcessing.Schedule (TaskStatus) VALUES (1) RETURNING ScheduleKey"));
+            int schedule = Db.Key("INSERT INTO Core_BatchProcessing.Schedule (TaskStatus) VALUES (1) RETURNING ScheduleKey");
             string messageId = null;
             bool validRun = false;
 
             Assert.True(manager.HaltThisRun(schedule, ref messageId, ref validRun).IsSuccess);
             Assert.True(validRun);
             Assert.Null(messageId);
-            Assert.Equal(2, Convert.ToInt32(TestDatabase.Scalar("SELECT TaskStatus FROM Core_BatchProcessing.Schedule WHERE ScheduleKey = @p0", schedule)));
+            Assert.Equal(2, Db.Key("SELECT TaskStatus FROM Core_BatchProcessing.Schedule WHERE ScheduleKey = @p0", schedule));
 
             Assert.True(manager.HaltThisRun(schedule, ref messageId, ref validRun).IsSuccess);
             Assert.False(validRun);
@@ -36,7 +36,7 @@ namespace Welririx.Billing.Tests
             Assert.False(missing.IsSuccess);
             Assert.Equal(2519973, missing.Code);
 
-            int server = Convert.ToInt32(TestDatabase.Scalar("INSERT INTO Core_BatchProcessing.Server (Name, Path, Port, DefaultFlag) VALUES ('BATCH1', '/opt/batch', 8085, 'Y') RETURNING ServerKey"));
+            int server = Db.Key("INSERT INTO Core_BatchProcessing.Server (Name, Path, Port, DefaultFlag) VALUES ('BATCH1', '/opt/batch', 8085, 'Y') RETURNING ServerKey");
             Assert.True(manager.GetBillingBatchManagerConfigInfo("Penalties", out info).IsSuccess);
             Assert.Equal("Charge Penalties", info["TaskName"]);
             Assert.Equal("2", info["ProcessType"]);

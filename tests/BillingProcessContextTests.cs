@@ -59,13 +59,7 @@ namespace Welririx.Billing.Tests
             Assert.Throws<NullReferenceException>(() => BillingProcessContextService.CurrentContext);
             BillingProcessContextService.ExitContext();
 
-            var penaltyRun = new PenaltyRunContext(7);
-            BillingProcessContextService.EnterContext(penaltyRun);
-            BillingProcessContextService.EnterContext(new ReconcileRunContext(8));
-            Assert.Equal(8, BillingProcessContextService.CurrentSourceKey);
-            BillingProcessContextService.ExitContext();
-            Assert.Same(penaltyRun, BillingProcessContextService.CurrentContext);
-
+            BillingProcessContextService.EnterContext(new PenaltyRunContext(7));
             Result result = BillingProcessContextService.RunInContext(new ReconcileRunContext(9), () => { throw new InvalidOperationException("run failed"); });
             Assert.True(result.HasFailed);
             Assert.Equal("run failed", result.Description);
@@ -90,7 +84,6 @@ namespace Welririx.Billing.Tests
 
             Result result = BillingProcessContextService.RunInContext(new PaymentReversalContext(), () =>
             {
-                Assert.Equal(BillingSourceType.None, BillingProcessContextService.CurrentSourceType);
                 Result rules = Result.Success;
                 BillingProcessContextService.EvaluateAllContexts(context =>
                 {

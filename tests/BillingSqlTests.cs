@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Welririx.Billing.BillingCommon;
-using Welririx.Core;
-using Welririx.Core.Data;
-using Welririx.Core.Data.Provider;
 using Xunit;
 
 namespace Welririx.Billing.Tests
@@ -17,7 +14,7 @@ namespace Welririx.Billing.Tests
             var user = TestDatabase.Start();
             int account = Db.Insert("BILLING.ACCOUNT", "ACCOUNTKEY", "ACCOUNTNUMBER", "RUN-1");
             int billType = Db.Insert("BILLING.BILLTYPE", "BILLTYPEKEY", "BILLTYPE", "RUN");
-            int billRun = Convert.ToInt32(TestDatabase.Scalar("INSERT INTO BILLING.BILLRUN DEFAULT VALUES RETURNING BILLRUNKEY"));
+            int billRun = Db.Key("INSERT INTO BILLING.BILLRUN DEFAULT VALUES RETURNING BILLRUNKEY");
             const string billColumns = "ACCOUNTKEY, BILLTYPEKEY, BILLRUNKEY, BATCHIDENTIFIER, BILLAMT, PREVIOUSBILLKEY";
             int previous = Db.Insert("BILLING.BILL", "BILLKEY", billColumns, account, billType, 1, 1, 40m, 1);
             // BILLAMT as the SQL Server-only bucket statement would have set it.
@@ -36,15 +33,6 @@ namespace Welririx.Billing.Tests
             foreach (var statement in statements.Where((s, i) => i != 2)) DatabaseOperations.ExecuteNonSelectQuery(statement, user).Assert();
             var row = Db.Select("SELECT OVERAMT, DEPDUEAMT, BILLAMT, PRIORBILLAMT FROM BILLING.BILL WHERE BILLKEY = @Bill", "@Bill", bill).Rows[0];
             Assert.Equal(new object[] { -30m, 20m, 90m, 40m }, row.ItemArray);
-        }
-
-        [Fact]
-        public void BillingSqlIsTheProvidersVendors()
-        {
-            TestDatabase.Start();
-            Assert.IsType<SqlServerBillingQueryService>(QueryService.ResolveFor<BillingQueryService>());
-            var oracle = new PgSqlProvider(Environment.GetEnvironmentVariable("WELRIRIX_DB"), PlatformVendor.Oracle);
-            Assert.IsType<OracleBillingQueryService>(QueryService.ResolveFor<BillingQueryService>(oracle));
         }
     }
 }

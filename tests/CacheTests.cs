@@ -23,11 +23,6 @@ namespace Welririx.Billing.Tests
             Assert.Null(again);
         }
 
-        private static int Insert(string sql)
-        {
-            return Convert.ToInt32(TestDatabase.Scalar(sql));
-        }
-
         [Fact]
         public void KeyedCachesLoadOnAMissKeepTheComponentAndRejectAnUnknownKey()
         {
@@ -36,24 +31,24 @@ namespace Welririx.Billing.Tests
             var lineItemSetups = new LineItemSetupCache();
 
             AssertCaches<IAccount>(caches.AccountProxyCache.TryGetValue,
-                Insert("INSERT INTO Billing.Account (AccountNumber) VALUES ('C-1') RETURNING AccountKey"), c => c.AccountKey);
+                Db.Key("INSERT INTO Billing.Account (AccountNumber) VALUES ('C-1') RETURNING AccountKey"), c => c.AccountKey);
             AssertCaches<IBill>(caches.BillProxyCache.TryGetValue,
-                Insert("INSERT INTO Billing.Bill DEFAULT VALUES RETURNING BillKey"), c => c.BillKey);
+                Db.Key("INSERT INTO Billing.Bill DEFAULT VALUES RETURNING BillKey"), c => c.BillKey);
             AssertCaches<IBillType>(caches.BillTypeProxyCache.TryGetValue,
-                Insert("INSERT INTO Billing.BillType (BillType) VALUES ('C') RETURNING BillTypeKey"), c => c.BillTypeKey);
+                Db.Key("INSERT INTO Billing.BillType (BillType) VALUES ('C') RETURNING BillTypeKey"), c => c.BillTypeKey);
             AssertCaches((int key, out ILineItemSetup c) => lineItemSetups.TryGetValue(key, user, out c),
-                Insert("INSERT INTO Billing.LineItemSetup (LineItem) VALUES ('C') RETURNING LineItemSetupKey"), c => c.LineItemSetupKey);
+                Db.Key("INSERT INTO Billing.LineItemSetup (LineItem) VALUES ('C') RETURNING LineItemSetupKey"), c => c.LineItemSetupKey);
             AssertCaches<IAccountService>(caches.AccountServiceProxyCache.TryGetValue,
-                Insert("INSERT INTO Billing.AccountService DEFAULT VALUES RETURNING AccountServiceKey"), c => c.AccountServiceKey);
+                Db.Key("INSERT INTO Billing.AccountService DEFAULT VALUES RETURNING AccountServiceKey"), c => c.AccountServiceKey);
             AssertCaches<IRateTableDetail>(caches.RateTableDetailProxyCache.TryGetValue,
-                Insert("INSERT INTO Resources.RateTableDetail DEFAULT VALUES RETURNING RateTableDetailKey"), c => c.RateTableDetailKey);
+                Db.Key("INSERT INTO Resources.RateTableDetail DEFAULT VALUES RETURNING RateTableDetailKey"), c => c.RateTableDetailKey);
         }
 
         [Fact]
         public void UserExceptionsCacheLoadsTheExceptionCodesOfABillType()
         {
             TestDatabase.Start();
-            int billType = Insert("INSERT INTO Billing.BillType (BillType) VALUES ('UE') RETURNING BillTypeKey");
+            int billType = Db.Key("INSERT INTO Billing.BillType (BillType) VALUES ('UE') RETURNING BillTypeKey");
             TestDatabase.Scalar("INSERT INTO Core_BatchProcessing.BatchProcessException (Process, ProcessType, EffectiveDate) VALUES (@p0, 2, @p1)", billType, DateTime.Today.AddDays(-1));
             var caches = new CacheManager();
 
@@ -71,11 +66,38 @@ namespace Welririx.Billing.Tests
             Assert.False(cache.TryGetValue(1, out setup).IsSuccess);
             Assert.Null(setup);
 
-            int key = Insert("INSERT INTO Billing.AvgAnnualConsumptionSetup DEFAULT VALUES RETURNING AvgAnnualConsumptionSetupKey");
+            int key = Db.Key("INSERT INTO Billing.AvgAnnualConsumptionSetup DEFAULT VALUES RETURNING AvgAnnualConsumptionSetupKey");
             Assert.True(cache.TryGetValue(key, out setup).IsSuccess);
             Assert.Equal(key, setup.AvgAnnualConsumptionSetupKey);
             Assert.True(cache.TryGetValue(key, out again).IsSuccess);
             Assert.Same(setup, again);
+        }
+
+        [Fact]
+        public void PenaltyTablesCacheLoadsTheNewestTableInEffectOnTheRunDateAndCachesIt()
+        {
+            TestDatabase.Start("en-NZ");
+            var code = Db.Key("SELECT COALESCE(MAX(PENALTYCODEKEY), 1000) + 1 FROM Billing.PenaltyTable");
+            const string insert = "INSERT INTO Billing.PenaltyTable (PenaltyCodeKey, EffectiveDate) VALUES (@p0, @p1) RETURNING PenaltyTableKey";
+            TestDatabase.Scalar(insert, code, new DateTime(2020, 1, 1));
+            var inEffect = Db.Key(insert, code, new DateTime(2021, 1, 1));
+            TestDatabase.Scalar(insert, code, new DateTime(2030, 1, 1));
+            TestDatabase.Scalar(insert, code + 1, new DateTime(2021, 6, 1));
+
+            var cache = new CacheManager().GetPenaltyTablesProxyCache(new DateTime(2022, 6, 1));
+            IPenaltyTableCollection tables;
+            cache.TryGetValue(code, out tables).Assert();
+            var loaded = (PenaltyTableCollection)tables;
+            Assert.Equal(1, loaded.Count);
+            Assert.Equal(inEffect, ((PenaltyTable)loaded[0]).PenaltyTableKey);
+            Assert.True(cache.ContainsKey(code));
+
+            // A code whose only table starts after the run date has none in effect: not cached.
+            cache.RunDate = new DateTime(2021, 1, 1);
+            var result = cache.TryGetValue(code + 1, out tables);
+            Assert.True(result.HasFailed);
+            Assert.Null(tables);
+            Assert.False(cache.ContainsKey(code + 1));
         }
     }
 }

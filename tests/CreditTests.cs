@@ -30,7 +30,7 @@ namespace Welririx.Billing.Tests
         /// <summary>The debt payments that the credit's applies (selected by the condition on a) paid, in order.</summary>
         private static string DebtPayments(string applies, params object[] values)
         {
-            return Seed.Value("SELECT string_agg(CASE WHEN p.LineItemKey > 1 THEN 'L' || p.LineItemKey ELSE 'C' || p.OneoffChargeKey END || '=' || p.TranAmt::numeric(18,2)"
+            return Db.Value("SELECT string_agg(CASE WHEN p.LineItemKey > 1 THEN 'L' || p.LineItemKey ELSE 'C' || p.OneoffChargeKey END || '=' || p.TranAmt::numeric(18,2)"
                 + " || '/' || a.TranAmt::numeric(18,2), ' ' ORDER BY p.TranNo) FROM Billing.AcctTran p JOIN Billing.AcctTran a ON a.TranNo = p.RefTranNo"
                 + " WHERE p.TransactionType = 9 AND " + applies, values);
         }
@@ -53,7 +53,7 @@ namespace Welririx.Billing.Tests
             Assert.True(result.IsSuccess, result.ToString());
             Assert.Equal("L" + lineItem + "=-50.00/50.00 C" + charge + "=-20.00/20.00", DebtPayments("p.PayKey = @p0 AND a.PayKey = @p0 AND a.RefTranNo = @p1"
                 + " AND a.TransactionDesignator = 12 AND a.TransactionType = 2", payment.PaymentKey, overpayment));
-            Assert.Equal("Y", Seed.Value("SELECT PaidStat FROM Billing.LineItem WHERE LineItemKey = @p0", lineItem));
+            Assert.Equal("Y", Db.Value("SELECT PaidStat FROM Billing.LineItem WHERE LineItemKey = @p0", lineItem));
         }
 
         [Fact]
@@ -97,15 +97,15 @@ namespace Welririx.Billing.Tests
 
             Assert.True(result.IsSuccess, result.ToString());
             // The source account's row takes the overpayment: nothing is left of it to apply.
-            int moved = Convert.ToInt32(TestDatabase.Scalar("SELECT TranNo FROM Billing.AcctTran WHERE RefTranNo = @p0 AND AccountKey = @p1 AND TranAmt = 30 AND TransactionType = 16", overpayment, source));
+            int moved = Db.Key("SELECT TranNo FROM Billing.AcctTran WHERE RefTranNo = @p0 AND AccountKey = @p1 AND TranAmt = 30 AND TransactionType = 16", overpayment, source);
             Assert.Equal(0m, new OverPaymentCredit(Seed.Transaction(overpayment)).CreditAmount);
             // The destination's adjustment (one only) and its transaction refer to that row.
-            int adjustment = Convert.ToInt32(TestDatabase.Scalar("SELECT max(AdjustmentKey) FROM Billing.Adjustment WHERE AccountKey = @p0 HAVING count(*) = 1", destination));
-            Assert.Equal("-30.0000 U TESTER 18 " + setup + " " + billType + " " + moved + " true", Seed.Value("SELECT a.Amount || ' ' || a.Status || ' ' || a.AdjustedBy || ' ' || a.TransactionDesignator"
+            int adjustment = Db.Key("SELECT max(AdjustmentKey) FROM Billing.Adjustment WHERE AccountKey = @p0 HAVING count(*) = 1", destination);
+            Assert.Equal("-30.0000 U TESTER 18 " + setup + " " + billType + " " + moved + " true", Db.Value("SELECT a.Amount || ' ' || a.Status || ' ' || a.AdjustedBy || ' ' || a.TransactionDesignator"
                 + " || ' ' || a.AdjTypeSuKey || ' ' || a.BillTypeKey || ' ' || a.RefTranNo || ' ' || (c.Text LIKE '%30.00% transferred credit from Account #SRC-1')"
                 + " FROM Billing.Adjustment a JOIN Billing.Comments c ON c.CommentsKey = a.CommentsKey WHERE a.AdjustmentKey = @p0", adjustment));
-            int credited = Convert.ToInt32(TestDatabase.Scalar("SELECT TranNo FROM Billing.AcctTran WHERE AccountKey = @p0 AND AdjustmentKey = @p1 AND TranAmt = -30"
-                + " AND TransactionDesignator = 18 AND TransactionType = 6 AND RefTranNo = @p2", destination, adjustment, moved));
+            int credited = Db.Key("SELECT TranNo FROM Billing.AcctTran WHERE AccountKey = @p0 AND AdjustmentKey = @p1 AND TranAmt = -30"
+                + " AND TransactionDesignator = 18 AND TransactionType = 6 AND RefTranNo = @p2", destination, adjustment, moved);
             Assert.Equal("C" + charge + "=-30.00/30.00", DebtPayments("a.RefTranNo = @p0 AND a.AdjustmentKey = @p1 AND a.TransactionType = 2", credited, adjustment));
         }
 
@@ -124,7 +124,7 @@ namespace Welririx.Billing.Tests
             Assert.True(result.IsSuccess, result.ToString());
             Assert.Equal("L" + first + "=-6.00/6.00 L" + second + "=-4.00/4.00", DebtPayments("a.RefTranNo = @p0 AND a.OneoffChargeKey = @p1 AND a.InternalFlag = 'Y'"
                 + " AND a.TransactionDesignator = 14 AND a.TransactionType = 4", discountTransaction, discount.OneoffChargeKey));
-            Assert.Equal("YN", Seed.Value("SELECT string_agg(PaidStat, '' ORDER BY LineItemKey) FROM Billing.LineItem WHERE BillKey = @p0", bill));
+            Assert.Equal("YN", Db.Value("SELECT string_agg(PaidStat, '' ORDER BY LineItemKey) FROM Billing.LineItem WHERE BillKey = @p0", bill));
             Assert.Equal(0m, new DiscountCredit(discount).CreditAmount);
         }
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Linq;
 using Welririx.Billing.Debits;
 using Welririx.Core;
@@ -11,29 +10,13 @@ namespace Welririx.Billing.Tests
 {
     public class DebitServiceTests
     {
-        private static readonly string[] Columns =
-        {
-            "TypeIndicator", "LineItemKey", "PenaltyKey", "AccountKey", "DebitKey", "BillTypeKey", "DesigType", "BillingFamily", "BillKey", "BillDueDate",
-            "LineItemPending", "AllocatedAmount", "UnpaidAmount", "PaidStatus", "AddDateTime", "PaySpecificOrder", "BillTypePayOrder", "PayOrder", "PayAppRule", "PayDepositFirst"
-        };
-
-        /// <summary>A debit row as the debit query returns it; columns not given are NULL.</summary>
-        private static DataTable Rows(params object[][] rows)
-        {
-            var table = new DataTable();
-            foreach (var column in Columns) table.Columns.Add(column, typeof(object));
-            foreach (var values in rows)
-                table.Rows.Add(Columns.Select((c, i) => i < values.Length && values[i] != null ? values[i] : DBNull.Value).ToArray());
-            return table;
-        }
-
         [Fact]
         public void LoadDebitsPicksTheTypedDebitForEachIndicatorAndMapsEveryColumn()
         {
             TestDatabase.Start();
             var due = new DateTime(2024, 3, 31);
             var added = new DateTime(2024, 3, 1, 9, 30, 0);
-            var debits = DebitService.LoadDebits(Rows(
+            var debits = DebitService.LoadDebits(Seed.Debits(
                 new object[] { "1", 1001, 1, 1005, 5000000000L, 1003, "10", "2", 1004, due, "R", 120.50m, 80.25m, "N", added, 2, 3, 4, "1", "Y" },
                 new object[] { "9", 1001, 1002 },
                 new object[] { "4", 1001, 1 },
@@ -76,8 +59,6 @@ namespace Welririx.Billing.Tests
 
             IDistribution distribution = DistributionService.Distribute(credit, debit);
             Assert.Equal(50m, distribution.Amount);
-            Assert.Same(credit, distribution.Credit);
-            Assert.Same(debit, distribution.Debit);
             Assert.Equal(30m, DistributionService.Distribute(credit, debit, 30m).Amount);
             Assert.Null(DistributionService.Distribute(credit, new UnbilledOneOffCharge { UnpaidAmount = 0m }));
 

@@ -8,8 +8,8 @@ using Xunit;
 namespace Welririx.Billing.Tests
 {
     /// <summary>
-    /// Seeding and applying that the deposit, fee and credit tests share: debits are rows as
-    /// DebitService loads them, applied with PaymentService.ApplyCreditToDebits.
+    /// Seeding and applying that the debit, payment, deposit, fee and credit tests share: debits
+    /// are rows as DebitService loads them, applied with PaymentService.ApplyCreditToDebits.
     /// </summary>
     internal static class Seed
     {
@@ -61,18 +61,19 @@ namespace Welririx.Billing.Tests
             return new object[] { kind.ToString(), lineItem, 1, account, debitKey, 1, ((int)designator).ToString(), null, bill, null, null, unpaid, unpaid, "N" };
         }
 
-        /// <summary>Loads the debit rows and applies the credit to them in that order.</summary>
-        public static Result Apply(IBillingCredit credit, params object[][] rows)
+        /// <summary>The debit rows as the debit query returns them; columns not given are NULL.</summary>
+        public static DataTable Debits(params object[][] rows)
         {
             var table = new DataTable();
             foreach (var column in DebitColumns) table.Columns.Add(column, typeof(object));
             foreach (var row in rows) table.Rows.Add(Array.ConvertAll(row, v => v ?? DBNull.Value));
-            return PaymentService.ApplyCreditToDebits(credit, DebitService.LoadDebits(table), new List<int>());
+            return table;
         }
 
-        public static string Value(string sql, params object[] values)
+        /// <summary>Loads the debit rows and applies the credit to them in that order.</summary>
+        public static Result Apply(IBillingCredit credit, params object[][] rows)
         {
-            return Convert.ToString(TestDatabase.Scalar(sql, values));
+            return PaymentService.ApplyCreditToDebits(credit, DebitService.LoadDebits(Debits(rows)), new List<int>());
         }
     }
 
@@ -95,7 +96,7 @@ namespace Welririx.Billing.Tests
 
         private static string DepositPaidStatus(int account)
         {
-            return Seed.Value("SELECT DepositFullyPaidStat || ' ' || (DepositFullyPaidDttm IS NOT NULL) FROM Billing.Account WHERE AccountKey = @p0", account);
+            return Db.Value("SELECT DepositFullyPaidStat || ' ' || (DepositFullyPaidDttm IS NOT NULL) FROM Billing.Account WHERE AccountKey = @p0", account);
         }
 
         [Fact]
@@ -118,10 +119,10 @@ namespace Welririx.Billing.Tests
             Assert.True(result.IsSuccess, result.ToString());
             // Each line payment has the keys of its line item's deposit debt; the utility deposit
             // takes only the 70 left to pay off on the account.
-            Assert.Equal(customer + ":10:" + fee + ":1:-40.00 " + utility + ":10:1:" + charge + ":-70.00", Seed.Value("SELECT string_agg(LineItemKey || ':' || TransactionType || ':'"
+            Assert.Equal(customer + ":10:" + fee + ":1:-40.00 " + utility + ":10:1:" + charge + ":-70.00", Db.Value("SELECT string_agg(LineItemKey || ':' || TransactionType || ':'"
                 + " || AppFeeKey || ':' || DepositChargeKey || ':' || TranAmt::numeric(18,2), ' ' ORDER BY DepTranNo) FROM Billing.DepTran WHERE PayKey = @p0", payment.PaymentKey));
             // The customer deposit's line item is paid; the utility deposit is settled on the account.
-            Assert.Equal("YN", Seed.Value("SELECT string_agg(PaidStat, '' ORDER BY LineItemKey) FROM Billing.LineItem WHERE BillKey = @p0", bill));
+            Assert.Equal("YN", Db.Value("SELECT string_agg(PaidStat, '' ORDER BY LineItemKey) FROM Billing.LineItem WHERE BillKey = @p0", bill));
             Assert.Equal("Y true", DepositPaidStatus(account));
         }
 
@@ -145,11 +146,11 @@ namespace Welririx.Billing.Tests
             Assert.True(result.IsSuccess, result.ToString());
             // The adjustment takes only the 10 left to pay off. Each deposit payment has its refund
             // apply of the overpayment pointing at it.
-            Assert.Equal("9:" + charge + ":1:-50.00=50.00 9:1:" + adjustment + ":-10.00=10.00", Seed.Value("SELECT string_agg(d.TransactionType || ':' || d.DepositChargeKey || ':'"
+            Assert.Equal("9:" + charge + ":1:-50.00=50.00 9:1:" + adjustment + ":-10.00=10.00", Db.Value("SELECT string_agg(d.TransactionType || ':' || d.DepositChargeKey || ':'"
                 + " || d.DepositAdjustmentKey || ':' || d.TranAmt::numeric(18,2) || '=' || a.TranAmt::numeric(18,2), ' ' ORDER BY d.DepTranNo) FROM Billing.DepTran d"
                 + " JOIN Billing.AcctTran a ON a.DepTranNo = d.DepTranNo AND a.RefTranNo = @p1 AND a.PayKey = @p0 AND a.TransactionDesignator = 12 AND a.TransactionType = 2"
                 + " WHERE d.PayKey = @p0", payment.PaymentKey, overpayment));
-            Assert.Equal("Y", Seed.Value("SELECT FullyPaidStat FROM Billing.DepositCharge WHERE DepositChargeKey = @p0", charge));
+            Assert.Equal("Y", Db.Value("SELECT FullyPaidStat FROM Billing.DepositCharge WHERE DepositChargeKey = @p0", charge));
             Assert.Equal("Y true", DepositPaidStatus(account));
             Assert.Equal(40m, new OverPaymentCredit(Seed.Transaction(overpayment)).CreditAmount);
         }
@@ -173,9 +174,9 @@ namespace Welririx.Billing.Tests
 
             // The fee's application is not in its workflow: its state stays and the payment goes on.
             Assert.True(result.IsSuccess, result.ToString());
-            Assert.Equal(deposit + ":-80.00", Seed.Value("SELECT string_agg(AppFeeKey || ':' || TranAmt::numeric(18,2), ' ') FROM Billing.DepTran WHERE PayKey = @p0", payment.PaymentKey));
-            Assert.Equal(fee + ":9:-10.00", Seed.Value("SELECT string_agg(AppFeeKey || ':' || TransactionType || ':' || TranAmt::numeric(18,2), ' ') FROM Billing.AcctTran WHERE PayKey = @p0", payment.PaymentKey));
-            Assert.Equal("P:FEEPAID I:CLOSED", Seed.Value("SELECT string_agg(f.Stat || ':' || a.Status, ' ' ORDER BY f.ApFeeKey) FROM CDR.ApFee f JOIN CDR.Application a ON a.ApplicationKey = f.ApplicationKey"
+            Assert.Equal(deposit + ":-80.00", Db.Value("SELECT string_agg(AppFeeKey || ':' || TranAmt::numeric(18,2), ' ') FROM Billing.DepTran WHERE PayKey = @p0", payment.PaymentKey));
+            Assert.Equal(fee + ":9:-10.00", Db.Value("SELECT string_agg(AppFeeKey || ':' || TransactionType || ':' || TranAmt::numeric(18,2), ' ') FROM Billing.AcctTran WHERE PayKey = @p0", payment.PaymentKey));
+            Assert.Equal("P:FEEPAID I:CLOSED", Db.Value("SELECT string_agg(f.Stat || ':' || a.Status, ' ' ORDER BY f.ApFeeKey) FROM CDR.ApFee f JOIN CDR.Application a ON a.ApplicationKey = f.ApplicationKey"
                 + " WHERE f.ApFeeKey IN (@p0, @p1)", deposit, fee));
             Assert.Equal(15m, new UnbilledCDRFee { DebitKey = fee }.GetUnpaidBalance());
         }

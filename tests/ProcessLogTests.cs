@@ -14,7 +14,7 @@ namespace Welririx.Billing.Tests
         public void SavedSystemExceptionsAreCountedPagedLoadedAndDeletedPerProcessType()
         {
             var user = TestDatabase.Start();
-            int process = Convert.ToInt32(TestDatabase.Scalar("INSERT INTO Billing.BillType (BillType) VALUES ('PL') RETURNING BillTypeKey"));
+            int process = Db.Key("INSERT INTO Billing.BillType (BillType) VALUES ('PL') RETURNING BillTypeKey");
             var penalties = UserExceptionProcessType.Penalties;
             var failure = new Result(4711, ResultSeverity.Error, "Rate missing");
 
@@ -46,9 +46,9 @@ namespace Welririx.Billing.Tests
         public void UserExceptionsListTheAccountNumbersAndCodesOfTheProcess()
         {
             var user = TestDatabase.Start();
-            int process = Convert.ToInt32(TestDatabase.Scalar("INSERT INTO Billing.BillType (BillType) VALUES ('UE') RETURNING BillTypeKey"));
-            int code = Convert.ToInt32(TestDatabase.Scalar("INSERT INTO Core_BatchProcessing.UserExceptionCode (Code, Description) VALUES ('HOLD', 'Account on hold') RETURNING UserExceptionCodeKey"));
-            int exception = Convert.ToInt32(TestDatabase.Scalar("INSERT INTO Core_BatchProcessing.BatchProcessException (Process, ProcessType, UserExceptionCodeKey, SeverityLevel) VALUES (@p0, 2, @p1, 'High') RETURNING BatchProcessExceptionKey", process, code));
+            int process = Db.Key("INSERT INTO Billing.BillType (BillType) VALUES ('UE') RETURNING BillTypeKey");
+            int code = Db.Key("INSERT INTO Core_BatchProcessing.UserExceptionCode (Code, Description) VALUES ('HOLD', 'Account on hold') RETURNING UserExceptionCodeKey");
+            int exception = Db.Key("INSERT INTO Core_BatchProcessing.BatchProcessException (Process, ProcessType, UserExceptionCodeKey, SeverityLevel) VALUES (@p0, 2, @p1, 'High') RETURNING BatchProcessExceptionKey", process, code);
             foreach (var number in new[] { "UE-1", "UE-2" })
                 TestDatabase.Scalar("WITH a AS (INSERT INTO Billing.Account (AccountNumber) VALUES (@p0) RETURNING AccountKey) INSERT INTO Core_BatchProcessing.UserException (AccountKey, BatchProcessExceptionKey) SELECT AccountKey, @p1 FROM a", number, exception);
 
@@ -67,8 +67,8 @@ namespace Welririx.Billing.Tests
         public void BatchManagerLogHoldsTheTaskLogsOfTheSchedule()
         {
             var user = TestDatabase.Start();
-            int schedule = Convert.ToInt32(TestDatabase.Scalar("INSERT INTO Core_BatchProcessing.Schedule DEFAULT VALUES RETURNING ScheduleKey"));
-            int other = Convert.ToInt32(TestDatabase.Scalar("INSERT INTO Core_BatchProcessing.Schedule DEFAULT VALUES RETURNING ScheduleKey"));
+            int schedule = Db.Key("INSERT INTO Core_BatchProcessing.Schedule DEFAULT VALUES RETURNING ScheduleKey");
+            int other = Db.Key("INSERT INTO Core_BatchProcessing.Schedule DEFAULT VALUES RETURNING ScheduleKey");
             TestDatabase.Scalar("INSERT INTO Core_BatchProcessing.TaskLog (ScheduleKey, Message) VALUES (@p0, 'Started'), (@p0, 'Finished'), (@p1, 'Started')", schedule, other);
 
             var log = (IComponentCollection)ProcessLog.LoadBatchManagerLog(schedule, user);

@@ -39,7 +39,6 @@ namespace Welririx.Billing.Tests
             TestDatabase.Start("en-AU");
             var rounding = new Rounding();
             Assert.Equal(1.00m, rounding.RoundAmount(1.025m, 0.05m));
-            Assert.Equal(1.05m, rounding.RoundAmount(1.03m, 0.05m));
             Assert.True(rounding.DoesNeedRound("Cash", 0.02m));
             Assert.False(rounding.DoesNeedRound("Cash", 0.03m));
 

@@ -27,7 +27,8 @@ namespace Welririx.Billing
         /// </summary>
         public Result VerifyFullyPaidStatusOnDepositDebt()
         {
-            Result result = LoadByKey();
+            Result result = Result.Success;
+            result += LoadByKey();
             if (result.IsSuccess && !result.IsNoDataFound)
             {
                 bool isFullyPaid = HelperMethods.VerifyDepositPayoffAmount(UserInfo, AccountKey, double.MaxValue) <= 0;

@@ -60,7 +60,7 @@ namespace Welririx.Billing
         public Result CalculateUnappliedOverPaymentAmount(DateTime asOfDate, out double amount)
         {
             double sum = 0;
-            Result result = SumAmounts(UserInfo, "(TranNo = @TranNo OR RefTranNo = @TranNo) AND TranDate <= @AsOfDate", new DBParameterCollection
+            Result result = SumAmounts(UserInfo, "Billing.AcctTran", "(TranNo = @TranNo OR RefTranNo = @TranNo) AND TranDate <= @AsOfDate", new DBParameterCollection
             {
                 new DBParameter("@TranNo", TransactionNumber, DbType.Int64),
                 new DBParameter("@AsOfDate", asOfDate, DbType.DateTime)
@@ -77,12 +77,6 @@ namespace Welririx.Billing
             if (this["TranDate"] == null) this["TranDate"] = now;
             if (this["AddDttm"] == null) this["AddDttm"] = now;
             return base.Add();
-        }
-
-        public override Result Update()
-        {
-            if (_transactionBy != null) this["TranBy"] = _transactionBy.EmployeeID;
-            return base.Update();
         }
 
         /// <summary>
@@ -107,13 +101,14 @@ namespace Welririx.Billing
         }
 
         /// <summary>
-        /// The sum of the amounts of the account transactions that the condition selects: what is
-        /// still owed on the charge or line item they belong to.
+        /// The sum of the amounts of the transactions of the table (Billing.AcctTran or
+        /// Billing.DepTran) that the condition selects: what is still owed on the charge or line
+        /// item they belong to.
         /// </summary>
-        internal static Result SumAmounts(IAccessUser user, string condition, DBParameterCollection parameters, ref double amount)
+        internal static Result SumAmounts(IAccessUser user, string table, string condition, DBParameterCollection parameters, ref double amount)
         {
             object sum;
-            Result result = user.UsersDefaultProvider.ExecuteScalar("SELECT COALESCE(SUM(TranAmt), 0) FROM Billing.AcctTran WHERE " + condition, parameters, out sum);
+            Result result = user.UsersDefaultProvider.ExecuteScalar("SELECT COALESCE(SUM(TranAmt), 0) FROM " + table + " WHERE " + condition, parameters, out sum);
             if (result.IsSuccess)
             {
                 amount = Convert.ToDouble(sum);
@@ -122,19 +117,31 @@ namespace Welririx.Billing
         }
 
         /// <summary>
-        /// The line item a charge was billed on: the line item of its first transaction that has
-        /// one. A charge not billed yet gives a line item with key 1.
+        /// The key of the line item a charge was billed on: the first line item that its
+        /// transactions in the table (Billing.AcctTran or Billing.DepTran) carry; 1 while it is
+        /// not billed.
         /// </summary>
-        internal static Result GetBilledLineItem(IAccessUser user, string chargeKeyColumn, int chargeKey, out ILineItem lineItem)
+        internal static Result GetBilledLineItemKey(IAccessUser user, string table, string chargeKeyColumn, int chargeKey, out long lineItemKey)
         {
-            DataTable table;
-            Result result = user.UsersDefaultProvider.Select("SELECT LineItemKey FROM Billing.AcctTran WHERE " + chargeKeyColumn + " = @ChargeKey AND LineItemKey > 1 ORDER BY TranNo",
-                new DBParameterCollection { new DBParameter("@ChargeKey", chargeKey, DbType.Int32) }, out table);
+            object key;
+            Result result = user.UsersDefaultProvider.ExecuteScalar("SELECT COALESCE(MIN(LineItemKey), 1) FROM " + table + " WHERE " + chargeKeyColumn + " = @ChargeKey AND LineItemKey > 1",
+                new DBParameterCollection { new DBParameter("@ChargeKey", chargeKey, DbType.Int32) }, out key);
+            lineItemKey = result.IsSuccess ? Convert.ToInt64(key) : 1;
+            return result;
+        }
+
+        /// <summary>
+        /// The line item a charge was billed on (GetBilledLineItemKey), loaded; a charge not billed
+        /// yet gives a line item with key 1.
+        /// </summary>
+        internal static Result GetBilledLineItem(IAccessUser user, string table, string chargeKeyColumn, int chargeKey, out ILineItem lineItem)
+        {
+            long lineItemKey;
+            Result result = GetBilledLineItemKey(user, table, chargeKeyColumn, chargeKey, out lineItemKey);
             lineItem = ServerApplication.NewComponent<ILineItem>(user);
-            lineItem.LineItemKey = 1;
-            if (result.IsSuccess && table.Rows.Count > 0)
+            lineItem.LineItemKey = lineItemKey;
+            if (result.IsSuccess && lineItemKey > 1)
             {
-                lineItem.LineItemKey = Convert.ToInt64(table.Rows[0][0]);
                 result += lineItem.LoadByKey();
             }
             return result;

@@ -27,8 +27,8 @@ namespace Welririx.Billing
         public bool IsFullyPaid { get { return GetFlag("FullyPaidStat"); } set { SetFlag("FullyPaidStat", value); } }
 
         /// <summary>
-        /// The employee who made the adjustment (AdjustedBy holds the employee ID); a change of its
-        /// EmployeeID is saved when the adjustment is added with Add(validate, ...).
+        /// The employee who made the adjustment (AdjustedBy holds the employee ID); the EmployeeID
+        /// set on it is saved when the adjustment is added with Add(validate, ...).
         /// </summary>
         public IEmployee AdjustedBy { get { return _adjustedBy ?? (_adjustedBy = new Employee { EmployeeID = Get<string>("AdjustedBy") }); } }
         private Employee _adjustedBy;
@@ -36,36 +36,26 @@ namespace Welririx.Billing
         public bool IsPropertyBased { get { return GetFlag("PropertyBasedFlag"); } set { SetFlag("PropertyBasedFlag", value); } }
 
         /// <summary>
-        /// The comment of the adjustment (CommentsKey); a text set on a new adjustment is saved
-        /// when the adjustment is added with Add(validate, ...).
+        /// The comment of the adjustment (CommentsKey); the text set on a new adjustment is saved
+        /// as a new comment when the adjustment is added with Add(validate, ...).
         /// </summary>
         public IComments Comments { get { return Ref<IComments>("CommentsKey"); } }
 
         /// <summary>
-        /// Adds the adjustment, made from the transaction given (RefTranNo), with its comment, in
-        /// one database transaction. When validate is set, an adjustment without an account or
-        /// amount is refused. An adjustment added without a maker gets the current user's employee.
+        /// Adds the new adjustment, made from the transaction given (RefTranNo), with its comment,
+        /// in one database transaction. Its only caller, a transfer, passes validate false: the
+        /// adjustment is added as it is set.
         /// </summary>
         public Result Add(bool validate, long referenceTransactionNumber)
         {
             const string methodName = "AddAdjustment";
             Result result = Result.Success;
-            if (validate && (Account.AccountKey <= 1 || Amount == 0))
-            {
-                return result + new Result(this, 2519001L, ResultSeverity.Error, "An adjustment needs an account and an amount.");
-            }
             this["RefTranNo"] = referenceTransactionNumber;
-            this["AdjustedBy"] = AdjustedBy.EmployeeID ?? UserInfo.Employee.EmployeeID;
+            this["AdjustedBy"] = AdjustedBy.EmployeeID;
 
             result += BeginTransaction(methodName);
             if (!result.IsSuccess) return result;
-            var comments = (Comments)Comments;
-            if (!string.IsNullOrEmpty(comments.Text) && Converter.ConvertToInt64(comments.PrimaryKey) <= 1)
-            {
-                // A new comment: the database gives its key.
-                comments[comments.KeyColumn] = null;
-                result += comments.Add();
-            }
+            result += ((Comments)Comments).Add();
             if (result.IsSuccess)
             {
                 result += Add();
@@ -82,7 +72,7 @@ namespace Welririx.Billing
         public Result CalculateUnappliedCreditAdjustmentAmount(DateTime asOfDate, out double amount)
         {
             double sum = 0;
-            Result result = AccountTransaction.SumAmounts(UserInfo, "AdjustmentKey = @AdjustmentKey AND TranDate <= @AsOfDate", new DBParameterCollection
+            Result result = AccountTransaction.SumAmounts(UserInfo, "Billing.AcctTran", "AdjustmentKey = @AdjustmentKey AND TranDate <= @AsOfDate", new DBParameterCollection
             {
                 new DBParameter("@AdjustmentKey", AdjustmentKey, DbType.Int32),
                 new DBParameter("@AsOfDate", asOfDate, DbType.DateTime)
@@ -101,13 +91,13 @@ namespace Welririx.Billing
 
         public Result GetDebitAdjustmentPayOffAmount(ref double amount)
         {
-            return AccountTransaction.SumAmounts(UserInfo, "AdjustmentKey = @AdjustmentKey",
+            return AccountTransaction.SumAmounts(UserInfo, "Billing.AcctTran", "AdjustmentKey = @AdjustmentKey",
                 new DBParameterCollection { new DBParameter("@AdjustmentKey", AdjustmentKey, DbType.Int32) }, ref amount);
         }
 
         public Result GetBilledLineItem(out ILineItem lineItem)
         {
-            return AccountTransaction.GetBilledLineItem(UserInfo, "AdjustmentKey", AdjustmentKey, out lineItem);
+            return AccountTransaction.GetBilledLineItem(UserInfo, "Billing.AcctTran", "AdjustmentKey", AdjustmentKey, out lineItem);
         }
     }
 }

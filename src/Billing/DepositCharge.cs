@@ -25,7 +25,7 @@ namespace Welririx.Billing
 
         public Result GetBilledLineItem(out ILineItem lineItem)
         {
-            return DepositTransaction.GetBilledLineItem(UserInfo, "DepositChargeKey", DepositChargeKey, out lineItem);
+            return AccountTransaction.GetBilledLineItem(UserInfo, "Billing.DepTran", "DepositChargeKey", DepositChargeKey, out lineItem);
         }
     }
 }

@@ -1,10 +1,6 @@
-using System;
-using System.Data;
 using Welririx.CDR;
 using Welririx.Core;
-using Welririx.Core.AccessControl;
 using Welririx.Core.Business;
-using Welririx.Core.Data;
 
 namespace Welririx.Billing
 {
@@ -36,40 +32,6 @@ namespace Welririx.Billing
         {
             if (this["TranDttm"] == null) this["TranDttm"] = ServerApplication.GetDateNow();
             return base.Add();
-        }
-
-        /// <summary>
-        /// The sum of the amounts of the deposit transactions that the condition selects: what is
-        /// still owed on the deposit they belong to.
-        /// </summary>
-        internal static Result SumAmounts(IAccessUser user, string condition, DBParameterCollection parameters, ref double amount)
-        {
-            object sum;
-            Result result = user.UsersDefaultProvider.ExecuteScalar("SELECT COALESCE(SUM(TranAmt), 0) FROM Billing.DepTran WHERE " + condition, parameters, out sum);
-            if (result.IsSuccess)
-            {
-                amount = Convert.ToDouble(sum);
-            }
-            return result;
-        }
-
-        /// <summary>
-        /// The line item a deposit charge was billed on: the line item of its first deposit
-        /// transaction that has one. A deposit not billed yet gives a line item with key 1.
-        /// </summary>
-        internal static Result GetBilledLineItem(IAccessUser user, string chargeKeyColumn, int chargeKey, out ILineItem lineItem)
-        {
-            DataTable table;
-            Result result = user.UsersDefaultProvider.Select("SELECT LineItemKey FROM Billing.DepTran WHERE " + chargeKeyColumn + " = @ChargeKey AND LineItemKey > 1 ORDER BY DepTranNo",
-                new DBParameterCollection { new DBParameter("@ChargeKey", chargeKey, DbType.Int32) }, out table);
-            lineItem = ServerApplication.NewComponent<ILineItem>(user);
-            lineItem.LineItemKey = 1;
-            if (result.IsSuccess && table.Rows.Count > 0)
-            {
-                lineItem.LineItemKey = Convert.ToInt64(table.Rows[0][0]);
-                result += lineItem.LoadByKey();
-            }
-            return result;
         }
     }
 }

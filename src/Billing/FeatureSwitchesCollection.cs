@@ -4,7 +4,7 @@ namespace Welririx.Billing
 {
     /// <summary>
     /// The billing feature switches; a switch is on when its row in Billing.FeatureSwitch has
-    /// ActiveFlag 'Y'. The rows are read when the collection is created.
+    /// ActiveFlag 'Y'. The rows are read once, on the first question.
     /// </summary>
     public class FeatureSwitchesCollection : ComponentCollection<FeatureSwitch>, IFeatureSwitchesCollection
     {
@@ -23,16 +23,5 @@ namespace Welririx.Billing
             }
             return false;
         }
-    }
-
-    /// <summary>
-    /// One feature switch; its key is the BillingFeatureSwitches value.
-    /// </summary>
-    public class FeatureSwitch : Component
-    {
-        public FeatureSwitch() : base("Billing.FeatureSwitch", "FeatureSwitchKey") { }
-
-        public int FeatureSwitchKey { get { return Get<int>("FeatureSwitchKey"); } set { this["FeatureSwitchKey"] = value; } }
-        public bool IsActive { get { return GetFlag("ActiveFlag"); } set { SetFlag("ActiveFlag", value); } }
     }
 }

@@ -69,7 +69,7 @@ namespace Welririx.Billing
         /// </summary>
         public Result GetPenaltyPayOffAmount(ref double amount)
         {
-            return AccountTransaction.SumAmounts(UserInfo, "LineItemKey = @LineItemKey AND TransactionDesignator IN (@LateFee, @FinanceCharge)", PayOffParameters(), ref amount);
+            return AccountTransaction.SumAmounts(UserInfo, "Billing.AcctTran", "LineItemKey = @LineItemKey AND TransactionDesignator IN (@LateFee, @FinanceCharge)", PayOffParameters(), ref amount);
         }
 
         /// <summary>
@@ -77,7 +77,7 @@ namespace Welririx.Billing
         /// </summary>
         public Result GetNonPenaltyPayOffAmount(ref double amount)
         {
-            return AccountTransaction.SumAmounts(UserInfo, "LineItemKey = @LineItemKey AND COALESCE(TransactionDesignator, 0) NOT IN (@LateFee, @FinanceCharge)", PayOffParameters(), ref amount);
+            return AccountTransaction.SumAmounts(UserInfo, "Billing.AcctTran", "LineItemKey = @LineItemKey AND COALESCE(TransactionDesignator, 0) NOT IN (@LateFee, @FinanceCharge)", PayOffParameters(), ref amount);
         }
 
         private DBParameterCollection PayOffParameters()

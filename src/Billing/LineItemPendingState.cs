@@ -11,8 +11,6 @@ namespace Welririx.Billing
     {
         public LineItemPendingState() : base("Billing.LineItemPendingStates", "LineItemPendingStatesKey") { }
 
-        public int LineItemPendingStatesKey { get { return Get<int>("LineItemPendingStatesKey"); } }
-
         /// <summary>
         /// The holds in force; none means the line item is no longer pending.
         /// </summary>

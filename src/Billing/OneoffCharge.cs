@@ -55,13 +55,13 @@ namespace Welririx.Billing
 
         public Result GetOneoffChargePayOffAmount(ref double amount)
         {
-            return AccountTransaction.SumAmounts(UserInfo, "OneoffChargeKey = @OneoffChargeKey",
+            return AccountTransaction.SumAmounts(UserInfo, "Billing.AcctTran", "OneoffChargeKey = @OneoffChargeKey",
                 new DBParameterCollection { new DBParameter("@OneoffChargeKey", OneoffChargeKey, DbType.Int32) }, ref amount);
         }
 
         public Result GetBilledLineItem(out ILineItem lineItem)
         {
-            return AccountTransaction.GetBilledLineItem(UserInfo, "OneoffChargeKey", OneoffChargeKey, out lineItem);
+            return AccountTransaction.GetBilledLineItem(UserInfo, "Billing.AcctTran", "OneoffChargeKey", OneoffChargeKey, out lineItem);
         }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using Welririx.Core.Business;
 
 namespace Welririx.Billing
@@ -10,8 +9,6 @@ namespace Welririx.Billing
     {
         public PenaltyTable() : base("Billing.PenaltyTable", "PenaltyTableKey") { }
 
-        public int PenaltyTableKey { get { return Get<int>("PenaltyTableKey"); } set { this["PenaltyTableKey"] = value; } }
-        public int PenaltyCodeKey { get { return Get<int>("PenaltyCodeKey"); } set { this["PenaltyCodeKey"] = value; } }
-        public DateTime EffectiveDate { get { return Get<DateTime>("EffectiveDate"); } set { this["EffectiveDate"] = value; } }
+        public int PenaltyTableKey { get { return Get<int>("PenaltyTableKey"); } }
     }
 }

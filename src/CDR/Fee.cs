@@ -21,18 +21,20 @@ namespace Welririx.CDR
         public IFeeApplication Application { get { return Ref<IFeeApplication>("ApplicationKey"); } }
 
         /// <summary>
-        /// The line item the fee was billed on: the line item of its first account or deposit
-        /// transaction that has one; 1 while it is not billed.
+        /// The line item the fee was billed on: the first line item of its account transactions or,
+        /// with none, of its deposit transactions; 1 while it is not billed.
         /// </summary>
         public long LineItemKey
         {
             get
             {
-                DataTable table;
-                UserInfo.UsersDefaultProvider.Select("SELECT LineItemKey FROM Billing.AcctTran WHERE AppFeeKey = @Key AND LineItemKey > 1"
-                    + " UNION ALL SELECT LineItemKey FROM Billing.DepTran WHERE AppFeeKey = @Key AND LineItemKey > 1",
-                    new DBParameterCollection { new DBParameter("@Key", ApplicationFeeKey, DbType.Int32) }, out table).Assert();
-                return table.Rows.Count > 0 ? Convert.ToInt64(table.Rows[0][0]) : 1;
+                long lineItemKey;
+                AccountTransaction.GetBilledLineItemKey(UserInfo, "Billing.AcctTran", "AppFeeKey", ApplicationFeeKey, out lineItemKey).Assert();
+                if (lineItemKey <= 1)
+                {
+                    AccountTransaction.GetBilledLineItemKey(UserInfo, "Billing.DepTran", "AppFeeKey", ApplicationFeeKey, out lineItemKey).Assert();
+                }
+                return lineItemKey;
             }
         }
 
@@ -64,7 +66,7 @@ namespace Welririx.CDR
         /// </summary>
         public Result GetCDRApplicationFeePayOffAmount(ref double amount)
         {
-            return AccountTransaction.SumAmounts(UserInfo, "AppFeeKey = @AppFeeKey", KeyParameter(), ref amount);
+            return AccountTransaction.SumAmounts(UserInfo, "Billing.AcctTran", "AppFeeKey = @AppFeeKey", KeyParameter(), ref amount);
         }
 
         /// <summary>
@@ -72,7 +74,7 @@ namespace Welririx.CDR
         /// </summary>
         public Result GetCDRInitialDepositPayOffAmount(ref double amount)
         {
-            return DepositTransaction.SumAmounts(UserInfo, "AppFeeKey = @AppFeeKey", KeyParameter(), ref amount);
+            return AccountTransaction.SumAmounts(UserInfo, "Billing.DepTran", "AppFeeKey = @AppFeeKey", KeyParameter(), ref amount);
         }
 
         private DBParameterCollection KeyParameter()

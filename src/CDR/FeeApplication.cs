@@ -10,48 +10,44 @@ namespace Welririx.CDR
     /// </summary>
     public class FeeApplication : Component, IFeeApplication
     {
-        public const string AwaitingFee = "AWAITINGFEE";
-        public const string FeePaid = "FEEPAID";
+        private const string AwaitingFee = "AWAITINGFEE";
+        private const string FeePaid = "FEEPAID";
 
         public FeeApplication() : base("CDR.Application", "ApplicationKey") { }
 
-        public int ApplicationKey { get { return Get<int>("ApplicationKey"); } set { this["ApplicationKey"] = value; } }
+        public int ApplicationKey { get { return Get<int>("ApplicationKey"); } }
 
         /// <summary>
-        /// Records the paid state of the fee that the next state is chosen by.
+        /// Records the paid state of the fee that the next state is chosen by; an application not
+        /// active in its status workflow fails with WorkFlowResultCode.WF_Unable_To_Complete_Task.
         /// </summary>
         internal Result SetStateCode(FeeStatus status)
         {
-            Result result = CheckInWorkflow();
-            if (result.IsSuccess)
+            Result result = Result.Success;
+            if (!GetFlag("WorkflowFlag"))
             {
-                this["StateCode"] = ((char)status).ToString();
-                result += Update();
+                return result + new Result(this, WorkFlowResultCode.WF_Unable_To_Complete_Task, ResultSeverity.Error,
+                    "Unable to complete the task: application " + ApplicationKey + " is not active in its status workflow.");
             }
+            this["StateCode"] = ((char)status).ToString();
+            result += Update();
             return result;
         }
 
         /// <summary>
-        /// Moves the application on by its fee's paid state: to FEEPAID when the fee is paid, else
-        /// back to AWAITINGFEE. No application (key 1) has nothing to move.
+        /// Moves the application on by its fee's paid state (set by SetStateCode, which its callers
+        /// run first): to FEEPAID when the fee is paid, else back to AWAITINGFEE. No application
+        /// (key 1) has nothing to move.
         /// </summary>
         public Result ProcessNextState()
         {
-            if (ApplicationKey <= 1) return Result.Success;
-            Result result = CheckInWorkflow();
-            if (result.IsSuccess)
+            Result result = Result.Success;
+            if (ApplicationKey > 1)
             {
                 this["Status"] = Get<FeeStatus>("StateCode") == FeeStatus.Paid ? FeePaid : AwaitingFee;
                 result += Update();
             }
             return result;
-        }
-
-        private Result CheckInWorkflow()
-        {
-            return GetFlag("WorkflowFlag") ? Result.Success
-                : new Result(this, WorkFlowResultCode.WF_Unable_To_Complete_Task, ResultSeverity.Error,
-                    "Unable to complete the task: application " + ApplicationKey + " is not active in its status workflow.");
         }
     }
 }

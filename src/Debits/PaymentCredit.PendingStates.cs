@@ -6,7 +6,7 @@ namespace Welririx.Billing.Debits
     public partial class PaymentCredit
     {
         /// <summary>
-        /// The newest pending state of the line item (the highest key) holds the holds in force.
+        /// The newest pending state of the line item (the last one added) holds the holds in force.
         /// A line item with no hold left, or held only by a payment arrangement (payments go
         /// towards the arrangement), can take this payment. Any other hold (dispute, collections,
         /// bankruptcy, address or parcel lien, budget billing variance) keeps the payment off the
@@ -16,7 +16,7 @@ namespace Welririx.Billing.Debits
         {
             Result result = Result.Success;
 
-            var currentState = pendingStates.Cast<LineItemPendingState>().OrderBy(x => x.LineItemPendingStatesKey).Last();
+            var currentState = pendingStates.Cast<LineItemPendingState>().Last();
             var blockingHolds = currentState.Holds.Where(x => x != LineItemPendingStatus.PaymentArrangement).ToList();
 
             canBeAppliedToThisLineItem = blockingHolds.Count == 0;

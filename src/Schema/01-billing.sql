@@ -1,5 +1,5 @@
--- The tables and columns that the billing SQL names, in plain form. Each keyed table has a
--- row with key 1, the value the code uses for "none".
+-- The tables and columns that the billing SQL names, and the columns the components use, in
+-- plain form. Each keyed table has a row with key 1, the value the code uses for "none".
 
 CREATE SCHEMA assetmanagement;
 CREATE SCHEMA billing;
@@ -281,7 +281,7 @@ CREATE TABLE CDR.APFEE (
     APFEETYPEKEY integer NOT NULL DEFAULT 1,
     APPLICATIONKEY integer NOT NULL DEFAULT 1,
     CDRPRODFAMILY varchar(255),
-    STAT char(1) NOT NULL DEFAULT 'N',
+    STAT char(1) NOT NULL DEFAULT 'U',
     TOTALAMT numeric(18,4) NOT NULL DEFAULT 0
 );
 

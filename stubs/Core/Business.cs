@@ -47,7 +47,6 @@ namespace Welririx.Core.Business
         bool IsLoaded { get; }
         object PrimaryKey { get; }
         string MonikerName { get; }
-        ComponentBatchFlags BatchFlags { get; set; }
         Result LoadByKey();
         Result Add();
         Result Update();
@@ -71,7 +70,7 @@ namespace Welririx.Core.Business
 
     /// <summary>
     /// Base of the components: LoadByKey reads the row of the key, Add inserts the values set
-    /// (the database gives the key when none is set) and Update writes them back.
+    /// (the database gives the key when none, or key 1, is set) and Update writes them back.
     /// </summary>
     public abstract class Component : IComponent, IUserContext
     {
@@ -90,7 +89,6 @@ namespace Welririx.Core.Business
         public bool IsLoaded { get; private set; }
         public object PrimaryKey { get { return this[KeyColumn]; } }
         public virtual string MonikerName { get { return GetType().Name; } }
-        public ComponentBatchFlags BatchFlags { get; set; }
 
         protected IDBProvider Provider { get { return UserInfo.UsersDefaultProvider; } }
 
@@ -177,7 +175,7 @@ namespace Welririx.Core.Business
 
         public virtual Result Add()
         {
-            var columns = Columns().Where(c => c.Key != KeyColumn.ToUpperInvariant() || (c.Value != null && Convert.ToInt64(c.Value) > 0)).ToList();
+            var columns = Columns().Where(c => c.Key != KeyColumn.ToUpperInvariant() || (c.Value != null && Convert.ToInt64(c.Value) > 1)).ToList();
             var parameters = new DBParameterCollection();
             columns.ForEach(c => parameters.Add(new DBParameter("@" + c.Key, c.Value ?? DBNull.Value, DbType.Object)));
             object key;
@@ -256,7 +254,7 @@ namespace Welririx.Core.Business
         {
             var parameters = new DBParameterCollection();
             string sql;
-            var result = CommonIdQuery.Build(Provider, select, where, orderBy, parameters, out sql);
+            var result = QueryWriter.Select(new CDBSchema { Provider = Provider }, select, where, orderBy, parameters, out sql);
             return result.IsSuccess ? result + LoadBySql(sql, parameters) : result;
         }
 

@@ -22,8 +22,7 @@ namespace Welririx.Core.Data
 
     public enum DBStatementType
     {
-        DML,
-        DDL
+        DML
     }
 
     public enum ComparisonOperator
@@ -53,7 +52,7 @@ namespace Welririx.Core.Data
         }
 
         public string ParameterName { get; private set; }
-        public object Value { get; set; }
+        public object Value { get; private set; }
         public DbType DbType { get; private set; }
     }
 
@@ -78,16 +77,15 @@ namespace Welririx.Core.Data
     {
         public DBStmtAndAll(string sql) : this(sql, new DBParameterCollection(), DBStatementType.DML) { }
 
+        /// <summary>The statement type does not matter to PostgreSQL.</summary>
         public DBStmtAndAll(string sql, DBParameterCollection parameters, DBStatementType statementType)
         {
             Sql = sql;
             Parameters = parameters ?? new DBParameterCollection();
-            StatementType = statementType;
         }
 
         public string Sql { get; private set; }
         public DBParameterCollection Parameters { get; private set; }
-        public DBStatementType StatementType { get; private set; }
 
         public void AddParameter(string name, object value)
         {
@@ -142,25 +140,13 @@ namespace Welririx.Core.Data
         /// <summary>The subclass of T marked for the provider's vendor.</summary>
         public static T ResolveFor<T>(IDBProvider provider) where T : QueryService
         {
-            var type = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(LoadableTypes)
+            var type = ServerApplication.LoadedTypes()
                 .FirstOrDefault(t => typeof(T).IsAssignableFrom(t) && !t.IsAbstract
                     && t.GetCustomAttributes(typeof(QueryServiceProviderAttribute), false).Cast<QueryServiceProviderAttribute>().Any(a => a.Vendor == provider.PlatformVendor));
             if (type == null) throw new InvalidOperationException("No " + typeof(T).Name + " for " + provider.PlatformVendor);
             var service = (T)Activator.CreateInstance(type);
             service.Provider = provider;
             return service;
-        }
-
-        private static IEnumerable<Type> LoadableTypes(System.Reflection.Assembly assembly)
-        {
-            try
-            {
-                return assembly.GetTypes();
-            }
-            catch (System.Reflection.ReflectionTypeLoadException e)
-            {
-                return e.Types.Where(t => t != null);
-            }
         }
     }
 
@@ -281,8 +267,9 @@ namespace Welririx.Core.Data.Provider
         {
             if (_connection == null)
             {
-                _connection = new NpgsqlConnection(_connectionString);
-                _connection.Open();
+                var connection = new NpgsqlConnection(_connectionString);
+                connection.Open();
+                _connection = connection;
             }
             var command = new NpgsqlCommand(sql, _connection, _transaction);
             foreach (var parameter in parameters ?? Enumerable.Empty<DBParameter>())
@@ -365,11 +352,12 @@ namespace Welririx.Core.Data.Provider
         {
             return Run("BEGIN", () =>
             {
-                if (_depth++ == 0)
+                if (_depth == 0)
                 {
                     Command("SELECT 1", null).Dispose();
                     _transaction = _connection.BeginTransaction();
                 }
+                _depth++;
             });
         }
 
@@ -379,8 +367,9 @@ namespace Welririx.Core.Data.Provider
             {
                 if (_transaction != null && --_depth == 0)
                 {
-                    _transaction.Commit();
+                    var transaction = _transaction;
                     _transaction = null;
+                    transaction.Commit();
                 }
             });
         }
@@ -389,12 +378,10 @@ namespace Welririx.Core.Data.Provider
         {
             return Run("ROLLBACK", () =>
             {
-                if (_transaction != null)
-                {
-                    _transaction.Rollback();
-                    _transaction = null;
-                }
+                var transaction = _transaction;
+                _transaction = null;
                 _depth = 0;
+                if (transaction != null) transaction.Rollback();
             });
         }
     }
@@ -425,15 +412,15 @@ namespace Welririx.Core.Data.Provider.Dialect
         public abstract string RenderDateAddFunction(string dateExpression, string amountExpression, DateType part);
         public abstract string RenderDatePartFunction(string dateExpression, DateType part);
 
-        /// <summary>The SQL of a comparison.</summary>
-        public static string RenderOperator(ComparisonOperator comparison)
+        /// <summary>The SQL of a comparison: Equal and Contains are =, NotEqualTo and IsNot are &lt;&gt;.</summary>
+        internal static string RenderOperator(ComparisonOperator comparison)
         {
             switch (comparison)
             {
-                case ComparisonOperator.NotEqualTo: return "<>";
+                case ComparisonOperator.NotEqualTo:
+                case ComparisonOperator.IsNot: return "<>";
                 case ComparisonOperator.GreaterThanOrEqual: return ">=";
                 case ComparisonOperator.LessThanOrEqual: return "<=";
-                case ComparisonOperator.IsNot: return "IS NOT";
                 default: return "=";
             }
         }

@@ -9,7 +9,6 @@ namespace Welririx.Core.Logging
 {
     public enum LogLevel
     {
-        Debug,
         Info,
         Warn,
         Error

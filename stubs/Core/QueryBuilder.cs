@@ -34,7 +34,6 @@ namespace Welririx.Core.Data
     public enum Concatinator
     {
         None,
-        And,
         Or
     }
 
@@ -56,7 +55,6 @@ namespace Welririx.Core.Data
     {
         public IDOperativeByCommonID(string productFamily, string commonId)
         {
-            ProductFamily = productFamily;
             CommonId = commonId;
         }
 
@@ -71,7 +69,6 @@ namespace Welririx.Core.Data
             Direction = direction;
         }
 
-        internal string ProductFamily { get; private set; }
         internal string CommonId { get; private set; }
         internal ComparisonOperator Comparison { get; private set; }
         internal object Value { get; private set; }
@@ -369,15 +366,6 @@ namespace Welririx.Core.Data
         }
     }
 
-    /// <summary>The SQL of a select over one entity.</summary>
-    internal static class CommonIdQuery
-    {
-        public static Result Build(IDBProvider provider, DBOperativeCollection select, DBOperativeCollection where, DBOperativeCollection orderBy, DBParameterCollection parameters, out string sql)
-        {
-            return QueryWriter.Select(new CDBSchema { Provider = provider }, select, where, orderBy, parameters, out sql);
-        }
-    }
-
     /// <summary>Renders the select list, the conditions and the order of operatives over a schema.</summary>
     internal static class QueryWriter
     {
@@ -461,16 +449,7 @@ namespace Welririx.Core.Data
             }
             var name = "@cid" + parameters.Count();
             parameters.Add(new DBParameter(name, operative.Value, DbType.Object));
-            string comparison;
-            switch (operative.Comparison)
-            {
-                case ComparisonOperator.NotEqualTo:
-                case ComparisonOperator.IsNot: comparison = " <> "; break;
-                case ComparisonOperator.GreaterThanOrEqual: comparison = " >= "; break;
-                case ComparisonOperator.LessThanOrEqual: comparison = " <= "; break;
-                default: comparison = " = "; break;
-            }
-            sql = column + comparison + name;
+            sql = column + " " + Provider.Dialect.Dialect.RenderOperator(operative.Comparison) + " " + name;
             return result;
         }
     }

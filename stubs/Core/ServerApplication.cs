@@ -9,14 +9,15 @@ using Welririx.Core.Configuration;
 using Welririx.Core.Data;
 using Welririx.Core.Data.Provider;
 using Welririx.Core.Logging;
+using Welririx.Core.Logging.Appender;
+using Welririx.Core.Logging.Layout;
 using Welririx.Core.Security;
 
 namespace Welririx.Core
 {
     public enum DebugLevel
     {
-        Production,
-        Development
+        Production
     }
 
     public static class LogEntry
@@ -41,6 +42,7 @@ namespace Welririx.Core
     public static class ServerApplication
     {
         private static readonly Dictionary<Type, Type> _components = new Dictionary<Type, Type>();
+        private static ILog _log;
 
         static ServerApplication()
         {
@@ -56,7 +58,22 @@ namespace Welririx.Core
 
         public static ISysConfig SysConfig { get; private set; }
 
-        public static ILog Log { get { return LogService.GetLogger("Welririx"); } }
+        /// <summary>The application log, written to the configured LogDestinationFile.</summary>
+        public static ILog Log
+        {
+            get
+            {
+                lock (_components)
+                {
+                    if (_log == null)
+                    {
+                        _log = LogService.GetLogger("Welririx");
+                        ((Logger.DefaultLogger)_log.Logger).AddAppender(new RollingFileAppender { FileName = SysConfig.LogDestinationFile, Layout = new ResultLayout() });
+                    }
+                    return _log;
+                }
+            }
+        }
 
         public static T NewComponent<T>()
         {
@@ -76,7 +93,7 @@ namespace Welririx.Core
         /// <summary>Creates the class of that full name, e.g. "Welririx.Billing.AccountService".</summary>
         public static object NewComponent(string className, IAccessUser user)
         {
-            var type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(className)).FirstOrDefault(t => t != null);
+            var type = LoadedTypes().FirstOrDefault(t => t.FullName == className);
             if (type == null) throw new TypeLoadException("No component class " + className);
             return Create(type, user);
         }
@@ -93,8 +110,7 @@ namespace Welririx.Core
                 if (!_components.TryGetValue(type, out concrete))
                 {
                     concrete = type.IsInterface
-                        ? AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(a => a.GetTypes())
-                            .FirstOrDefault(t => t.IsClass && !t.IsAbstract && type.IsAssignableFrom(t) && "I" + t.Name == type.Name)
+                        ? LoadedTypes().FirstOrDefault(t => t.IsClass && !t.IsAbstract && type.IsAssignableFrom(t) && "I" + t.Name == type.Name)
                         : type;
                     if (concrete == null) throw new TypeLoadException("No component class implements " + type.FullName);
                     _components[type] = concrete;
@@ -104,6 +120,22 @@ namespace Welririx.Core
             var component = instance as IUserContext;
             if (component != null) component.UserInfo = user;
             return instance;
+        }
+
+        /// <summary>The types of the loaded assemblies (those of them that load).</summary>
+        internal static IEnumerable<Type> LoadedTypes()
+        {
+            return AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(a =>
+            {
+                try
+                {
+                    return a.GetTypes();
+                }
+                catch (System.Reflection.ReflectionTypeLoadException e)
+                {
+                    return e.Types.Where(t => t != null);
+                }
+            });
         }
 
         public static ILocalStrings Strings { get { return LocalStrings.Default; } }

@@ -17,15 +17,14 @@ namespace Welririx.CT.Business
         public Result GetApprovalScheme(IBillingApproval approval, ref IApprovalScheme scheme)
         {
             Result result = Result.Success;
-            IApprovalScheme groupScheme = Ref<IApprovalScheme>("ApprovalSchemeKey");
 
-            if (Converter.CastToInt(((IComponent)groupScheme).PrimaryKey) <= 1)
+            if (Get<int>("ApprovalSchemeKey") <= 1)
             {
                 result += new Result(this, 0, ResultSeverity.Error, ServerApplication.Strings.LoadLocalString("NoApprovalScheme", this));
             }
             else
             {
-                scheme = groupScheme;
+                scheme = Ref<IApprovalScheme>("ApprovalSchemeKey");
             }
             return result;
         }

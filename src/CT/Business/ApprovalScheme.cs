@@ -14,8 +14,6 @@ namespace Welririx.CT.Business
     {
         public ApprovalScheme() : base("CT.ApprovalScheme", "ApprovalSchemeKey") { }
 
-        public int ApprovalSchemeKey { get { return Get<int>("ApprovalSchemeKey"); } }
-
         public ApprovalStyle ApprovalStyle { get { return Get<ApprovalStyle>("ApprovalStyle"); } }
 
         public IEventHandler EarlyRejectionFormula { get { return EventHandlers.Find(Get<int>("EarlyRejectionFormulaKey")); } }
@@ -25,6 +23,8 @@ namespace Welririx.CT.Business
         public IEventHandler PostRejectionFormula { get { return EventHandlers.Find(Get<int>("PostRejectionFormulaKey")); } }
 
         public IEventHandler PostFinalApprovalFormula { get { return EventHandlers.Find(Get<int>("PostFinalApprovalFormulaKey")); } }
+
+        private int ApprovalSchemeKey { get { return Get<int>("ApprovalSchemeKey"); } }
 
         /// <summary>The scheme needs at least one level, and the amount cannot be negative.</summary>
         public Result ValidateApprovalEntity(IBillingApproval approval)
@@ -55,8 +55,9 @@ namespace Welririx.CT.Business
         /// <summary>The highest level of the scheme the current user holds; left as it is when none.</summary>
         public Result GetUsersHighestApprovalLevel(ref IApprovalLevel level)
         {
+            Result result = Result.Success;
             IApprovalLevel highest;
-            Result result = FindUsersLevel("MAX", out highest);
+            result += FindUsersLevel("MAX", out highest);
             if (highest != null)
             {
                 level = highest;

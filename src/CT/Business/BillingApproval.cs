@@ -4,17 +4,14 @@ using Welririx.Core.Business;
 namespace Welririx.CT.Business
 {
     /// <summary>
-    /// An adjustment awaiting approval: its amount, the line item type whose approval group
-    /// reviews it, its status and the level that must act next (key 1 once the decision is final).
+    /// An item awaiting approval: its amount, the line item type whose approval group reviews it,
+    /// its status and the level that must act next (key 1 once the decision is final).
     /// </summary>
     public class BillingApproval : Component, IBillingApproval
     {
         public BillingApproval() : base("CT.BillingApproval", "BillingApprovalKey") { }
 
         public int BillingApprovalKey { get { return Get<int>("BillingApprovalKey"); } set { this["BillingApprovalKey"] = value; } }
-
-        /// <summary>The adjustment (Billing.Adjustment) that awaits approval.</summary>
-        public int AdjustmentKey { get { return Get<int>("AdjustmentKey"); } set { this["AdjustmentKey"] = value; } }
 
         public int LineItemTypeKey { get { return Get<int>("ApprovalLineItemTypeKey"); } set { this["ApprovalLineItemTypeKey"] = value; } }
 
@@ -42,14 +39,12 @@ namespace Welririx.CT.Business
         /// <summary>Saves a new item approved on submission; no level is left to act.</summary>
         public Result AddApprovedEntity()
         {
-            this["TargetLevelKey"] = 1;
             return AddEntity(ApprovalStatus.Approved);
         }
 
         /// <summary>Saves a new item rejected on submission; no level is left to act.</summary>
         public Result AddRejectedEntity()
         {
-            this["TargetLevelKey"] = 1;
             return AddEntity(ApprovalStatus.Rejected);
         }
 
@@ -59,9 +54,14 @@ namespace Welririx.CT.Business
             return this;
         }
 
+        /// <summary>Saves the item with the status given; a decided item has no level left to act (key 1).</summary>
         private Result AddEntity(ApprovalStatus status)
         {
             ApprovalStatus = status;
+            if (status != ApprovalStatus.Submitted)
+            {
+                this["TargetLevelKey"] = 1;
+            }
             this["SubmittedBy"] = SubmittedBy;
             this["SubmissionDateTime"] = ServerApplication.GetDateNow();
             return Add();

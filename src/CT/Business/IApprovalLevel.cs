@@ -13,9 +13,9 @@ namespace Welririx.CT.Business
         decimal ApproveUptoAmount { get; }
         IApprovalScheme ApprovalScheme { get; }
         bool CanApprove(IBillingApproval approval);
-        bool CanApprove(IBillingApproval approval, bool flag);
+        bool CanApprove(IBillingApproval approval, bool asReviewer);
         bool CanPreApprove(IBillingApproval approval);
-        bool CanPreApprove(IBillingApproval approval, bool flag);
+        bool CanPreApprove(IBillingApproval approval, bool asReviewer);
         Result GetNextLevel(out IApprovalLevel nextLevel, IBillingApproval approval, bool isSubmitting);
         Result GetRejectionLevel(IBillingApprovalDetail detail, out IApprovalLevel rejectionLevel);
     }
