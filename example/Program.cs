@@ -14,6 +14,7 @@ using Welririx.Core.Configuration;
 using Welririx.Core.Data;
 using Welririx.Core.Data.Paging;
 using Welririx.Core.Data.Provider;
+using Welririx.CT.Business;
 using Welririx.Resources;
 
 namespace Welririx.Billing.Example
@@ -75,6 +76,15 @@ namespace Welririx.Billing.Example
             Console.WriteLine("Payment of 120.00: {0}, bill types paid: {1}", result.IsSuccess ? "applied" : result.ToString(), string.Join(", ", appliedBillTypes));
             Console.WriteLine("Balance after the payment: {0:0.00}", new AccountBalance(user).GetAccountTotalBalance(account, 1));
 
+            // An earlier over-payment of 10.00 pays what is left.
+            int overKey = Key("INSERT INTO Billing.Payment (AccountKey, Amount, ReceivedDttm, Method, Status) VALUES (@p0, 10, @p1, 'Check', 'OVER') RETURNING PayKey", account, DateTime.Today.AddDays(-2));
+            var overpayment = ServerApplication.NewComponent<IAccountTransaction>();
+            overpayment.TransactionNumber = Key("INSERT INTO Billing.AcctTran (AccountKey, PayKey, TranAmt, TranDate, TransactionDesignator, TransactionType) VALUES (@p0, @p1, -10, @p2, @p3, @p4) RETURNING TranNo",
+                account, overKey, DateTime.Today.AddDays(-2), (int)TransactionDesignator.Payment, (int)TransactionType.Payment);
+            result += overpayment.LoadByKey();
+            if (result.IsSuccess) result += PaymentService.ApplyCreditToDebits(new OverPaymentCredit(overpayment), ordered, appliedBillTypes);
+            Console.WriteLine("Over-payment of 10.00: {0}, balance now {1:0.00}", result.IsSuccess ? "applied" : result.ToString(), new AccountBalance(user).GetAccountTotalBalance(account, 1));
+
             // The other services, a line each.
             Console.WriteLine("Billing SQL for this database: {0}", QueryService.ResolveFor<BillingQueryService>().GetType().Name);
             IAccount cachedAccount;
@@ -86,6 +96,15 @@ namespace Welririx.Billing.Example
             Console.WriteLine("Batch process exceptions logged: {0}", ProcessLog.GetSystemExceptionsCount(1, UserExceptionProcessType.Billing, user));
             Hashtable batchManagerInfo;
             Console.WriteLine("Batch manager for billing: {0}", new BatchManager(user).GetBillingBatchManagerConfigInfo("Billing", out batchManagerInfo).IsSuccess ? batchManagerInfo.Count + " settings" : "no default server");
+            Key("INSERT INTO Billing.FeatureSwitch (FeatureSwitchKey, ActiveFlag) VALUES (@p0, 'Y') RETURNING FeatureSwitchKey", (int)BillingFeatureSwitches.AdvancedApproval);
+            HelperMethods.ClearFeatureSwitchCollectionCache();
+            int scheme = Key("INSERT INTO CT.ApprovalScheme (ApprovalStyle) VALUES ('H') RETURNING ApprovalSchemeKey");
+            int level = Key("INSERT INTO CT.ApprovalLevel (ApprovalSchemeKey, ApprovalLevelName, LevelSequence, ApproveUptoAmt) VALUES (@p0, 'Supervisor', 1, 500) RETURNING ApprovalLevelKey", scheme);
+            Key("INSERT INTO CT.ApprovalLevelUser (ApprovalLevelKey, EmployeeID) VALUES (@p0, 'EXAMPLE') RETURNING ApprovalLevelKey", level);
+            int group = Key("INSERT INTO CT.ApprovalGroup (ApprovalSchemeKey) VALUES (@p0) RETURNING ApprovalGroupKey", scheme);
+            var approval = new BillingApproval { UserInfo = user, LineItemTypeKey = Key("INSERT INTO CT.ApprovalLineItemType (ApprovalGroupKey) VALUES (@p0) RETURNING ApprovalLineItemTypeKey", group), ApprovalAmt = 50m };
+            result += new AdvancedApproval(approval).Submit();
+            Console.WriteLine("Adjustment of 50.00 submitted for approval: {0}", approval.ApprovalStatus);
             DataTablePager reviewed;
             result += CustomViews.Adjustments.GetReviewedAdjustments(out reviewed);
             Console.WriteLine("Reviewed adjustments: {0}, WelririxDecimals {1}", reviewed.Table.Rows.Count, HelperMethods.IsFeatureSwitchActivated(BillingFeatureSwitches.WelririxDecimals) ? "on" : "off");
