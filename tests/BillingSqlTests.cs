@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Welririx.Billing.BillingCommon;
+using Welririx.Core.Data;
+using Welririx.Core.Data.Provider;
 using Xunit;
 
 namespace Welririx.Billing.Tests
@@ -33,6 +35,15 @@ namespace Welririx.Billing.Tests
             foreach (var statement in statements.Where((s, i) => i != 2)) DatabaseOperations.ExecuteNonSelectQuery(statement, user).Assert();
             var row = Db.Select("SELECT OVERAMT, DEPDUEAMT, BILLAMT, PRIORBILLAMT FROM BILLING.BILL WHERE BILLKEY = @Bill", "@Bill", bill).Rows[0];
             Assert.Equal(new object[] { -30m, 20m, 90m, 40m }, row.ItemArray);
+        }
+
+        [Fact]
+        public void BillingSqlIsTheProvidersVendors()
+        {
+            TestDatabase.Start();
+            Assert.IsType<SqlServerBillingQueryService>(QueryService.ResolveFor<BillingQueryService>());
+            var oracle = new PgSqlProvider(Environment.GetEnvironmentVariable("WELRIRIX_DB"), PlatformVendor.Oracle);
+            Assert.IsType<OracleBillingQueryService>(QueryService.ResolveFor<BillingQueryService>(oracle));
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Data;
 using System.Linq;
 using Welririx.Billing.BillingCommon;
 using Welririx.Core;
+using Welririx.Core.Business;
 using Welririx.Core.Data;
 using Xunit;
 
@@ -87,6 +88,13 @@ namespace Welririx.Billing.Tests
             Assert.True(HelperMethods.IsFeatureSwitchActivated(featureSwitch));
             HelperMethods.ClearFeatureSwitchCollectionCache();
             Assert.False(HelperMethods.IsFeatureSwitchActivated(featureSwitch));
+        }
+
+        [Fact]
+        public void BatchRunsIgnoreParentsAndSkipChecks()
+        {
+            Assert.Equal(ComponentBatchFlags.IgnoreParentComponents | ComponentBatchFlags.SkipUpdateCheck | ComponentBatchFlags.SkipDBNullProcessing
+                | ComponentBatchFlags.OrphanedDetailsRemovalDeferred, HelperMethods.AdjustBatchFlagOptions());
         }
     }
 }
