@@ -81,6 +81,10 @@ namespace Welririx.Billing.Tests
             var skipped = ServerApplication.NewComponent<IAccountTransaction>();
             skipped.TransactionType = TransactionType.Reversal;
             skipped.IsInternal = true;
+            var saved = ServerApplication.NewComponent<IAccountTransaction>();
+            saved.TransactionType = TransactionType.Reversal;
+            saved.IsInternal = true;
+            saved.Amount = 42.50m;
 
             Result result = BillingProcessContextService.RunInContext(new PaymentReversalContext(), () =>
             {
@@ -91,13 +95,14 @@ namespace Welririx.Billing.Tests
                     rules += context.ExecuteRules(payment);
                     rules += context.ExecuteRules(rule => false, skipped);
                 });
-                return rules;
+                return rules + saved.Add();
             });
 
             Assert.True(result.IsSuccess, result.Description);
             Assert.False(reversal.IsInternal);
             Assert.True(payment.IsInternal);
             Assert.True(skipped.IsInternal);
+            Assert.Equal("N", Db.Value("SELECT InternalFlag FROM Billing.AcctTran WHERE TranNo = @p0", saved.TransactionNumber));
         }
     }
 }

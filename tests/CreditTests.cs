@@ -102,7 +102,7 @@ namespace Welririx.Billing.Tests
             // The destination's adjustment (one only) and its transaction refer to that row.
             int adjustment = Db.Key("SELECT max(AdjustmentKey) FROM Billing.Adjustment WHERE AccountKey = @p0 HAVING count(*) = 1", destination);
             Assert.Equal("-30.0000 U TESTER 18 " + setup + " " + billType + " " + moved + " true", Db.Value("SELECT a.Amount || ' ' || a.Status || ' ' || a.AdjustedBy || ' ' || a.TransactionDesignator"
-                + " || ' ' || a.AdjTypeSuKey || ' ' || a.BillTypeKey || ' ' || a.RefTranNo || ' ' || (c.Text LIKE '%30.00% transferred credit from Account #SRC-1')"
+                + " || ' ' || a.AdjTypeSuKey || ' ' || a.BillTypeKey || ' ' || a.RefTranNo || ' ' || (c.Text = '($30.00) transferred credit from Account #SRC-1')"
                 + " FROM Billing.Adjustment a JOIN Billing.Comments c ON c.CommentsKey = a.CommentsKey WHERE a.AdjustmentKey = @p0", adjustment));
             int credited = Db.Key("SELECT TranNo FROM Billing.AcctTran WHERE AccountKey = @p0 AND AdjustmentKey = @p1 AND TranAmt = -30"
                 + " AND TransactionDesignator = 18 AND TransactionType = 6 AND RefTranNo = @p2", destination, adjustment, moved);

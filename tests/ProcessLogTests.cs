@@ -32,6 +32,7 @@ namespace Welririx.Billing.Tests
             Assert.Contains("Rate missing", (string)((Component)rows[1])["ErrorMessage"]);
             Assert.Equal("AccountService", ((Component)rows[2])["ObjectName"]);
             Assert.Equal("http://meter/4", ((Component)rows[3])["ObjectName"]);
+            Assert.Equal("True", Db.Value("SELECT ADDBY = current_user AND ADDDTTM > localtimestamp - interval '1 minute' FROM Core_BatchProcessing.BatchProcessingLog WHERE BatchProcessingLogKey = @p0", first["BatchProcessingLogKey"]));
 
             DataTable page;
             ProcessLog.GetSystemExceptions(process, penalties).GetPage(2, 3, out page).Assert();

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using Welririx.Billing.BillingCommon;
 using Welririx.CDR;
 using Welririx.Core;
 using Welririx.Core.AccessControl;
@@ -13,7 +14,7 @@ namespace Welririx.Billing
     /// An account transaction, one row of Billing.AcctTran. Debts are positive and payments and
     /// credits negative; the key columns tie the row to its payment, line item and charge (1 =
     /// none). A transaction added without a date, a maker or an added time gets now and the
-    /// current user's employee.
+    /// current user's employee; the rules of the running billing contexts apply before it is written.
     /// </summary>
     public class AccountTransaction : Component, IAccountTransaction
     {
@@ -76,6 +77,7 @@ namespace Welririx.Billing
             if (this["TranBy"] == null) this["TranBy"] = UserInfo.Employee.EmployeeID;
             if (this["TranDate"] == null) this["TranDate"] = now;
             if (this["AddDttm"] == null) this["AddDttm"] = now;
+            BillingProcessContextService.EvaluateAllContexts(context => context.ExecuteRules(this));
             return base.Add();
         }
 

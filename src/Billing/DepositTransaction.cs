@@ -1,3 +1,4 @@
+using Welririx.Billing.BillingCommon;
 using Welririx.CDR;
 using Welririx.Core;
 using Welririx.Core.Business;
@@ -8,7 +9,8 @@ namespace Welririx.Billing
     /// A deposit transaction, one row of Billing.DepTran. Deposit debts are positive and their
     /// payments and credits negative; the key columns tie the row to its payment, line item and
     /// the deposit charge, deposit adjustment or initial deposit fee it is for (1 = none). A
-    /// transaction added without a date gets now.
+    /// transaction added without a date gets now; the rules of the running billing contexts apply
+    /// before it is written.
     /// </summary>
     public class DepositTransaction : Component, IDepositTransaction
     {
@@ -31,6 +33,7 @@ namespace Welririx.Billing
         public override Result Add()
         {
             if (this["TranDttm"] == null) this["TranDttm"] = ServerApplication.GetDateNow();
+            BillingProcessContextService.EvaluateAllContexts(context => context.ExecuteRules(this));
             return base.Add();
         }
     }

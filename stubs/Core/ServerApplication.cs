@@ -49,10 +49,11 @@ namespace Welririx.Core
             SysConfig = new SysConfig();
         }
 
-        /// <summary>Sets the configuration and the user the components run as.</summary>
+        /// <summary>Sets the configuration, its culture as the current one, and the user the components run as.</summary>
         public static void Start(ISysConfig sysConfig, IAccessUser currentUser)
         {
             SysConfig = sysConfig;
+            System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.CurrentUICulture = sysConfig.Culture;
             UserSecurityService.CurrentUser = currentUser;
         }
 
