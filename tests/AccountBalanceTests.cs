@@ -213,6 +213,7 @@ namespace Welririx.Billing.Tests
             // The application fee columns need the CDR Billing licence, which is not purchased.
             var transfer = _balance.GetAccountMultipleBalanceForTransfer(_account, "'2021-01-01'", billType).Tables[0].Rows[0];
             Assert.Equal(new object[] { 60m, 9m, 85m, 0m, 5m, 0m, 12m, 0m, 0m, 0m }, transfer.ItemArray);
+            Assert.Equal(transfer.ItemArray, _balance.GetAccountMultipleBalanceForTransfer(_account, "2021-01-01", billType).Tables[0].Rows[0].ItemArray);
 
             BudgetBillingBalances budget;
             var account = ServerApplication.NewComponent<IAccount>();

@@ -142,6 +142,14 @@ namespace Welririx.Billing.Tests
             Assert.Equal(1, postApprovals);
             Assert.Equal("(Approved by Small change rule) ", approval.GetOverridedRuleText());
 
+            // A post-approval formula that fails rolls the approved item back.
+            EventHandlers.Register(7104, "Refuse", p => new Result(0, ResultSeverity.Error, "Refused"));
+            int refused;
+            Level(Scheme('H', out refused, 1, 1, 1, 7104), 1, 100m, "TESTER");
+            var refusedItem = Item(user, refused, 50m);
+            Assert.Equal("Refused", new AdvancedApproval(refusedItem).Submit().Description);
+            Assert.Null(TestDatabase.Scalar("SELECT ApprovalStatus FROM CT.BillingApproval WHERE BillingApprovalKey = @p0", refusedItem.BillingApprovalKey));
+
             Assert.Equal("", Submit(Reviewer("STRANGER"), type, 50m, out result));
             Assert.Equal("The current user is not eligible to act on this approval.", result.Description);
             Assert.Equal("", Submit(user, type, 0m, out result));

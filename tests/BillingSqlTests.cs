@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using Welririx.Billing.BillingCommon;
 using Welririx.Core.Data;
@@ -44,6 +45,28 @@ namespace Welririx.Billing.Tests
             Assert.IsType<SqlServerBillingQueryService>(QueryService.ResolveFor<BillingQueryService>());
             var oracle = new PgSqlProvider(Environment.GetEnvironmentVariable("WELRIRIX_DB"), PlatformVendor.Oracle);
             Assert.IsType<OracleBillingQueryService>(QueryService.ResolveFor<BillingQueryService>(oracle));
+        }
+
+        [Fact]
+        public void BudgetBillingPlansAndSettlementSchedulesLeaveClosedAndInactivePlansOut()
+        {
+            TestDatabase.Start();
+            var sql = QueryService.ResolveFor<BillingQueryService>();
+            int account = Db.Insert("BILLING.ACCOUNT", "ACCOUNTKEY", "ACCOUNTNUMBER", "BBP-1");
+            TestDatabase.Scalar("INSERT INTO BILLING.BUDGETBILLINGPLANSETUP (CODE) VALUES ('BBP-SQL')");
+            var plans = new[] { "A", "C", "I" }.Select(status =>
+            {
+                int plan = Db.Insert("BILLING.BUDGETBILLINGPLAN", "BUDGETBILLINGPLANKEY", "ACCOUNTKEY, BILLTYPEKEY, BUDGETBILLINGPLANSETUP, STATUS", account, 5, "BBP-SQL", status);
+                int settlement = Db.Insert("BILLING.SETTLEMENT", "SETTLEMENTKEY", "BUDGETBILLINGPLANKEY", plan);
+                TestDatabase.Scalar("INSERT INTO BILLING.SETTLEMENTSCHEDULE (SETTLEMENTKEY, SETTLEMENTSCHEDULEDDATE) VALUES (@p0, @p1), (@p0, @p2)",
+                    settlement, new DateTime(2020, 6, 1), new DateTime(2021, 6, 1));
+                return plan;
+            }).ToList();
+
+            // Only the plan that is neither closed (C) nor inactive (I) is active: its due schedule, and its one schedule to come.
+            Assert.Equal(new object[] { plans[0] }, Db.Select(sql.BudgetBillingPlansForAccounts(5, account.ToString())).Rows.Cast<DataRow>().Select(r => r["BudgetBillingPlanKey"]));
+            var schedule = Assert.Single(Db.Select(sql.ActiveSettlementSchedulesForAccounts(string.Join(",", plans)), "@BillingPeriodTo", new DateTime(2021, 1, 1)).Rows.Cast<DataRow>());
+            Assert.Equal(new object[] { plans[0], 1L }, new[] { schedule["BudgetBillingPlanKey"], schedule["FutureSettlementScheduleCount"] });
         }
     }
 }

@@ -46,6 +46,11 @@ namespace Welririx.Billing.Tests
             DatabaseOperations.ExecuteNonSelectQuery("INSERT INTO BILLING.ACCOUNT (ACCOUNTNUMBER) VALUES (@Number)", number, user).Assert();
             DatabaseOperations.GetPrimaryKey(user, ref second).Assert();
             Assert.Equal(first + 1, second);
+            long bigKey = 0;
+#pragma warning disable 618
+            DatabaseOperations.ExecuteNonSelectAndGetPrimaryKey("SELECT 5000000000", new DBParameterCollection(), user, ref bigKey).Assert();
+#pragma warning restore 618
+            Assert.Equal(5000000000L, bigKey);
 
             var data = new DataSet();
             DatabaseOperations.ExecuteSelectQuery("SELECT ACCOUNTKEY FROM BILLING.ACCOUNT WHERE ACCOUNTNUMBER = @Number ORDER BY 1", number, user, ref data).Assert();

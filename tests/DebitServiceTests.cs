@@ -29,15 +29,18 @@ namespace Welririx.Billing.Tests
                 new object[] { "5" },
                 new object[] { "6" },
                 new object[] { "7" },
-                new object[] { "8" })).ToList();
+                new object[] { "8" },
+                // No unbilled debit type for this indicator: the row gives no debit. A billed row without a penalty key is a PR debit.
+                new object[] { "9" },
+                new object[] { "1", 1001 })).ToList();
 
             Assert.Equal(new[]
             {
                 typeof(BilledServiceBasedPR), typeof(BilledServiceBasedPE), typeof(BilledUtilityDeposit), typeof(BilledUtilityDeposit), typeof(BilledCDRDeposit),
                 typeof(UnbilledOneOffCharge), typeof(UnbilledOneOffCharge), typeof(UnbilledAdjustment), typeof(UnbilledDepositCharge),
-                typeof(UnbilledDepositAdjustment), typeof(UnbilledCDRInitialDeposit), typeof(UnbilledCDRFee), typeof(UnbilledCDRFee)
+                typeof(UnbilledDepositAdjustment), typeof(UnbilledCDRInitialDeposit), typeof(UnbilledCDRFee), typeof(UnbilledCDRFee), typeof(BilledServiceBasedPR)
             }, debits.Select(d => d.GetType()));
-            Assert.Equal(new[] { 1, 9, 4, 5, 6, 1, 2, 3, 4, 5, 6, 7, 8 }, debits.Select(d => (int)d.TypeIndicator));
+            Assert.Equal(new[] { 1, 9, 4, 5, 6, 1, 2, 3, 4, 5, 6, 7, 8, 1 }, debits.Select(d => (int)d.TypeIndicator));
 
             var full = debits[0];
             Assert.Equal(new object[] { 1005, 1, 5000000000L, 1003, TransactionDesignator.Charge, BillingFamily.OneOffCharge, 1004, due, 1001L, LineItemPendingStatus.Arranged },

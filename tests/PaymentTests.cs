@@ -113,6 +113,7 @@ namespace Welririx.Billing.Tests
             TestDatabase.Scalar("INSERT INTO Billing.LineItemPendingStates (LineItemKey, DisputeKey, AddedDateTime) VALUES (@p0, 2, @p1)", lateFee, Seed.Yesterday);
             TestDatabase.Scalar("INSERT INTO Billing.LineItemPendingStates (LineItemKey, AddedDateTime) VALUES (@p0, @p1)", lateFee, DateTime.Today);
             int adjustment = Unbilled("Adjustment", account, 20m), charge = Unbilled("OneoffCharge", account, 30m);
+            Assert.Equal(new[] { 20m, 30m }, new[] { new UnbilledAdjustment { DebitKey = adjustment }.GetUnpaidBalance(), new UnbilledOneOffCharge { DebitKey = charge }.GetUnpaidBalance() });
 
             var applied = new List<int>();
             int payKey;
@@ -165,6 +166,20 @@ namespace Welririx.Billing.Tests
             Assert.True(Pay(account, 57m, billType, new List<int>(), out payKey).IsSuccess);
             Assert.Equal("L" + lineItem + "=-57.00", DebtPayments(payKey));
             Assert.Equal(0m, Balance(user, account));
+
+            // Without a line item setup for them, bill types give neither a discount nor a penalty.
+            foreach (var deferred in new[] { false, true })
+            {
+                _debits.Clear();
+                account = Account();
+                billType = BillType(deferred ? 2 : 1);
+                TestDatabase.Scalar("UPDATE Billing.BillType SET DiscPenLineItemSetupKey = 1 WHERE BillTypeKey = @p0", billType);
+                bill = deferred ? Bill(account, billType, "DefPenDate, DefPenAmt", Seed.Yesterday, 5m) : Bill(account, billType, "DiscExpDate, DiscExpAmt", DateTime.Today.AddDays(5), 5m);
+                lineItem = LineItem(account, bill, billType, 100m);
+                Assert.True(Pay(account, 100m, billType, new List<int>(), out payKey).IsSuccess);
+                Assert.Equal("L" + lineItem + "=-100.00", DebtPayments(payKey));
+                Assert.Equal("N", Db.Value("SELECT DiscPenFlag FROM Billing.Bill WHERE BillKey = @p0", bill));
+            }
         }
 
         [Fact]

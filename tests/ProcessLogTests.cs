@@ -50,17 +50,19 @@ namespace Welririx.Billing.Tests
             int process = Db.Key("INSERT INTO Billing.BillType (BillType) VALUES ('UE') RETURNING BillTypeKey");
             int code = Db.Key("INSERT INTO Core_BatchProcessing.UserExceptionCode (Code, Description) VALUES ('HOLD', 'Account on hold') RETURNING UserExceptionCodeKey");
             int exception = Db.Key("INSERT INTO Core_BatchProcessing.BatchProcessException (Process, ProcessType, UserExceptionCodeKey, SeverityLevel) VALUES (@p0, 2, @p1, 'High') RETURNING BatchProcessExceptionKey", process, code);
-            foreach (var number in new[] { "UE-1", "UE-2" })
+            // The second exception's account is gone: it is listed without a number, and the rest still are.
+            foreach (var number in new[] { "UE-1", "UE-GONE", "UE-2" })
                 TestDatabase.Scalar("WITH a AS (INSERT INTO Billing.Account (AccountNumber) VALUES (@p0) RETURNING AccountKey) INSERT INTO Core_BatchProcessing.UserException (AccountKey, BatchProcessExceptionKey) SELECT AccountKey, @p1 FROM a", number, exception);
+            TestDatabase.Scalar("DELETE FROM Billing.Account WHERE AccountNumber = 'UE-GONE'");
 
             var rows = ProcessLog.LoadUserExceptions(process, UserExceptionProcessType.Penalties, user).Rows;
 
-            Assert.Equal(new object[] { "UE-1", "UE-2" }, new[] { rows[0]["gcAccountNumber"], rows[1]["gcAccountNumber"] });
+            Assert.Equal(new object[] { "UE-1", "", "UE-2" }, new[] { rows[0]["gcAccountNumber"], rows[1]["gcAccountNumber"], rows[2]["gcAccountNumber"] });
             Assert.Equal(process, rows[1]["gcProcess"]);
             Assert.Equal("HOLD", rows[1]["gcUserExceptionCode"]);
             Assert.Equal("Account on hold", rows[1]["gcUserExceptionDescription"]);
             Assert.Equal("High", rows[1]["gcSeverityLevel"]);
-            Assert.Equal(2, ProcessLog.GetUserExceptionsCount(process, UserExceptionProcessType.Penalties, user));
+            Assert.Equal(3, ProcessLog.GetUserExceptionsCount(process, UserExceptionProcessType.Penalties, user));
             Assert.Equal(0, ProcessLog.GetUserExceptionsCount(process, UserExceptionProcessType.Billing, user));
         }
 

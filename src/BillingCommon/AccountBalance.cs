@@ -160,6 +160,11 @@ namespace Welririx.Billing.BillingCommon
 
 		public DataSet GetAccountMultipleBalanceForTransfer(int accountKey, string pastDueDate, int billTypeKey)
         {
+			if (pastDueDate != NullDefault.StringDefault)
+			{
+                pastDueDate = RefineDueDate(pastDueDate);
+			}
+
 			var accountBalance = GetAccountBalance(FetchAccountMultipleBalanceQueryForTransfer(accountKey, pastDueDate, billTypeKey));
 
             return accountBalance;
@@ -1138,6 +1143,7 @@ namespace Welririx.Billing.BillingCommon
         {
             var data = new DataSet();
             var balanceQuery = FetchUnPaidDepositBalanceQuery(LineItemKeys);
+            if (balanceQuery == NullDefault.StringDefault) return NullDefault.DecimalDefault;
             DatabaseOperations.ExecuteSelectQuery(balanceQuery, _accessUser, ref data);
             return GetBalance(data);
         }
@@ -1145,6 +1151,7 @@ namespace Welririx.Billing.BillingCommon
         {
             var data = new DataSet();
             var balanceQuery = FetchUnPaidAccountBalanceQuery(LineItemKeys);
+            if (balanceQuery == NullDefault.StringDefault) return NullDefault.DecimalDefault;
             DatabaseOperations.ExecuteSelectQuery(balanceQuery, _accessUser, ref data);
             return GetBalance(data);
         }

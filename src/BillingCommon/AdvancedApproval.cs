@@ -306,6 +306,7 @@ namespace Welririx.Billing.BillingCommon
                     result += ServerApplication.InvokeSpecificEvent<Result>(scheme.PostFinalApprovalFormula, ref tempResult, this.approvalEntity.GetFormulaParameters());
                 }
 
+                result += tempResult;
                 runPostTask = false;
             }
             return result;
@@ -436,7 +437,10 @@ namespace Welririx.Billing.BillingCommon
                     {
                         result += SaveApproval(tmpPrevLevel);
                     }
-                    result += this.PerformPostTasks();
+                    if (result.IsSuccess)
+                    {
+                        result += this.PerformPostTasks();
+                    }
                 }
             }
             return result;

@@ -441,7 +441,7 @@ FROM   billing.budgetbillingplan bbp
                                     BBPS.SettledOnLastBillFlag,
                                     BBPS.VarianceDistributionPeriod
                          FROM       Billing.BudgetBillingPlan BBP INNER JOIN Billing.BudgetBillingPlanSetup BBPS ON BBP.BudgetBillingPlanSetup = BBPS.Code
-                         WHERE      ({0} OR {1}) AND BBP.BillTypeKey={2} AND BBP.AccountKey IN ({3})",
+                         WHERE      ({0} AND {1}) AND BBP.BillTypeKey={2} AND BBP.AccountKey IN ({3})",
 Provider.Dialect.RenderUpperExpression("BBP.Status", ComparisonOperator.NotEqualTo, "'C'"),
 Provider.Dialect.RenderUpperExpression("BBP.Status", ComparisonOperator.NotEqualTo, "'I'"),
 billTypeKey,
@@ -465,7 +465,7 @@ accountKeys);
 								                                                    ON SCH.SETTLEMENTKEY = SETTLEMENT.SETTLEMENTKEY
 		                                                                WHERE SETTLEMENT.BUDGETBILLINGPLANKEY in ({0})
 						                                                            AND 
-					                                                                ({1} OR {2})
+					                                                                ({1} AND {2})
 						                                                            AND
 					                                                                ((SCH.SETTLEMENTSCHEDULEDDATE > @BillingPeriodTo AND SETTLEMENT.FORCESETTLEBYDATE IS NULL) OR (SETTLEMENT.FORCESETTLEBYDATE IS NOT NULL AND SETTLEMENT.FORCESETTLEBYDATE > @BillingPeriodTo)) AND
                                                                                     SCH.SETTLEMENTLINEITEMKEY = 1)	AS {3}",
@@ -499,7 +499,7 @@ accountKeys);
 				                            BILLING.BILLTYPELINEITEMSETUP BTLIS ON BTLIS.BILLTYPEKEY = BBP.BILLTYPEKEY AND SETSCH.SETTLEMENTLINEITEMSETUPKEY = BTLIS.LINEITEMSETUPKEY LEFT OUTER JOIN
 				                            BILLING.LINEITEMSETUP LIS ON LIS.LINEITEMSETUPKEY = SETSCH.SETTLEMENTLINEITEMSETUPKEY    				
                                     WHERE	SETMNT.BUDGETBILLINGPLANKEY IN ({1}) AND
-                                            ({2} OR {3}) AND
+                                            ({2} AND {3}) AND
 				                            ((SETSCH.SETTLEMENTSCHEDULEDDATE <= @BillingPeriodTo) OR (SETMNT.FORCESETTLEBYDATE IS NOT NULL)) AND
                                             SETSCH.SETTLEMENTLINEITEMKEY = 1",
                         futureSettlementCountStatement,

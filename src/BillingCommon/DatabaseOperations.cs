@@ -364,7 +364,7 @@ namespace Welririx.Billing.BillingCommon
                         && dsResultSet.Tables[0].Rows.Count > 0)
                     {
                         //Implicit assumption - The SQL query is supposed to return a single value
-                        primaryKey = Converter.CastToInt(dsResultSet.Tables[0].Rows[0][0]);
+                        primaryKey = Converter.ConvertToInt64(dsResultSet.Tables[0].Rows[0][0]);
                     }
                     else
                     {

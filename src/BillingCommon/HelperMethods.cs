@@ -468,11 +468,11 @@ namespace Welririx.Billing.BillingCommon
                     // Any status other than FeeStatus.Paid marks the line item as unpaid.
                     if (feeStatus == FeeStatus.Paid)
                     {
-                        lineItem.SetPaidStatusFlag(true);
+                        result += lineItem.SetPaidStatusFlag(true);
                     }
                     else
                     {
-                        lineItem.SetPaidStatusFlag(false);
+                        result += lineItem.SetPaidStatusFlag(false);
                     }
                 }
             }

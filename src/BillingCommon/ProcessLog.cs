@@ -408,19 +408,18 @@ namespace Welririx.Billing.BillingCommon
                 foreach (IUserException exception in userExceptionCollection)
                 {
                     account.AccountKey = exception.Account;
-                    // accountResult accumulates. Once any account load fails, the result stays
-                    // failed and ends the loop.
-                    accountResult += account.LoadByKey();
+                    // Each account load is judged on its own.
+                    accountResult = account.LoadByKey();
 
-                    // Stops at the first account that fails or is not found. Rows added before
-                    // that point stay in the table, and later exceptions are not listed. The
-                    // failure is then raised as a ResultException below.
-                    if (!accountResult.IsSuccess || accountResult.IsNoDataFound) break;
+                    // Stops at the first account that fails to load; the failure is then raised
+                    // as a ResultException below. An account that is not found is listed without
+                    // a number.
+                    if (!accountResult.IsSuccess) break;
 
                     userExceptions.Rows.Add(
                         exception.UserExceptionKey,
                         account.AccountKey,
-                        account.Number,
+                        accountResult.IsNoDataFound ? string.Empty : account.Number,
                         exception.BatchProcessException.Process,
                         exception.BatchProcessException.UserExceptionCode.Code,
                         exception.BatchProcessException.UserExceptionCode.Description,

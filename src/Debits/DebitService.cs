@@ -16,7 +16,8 @@ namespace Welririx.Billing.Debits
             System.Collections.Generic.List<IBillingDebit> debits = new System.Collections.Generic.List<IBillingDebit>();
             foreach (System.Data.DataRow d in debitData.Rows)
             {
-                debits.Add(LoadDebit(d));                
+                IBillingDebit debit = LoadDebit(d);
+                if (debit != null) debits.Add(debit);
             }
             
             return debits;
@@ -33,12 +34,11 @@ namespace Welririx.Billing.Debits
             long lineItemKey = GetValue<long>(debitData["LineItemKey"], x => System.Convert.ToInt64(x), 1);
 
             IBillingDebit debit = null;
-            // ResolveUnbilledDebit returns null for indicators it does not list, and MapTo would
-            // then fail on the null debit. PenaltyKey is read with Convert.ToInt32 here, so a
-            // DBNull value throws on the billed path.
-            debit = lineItemKey > 1 ? ResolveBilledDebit(typeIndicator, System.Convert.ToInt32(debitData["PenaltyKey"])) : ResolveUnbilledDebit(typeIndicator);
+            // ResolveUnbilledDebit returns null for indicators it does not list; such a row gives
+            // no debit. A missing PenaltyKey defaults to 1, as in MapTo.
+            debit = lineItemKey > 1 ? ResolveBilledDebit(typeIndicator, GetValue<int>(debitData["PenaltyKey"], x => Converter.CastToInt(x), 1)) : ResolveUnbilledDebit(typeIndicator);
             
-            MapTo(debitData, typeIndicator, debit);
+            if (debit != null) MapTo(debitData, typeIndicator, debit);
             return debit;
         }
 

@@ -225,7 +225,7 @@ namespace Welririx.Billing.Debits
 
                             result += CreateDiscountPenaltyOneoffCharge(credit, bill.DiscountExpireAmount * -1,
                                                                             bill.BillType.DiscountPenaltyLineItemSetup.LineItemSetupKey, out charge);
-                            if (result.IsSuccess)
+                            if (result.IsSuccess && charge != null)
                             {
                                 bill.HasEarlyPayOrDeferredPenalty = true;
                                 result += bill.Update();
@@ -278,7 +278,7 @@ namespace Welririx.Billing.Debits
 
                             result += CreateDiscountPenaltyOneoffCharge(credit, bill.DeferredPenaltyAmount,
                                                                             bill.BillType.DiscountPenaltyLineItemSetup.LineItemSetupKey, out charge);
-                            if (result.IsSuccess)
+                            if (result.IsSuccess && charge != null)
                             {
                                 bill.HasEarlyPayOrDeferredPenalty = true;
                                 result += bill.Update();
@@ -318,7 +318,7 @@ namespace Welririx.Billing.Debits
 
         /// <summary>
         /// Keys of 1 or less mean no line item is set up. In that case nothing is created, and
-        /// charge stays null while the result is still success.
+        /// charge stays null while the result is still success: the bill gets no discount or penalty.
         /// </summary>
         private static Result CreateDiscountPenaltyOneoffCharge(IBillingCredit credit, decimal p_dDiscountPenaltyAmount, int p_nDiscountPenaltyLineItemSetupKey, out IOneoffCharge charge)
         {

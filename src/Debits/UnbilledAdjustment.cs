@@ -35,9 +35,9 @@ namespace Welririx.Billing.Debits
         public override decimal GetUnpaidBalance()
         {
             Result result = Result.Success;
-            // The adjustment key is not set before the payoff lookup, so the lookup runs on a
-            // fresh component.
+            // The payoff is looked up for this specific adjustment key.
             IAdjustment adjustment = ServerApplication.NewComponent<IAdjustment>();
+            adjustment.AdjustmentKey = (int)DebitKey;
             double payOffAmount = NullDefault.DoubleDefault;
             result += adjustment.GetDebitAdjustmentPayOffAmount(ref payOffAmount);
             if (!result.IsSuccess)

@@ -39,9 +39,9 @@ namespace Welririx.Billing.Debits
         {
             Result result = Result.Success;
 
-            // The one-off charge key is not set before the payoff lookup, so the lookup runs on a
-            // fresh component.
+            // The payoff is looked up for this specific one-off charge key.
             IOneoffCharge oneoffCharge = ServerApplication.NewComponent<IOneoffCharge>();
+            oneoffCharge.OneoffChargeKey = (int)DebitKey;
             double payOffAmount = NullDefault.DoubleDefault;
             result += oneoffCharge.GetOneoffChargePayOffAmount(ref payOffAmount);
 

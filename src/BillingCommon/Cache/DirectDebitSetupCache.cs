@@ -67,13 +67,19 @@ namespace Welririx.Billing.BillingCommon.Cache
                             }
                         }
 
-                        // Holidays are loaded here as well, so the per-account
-                        // CalculateExtractDate overload has its holiday list. It never loads
-                        // holidays itself.
-                        LoadHolidays(accessUser, billingFrom).Assert("Unable to load the holiday collection");                
+                        // Holidays are loaded here as well, once and under the holiday lock, so
+                        // the per-account CalculateExtractDate overload has its holiday list. It
+                        // never loads holidays itself.
+                        lock (_holidayCache)
+                        {
+                            if (!_isHolidayCollectionLoaded)
+                            {
+                                LoadHolidays(accessUser, billingFrom).Assert("Unable to load the holiday collection");
+                                _isHolidayCollectionLoaded = true;
+                            }
+                        }
                         // Set only after both loads succeed, since Assert is expected to throw on
                         // failure before this line.
-                        _isHolidayCollectionLoaded = true;
                         _accountDebitCyclesLoaded = true;
                     }
                 }

@@ -25,7 +25,7 @@ namespace Welririx.Billing.BillingCommon.Cache
         public ILineItemSetup this[int key]
         {
             // Throws KeyNotFoundException for keys that TryGetValue has not loaded successfully.
-            get { return _list[key]; }
+            get { lock (_list) { return _list[key]; } }
         }
 
         /// <summary>
@@ -38,42 +38,39 @@ namespace Welririx.Billing.BillingCommon.Cache
         {
             var result = Result.Success;
 
-            // Reads without the lock for speed. A Dictionary that is being written under the lock
-            // on another thread is not safe to read this way.
-            if (!_list.TryGetValue(lineItemSetupKey, out lineItemSetup))
+            // Reads under the lock: a Dictionary that is being written on another thread is not
+            // safe to read without it.
+            lock (_list)
             {
-                lock (_list)
+                if (!_list.TryGetValue(lineItemSetupKey, out lineItemSetup))
                 {
-                    if (!_list.TryGetValue(lineItemSetupKey, out lineItemSetup))
+                    var newLineItemSetup = ServerApplication.NewComponent<ILineItemSetup>(accessUser);
+                    if (newLineItemSetup != null)
                     {
-                        var newLineItemSetup = ServerApplication.NewComponent<ILineItemSetup>(accessUser);
-                        if (newLineItemSetup != null)
-                        {
-                            newLineItemSetup.LineItemSetupKey = lineItemSetupKey;
-                            result += newLineItemSetup.LoadByKey();
+                        newLineItemSetup.LineItemSetupKey = lineItemSetupKey;
+                        result += newLineItemSetup.LoadByKey();
 
-                            // A load that succeeds but finds no data counts as a failure, so a
-                            // missing key is never cached as an empty setup.
-                            if (result.IsSuccess && !result.IsNoDataFound)
-                            {
-                                _list.Add(lineItemSetupKey, newLineItemSetup);
-                                lineItemSetup = newLineItemSetup;
-                            }
-                            else
-                            {
-                                // On failure lineItemSetup stays null and the returned result
-                                // holds the error. No exception is thrown.
-                                result += new Result(this, 2519999, ResultSeverity.Error,
-                                    "No LineItemSetup found for LineItemSetupKey=" + lineItemSetupKey + " ." +
-                                    Converter.ResultToString(result));
-                            }
+                        // A load that succeeds but finds no data counts as a failure, so a
+                        // missing key is never cached as an empty setup.
+                        if (result.IsSuccess && !result.IsNoDataFound)
+                        {
+                            _list.Add(lineItemSetupKey, newLineItemSetup);
+                            lineItemSetup = newLineItemSetup;
                         }
                         else
                         {
-                            result += new Result(this, 2519980, ResultSeverity.Error,
-                                "Unable to allocate LineItemSetup object in TryGetValue(). " +
+                            // On failure lineItemSetup stays null and the returned result
+                            // holds the error. No exception is thrown.
+                            result += new Result(this, 2519999, ResultSeverity.Error,
+                                "No LineItemSetup found for LineItemSetupKey=" + lineItemSetupKey + " ." +
                                 Converter.ResultToString(result));
                         }
+                    }
+                    else
+                    {
+                        result += new Result(this, 2519980, ResultSeverity.Error,
+                            "Unable to allocate LineItemSetup object in TryGetValue(). " +
+                            Converter.ResultToString(result));
                     }
                 }
             }
