@@ -97,8 +97,8 @@ namespace Welririx.Billing.BillingCommon
 			_usesTransactionDate = true;
 
             var accountBalance = GetAccountBalance(FetchUnPaidDepositAmountQuery(accountCriteria));
-            var depositInterestBalance = GetBalance(accountBalance);
-            return depositInterestBalance;
+            var unpaidDepositAmount = GetBalance(accountBalance);
+            return unpaidDepositAmount;
         }
 
         /// <summary>
@@ -210,16 +210,16 @@ namespace Welririx.Billing.BillingCommon
         {
             var accountBalance = GetAccountBalance(FetchCurrentBalanceQuery(accountCriteria, billTypeKey, princSurchargeDiscountOnly));
 
-            var depositInterestBalance = GetBalance(accountBalance);
-	        return depositInterestBalance;
+            var currentBalance = GetBalance(accountBalance);
+	        return currentBalance;
         }
 
 	    public decimal GetCurrentBalance(object accountCriteria, int billTypeKey)
 	    {
 	        var accountBalance = GetAccountBalance(FetchCurrentBalanceQuery(accountCriteria, billTypeKey, false));
 
-	        var depositInterestBalance = GetBalance(accountBalance);
-	        return depositInterestBalance;
+	        var currentBalance = GetBalance(accountBalance);
+	        return currentBalance;
 	    }
 
 		public decimal GetPriorBillAmount(object accountCriteria, int billTypeKey, int? billRunKey, int? batchIdentifier)
@@ -236,8 +236,8 @@ namespace Welririx.Billing.BillingCommon
             var lineItemBalance = GetUnbilledBalance(accountKey);
             var depositBalance = GetUnbilledDepositBalance(accountKey);
 
-            var totalCurentBalance = lineItemBalance + depositBalance;
-            return totalCurentBalance;
+            var totalCurrentBalance = lineItemBalance + depositBalance;
+            return totalCurrentBalance;
         }
 
         /// <summary>
@@ -252,8 +252,8 @@ namespace Welririx.Billing.BillingCommon
 
             DatabaseOperations.ExecuteSelectQuery(balanceQuery, _accessUser, ref data);
 
-            var depositBalance = GetBalance(data);
-            return depositBalance;
+            var billBalance = GetBalance(data);
+            return billBalance;
         }
 
         /// <summary>
@@ -1109,13 +1109,13 @@ namespace Welririx.Billing.BillingCommon
             {
                 var listpager = new ListPager<long>(LineItemKeys);
                 var lstcollection = new List<long>(listpager.Cast<long>());
-                var pagedAccounts = string.Join(",", lstcollection.Select(i => i.ToString()).ToArray());
+                var pagedLineItemKeys = string.Join(",", lstcollection.Select(i => i.ToString()).ToArray());
 
                 balanceQuery.Append(" SELECT  " + _isNull + "(SUM(TranAmt), 0.0) As UnPaidDeposit ");
                 balanceQuery.Append(" FROM Billing.DepTran DepTran ");
                 balanceQuery.Append(" WHERE ");
                 balanceQuery.Append(" LineItemKey in ( ");
-                balanceQuery.Append(pagedAccounts);
+                balanceQuery.Append(pagedLineItemKeys);
                 balanceQuery.Append("                    )");
             }
             return balanceQuery.ToString();
@@ -1128,13 +1128,13 @@ namespace Welririx.Billing.BillingCommon
             {
                 var listpager = new ListPager<long>(LineItemKeys);
                 var lstcollection = new List<long>(listpager.Cast<long>());
-                var pagedAccounts = string.Join(",", lstcollection.Select(i => i.ToString()).ToArray());
+                var pagedLineItemKeys = string.Join(",", lstcollection.Select(i => i.ToString()).ToArray());
 
                 balanceQuery.Append(" SELECT  " + _isNull + "(SUM(TranAmt), 0.0) As UnPaidAmount ");
                 balanceQuery.Append(" FROM Billing.Accttran AccountTran ");
                 balanceQuery.Append(" WHERE ");
                 balanceQuery.Append(" LineItemkey in(");
-                balanceQuery.Append(pagedAccounts);
+                balanceQuery.Append(pagedLineItemKeys);
                 balanceQuery.Append("                    )");
             }
             return balanceQuery.ToString();
@@ -1414,7 +1414,7 @@ namespace Welririx.Billing.BillingCommon
         {
             var unappliedDepositsQuery = new StringBuilder();
 
-            string strtranctiontypes = (int)Enum.Parse(typeof(TransactionType), "" + TransactionType.DepositPayment + "") + ","
+            string transactionTypes = (int)Enum.Parse(typeof(TransactionType), "" + TransactionType.DepositPayment + "") + ","
                 + (int)Enum.Parse(typeof(TransactionType), "" + TransactionType.Refund + "") + ","
                 + (int)Enum.Parse(typeof(TransactionType), "" + TransactionType.DepositClosingCredit + "") + ","
                 + (int)Enum.Parse(typeof(TransactionType), "" + TransactionType.DepositClosingChargePayment + "") + ","
@@ -1482,7 +1482,7 @@ namespace Welririx.Billing.BillingCommon
             unappliedDepositsQuery.Append(" AND DEPOSITADJUSTMENT.AMOUNT > 0 AND NOT(DEPTRAN.DEPTRANNO = 1 )  ");
             unappliedDepositsQuery.Append(" ) DETAIL ORDER BY DEPTRANNO ASC ");
 
-            return String.Format(unappliedDepositsQuery.ToString(), strtranctiontypes, GetNullCheckClause(), accountkey.ToString());
+            return String.Format(unappliedDepositsQuery.ToString(), transactionTypes, GetNullCheckClause(), accountkey.ToString());
         }
 
         /// <summary>

@@ -22,7 +22,7 @@ namespace Welririx.Billing.BillingCommon {
             /// <param name="adjustmentWheres"></param>
             /// <param name="isAdvancedApproval">Is Bill approval or Account approval.</param>
             /// <returns>Welririx.Core.Result</returns>
-            public static Result GetForReviewAdjustments(out DataTablePager adjustmentsTable, DBOperativeCollection adjustmentWheres, DBOperativeCollection depsositAdjustmentWheres, Boolean isAdvancedApproval)
+            public static Result GetForReviewAdjustments(out DataTablePager adjustmentsTable, DBOperativeCollection adjustmentWheres, DBOperativeCollection depositAdjustmentWheres, Boolean isAdvancedApproval)
             {
                 // The same Result is passed into UnionAllAdjustments, which adds the outcome of
                 // each schema lookup to it. The query only runs when the union was built without
@@ -40,7 +40,7 @@ namespace Welririx.Billing.BillingCommon {
                     adjustmentUnion = UnionAllAdjustments(SelectAccountAdjustments(),
                                                           FilterByForReviewAccountAdjustments(adjustmentWheres),
                                                           SelectDepositAdjustments(),
-                                                          FilterByForReviewDepositAdjustments(depsositAdjustmentWheres),
+                                                          FilterByForReviewDepositAdjustments(depositAdjustmentWheres),
                                                           result);
                 }
                 else
@@ -51,7 +51,7 @@ namespace Welririx.Billing.BillingCommon {
                     adjustmentUnion = UnionAllAdjustments(SelectAccountAdjustments(),
                                                           FilterByForReviewAdvanced(adjustmentWheres, ""),
                                                           SelectDepositAdjustments(),
-                                                          FilterByForReviewAdvanced(depsositAdjustmentWheres, "Deposit"),
+                                                          FilterByForReviewAdvanced(depositAdjustmentWheres, "Deposit"),
                                                           result);
                 }
 
@@ -71,11 +71,11 @@ namespace Welririx.Billing.BillingCommon {
             /// <param name="adjustmentsTable"></param>
             /// <param name="adjustmentWheres"></param>
             /// <returns>Welririx.Core.Result</returns>
-            public static Result GetForReviewAdjustments(out DataTablePager adjustmentsTable, DBOperativeCollection adjustmentWheres, DBOperativeCollection depsositAdjustmentWheres)
+            public static Result GetForReviewAdjustments(out DataTablePager adjustmentsTable, DBOperativeCollection adjustmentWheres, DBOperativeCollection depositAdjustmentWheres)
             {
                 // This overload keeps the earlier behaviour by always using the non-advanced
                 // review filters.
-                return GetForReviewAdjustments(out adjustmentsTable, adjustmentWheres, depsositAdjustmentWheres, false);
+                return GetForReviewAdjustments(out adjustmentsTable, adjustmentWheres, depositAdjustmentWheres, false);
             }
 
 	       	/// <summary>
@@ -204,12 +204,12 @@ namespace Welririx.Billing.BillingCommon {
                
                 // The deposit rows have no line item or bill, so a blank literal takes the place
                 // of those text columns.
-                string text = "' '";
+                string blankText = "' '";
                 // On Oracle, a bare ' ' literal would not match the type of the account-side text
                 // column in the union, so it is cast to nvarchar2(255).
                 if (UserSecurityService.CurrentUser.GetProvider().PlatformVendor == PlatformVendor.Oracle)
                 {
-                    text = "cast(' ' as nvarchar2(255))";
+                    blankText = "cast(' ' as nvarchar2(255))";
                 }
                 
                 DBOperativeCollection ops = new DBOperativeCollection();
@@ -237,11 +237,11 @@ namespace Welririx.Billing.BillingCommon {
                 // its count from the adjustment itself.
                 ops.Add(new IDOpFreeForm(", 1 AS AdjustmentCount"));
                 ops.Add(new IDOperativeByCommonID(BILLING_FAMILY, "DepositAdjustmentApproval.DepositAdjustment.Account.BillingCycle").AliasColumn("BillingCycle"));
-                ops.Add(new IDOpFreeForm(", " + text + " AS LineItem"));
+                ops.Add(new IDOpFreeForm(", " + blankText + " AS LineItem"));
                 // This placeholder for BillKey keeps the column positions in line with the account
                 // select.
                 ops.Add(new IDOpFreeForm(", 1 AS BillKey"));
-                ops.Add(new IDOpFreeForm(", " + text + " AS Bill"));
+                ops.Add(new IDOpFreeForm(", " + blankText + " AS Bill"));
                 ops.Add(new IDOperativeByCommonID(BILLING_FAMILY, "DepositAdjustmentApproval.DepositAdjustment.AdjustedBy.EmployeeID").AliasColumn("AdjustedBy"));
                 ops.Add(new IDOperativeByCommonID(BILLING_FAMILY, "DepositAdjustmentApproval.DepositAdjustment.AdjustmentDateTime").AliasColumn("AdjustmentDateTime"));
                 ops.Add(new IDOperativeByCommonID(BILLING_FAMILY, "DepositAdjustmentApproval.DepositAdjustment.Account.AccountKey"));

@@ -76,7 +76,7 @@ namespace Welririx.Billing.BillingCommon
     [Serializable]
     public class PenaltyRunContext : BillingProcessContextBase
     {
-        public PenaltyRunContext(int penatlyRunKey) : base(BillingSourceType.PenaltyRun, penatlyRunKey)
+        public PenaltyRunContext(int penaltyRunKey) : base(BillingSourceType.PenaltyRun, penaltyRunKey)
         {
         }
     }

@@ -109,10 +109,10 @@ namespace Welririx.Billing.BillingCommon
         /// </returns>
         public static DataTable SelectDistinct(string tableName, DataTable sourceTable, string fieldName)
         {
-            var start = new DataTable(tableName);
+            var distinctTable = new DataTable(tableName);
 
             // The result has one column with the same name and type as the source column.
-            start.Columns.Add(fieldName, sourceTable.Columns[fieldName].DataType);
+            distinctTable.Columns.Add(fieldName, sourceTable.Columns[fieldName].DataType);
 
             object lastValue = null;
 
@@ -126,11 +126,11 @@ namespace Welririx.Billing.BillingCommon
                 {
                     lastValue = dr[fieldName];
 
-                    start.Rows.Add(new[] { lastValue });
+                    distinctTable.Rows.Add(new[] { lastValue });
                 }
             }
 
-            return start;
+            return distinctTable;
         }
 
         /// <summary>
@@ -305,18 +305,18 @@ namespace Welririx.Billing.BillingCommon
         {
             // Null, DBNull and values that cannot be parsed all give NullDefault.DateTimeDefault.
             // Parse failures are logged, not thrown.
-            var defaultDate = NullDefault.DateTimeDefault;
+            var parsedDate = NullDefault.DateTimeDefault;
 
             try
             {
                 if (dateValue != null && dateValue != DBNull.Value)
                 {
                     // DateTime.Parse reads the string using the current culture's date format.
-                    defaultDate = DateTime.Parse(Converter.CastToString(dateValue));
+                    parsedDate = DateTime.Parse(Converter.CastToString(dateValue));
                 }
                 else
                 {
-                    defaultDate = NullDefault.DateTimeDefault;
+                    parsedDate = NullDefault.DateTimeDefault;
                 }
             }
             catch (Exception e)
@@ -325,7 +325,7 @@ namespace Welririx.Billing.BillingCommon
                     + e.Message + " StackTrace=" + Environment.StackTrace + " Value=" + dateValue );
             }
 
-            return defaultDate;
+            return parsedDate;
         }
 
         [Obsolete("Injection of date/times are no longer supported.  Use a DBOperativeCollection.")]
@@ -370,11 +370,11 @@ namespace Welririx.Billing.BillingCommon
 
             // If the paid entity has a corresponding billed line item in the database, then
             // update both of them with the isPaid flag.
-            IPaidStatusFlagManager paidPaidComp = (IPaidStatusFlagManager)paidComp;
+            IPaidStatusFlagManager paidFlagManager = (IPaidStatusFlagManager)paidComp;
 
             // The flag is set in memory before anything else. It stays set even when the component
             // is not loaded and nothing is saved.
-            paidPaidComp.IsFullyPaid = isPaid;
+            paidFlagManager.IsFullyPaid = isPaid;
 
             // Only loaded components take part in the transaction that saves the entity and its
             // line item together.
@@ -399,7 +399,7 @@ namespace Welririx.Billing.BillingCommon
                         {
                             ILineItem lineItem;
 
-                            result = paidPaidComp.GetBilledLineItem(out lineItem);
+                            result = paidFlagManager.GetBilledLineItem(out lineItem);
 
                             /* If there's a line item and it has been saved to the db AND
                              * the line item's detail has not already been flagged to its target status,

@@ -43,23 +43,23 @@ namespace Welririx.Billing.BillingCommon.Cache
                 if (!UserSecurityService.IsCurrentUserAvailable)
                     throw new ApplicationException("Unable to get the current user from the UserSecurityService");
 
-                var newBatchProcessException =
+                var newPenaltyTables =
                     ServerApplication.NewComponent<IPenaltyTableCollection>(
                         UserSecurityService.CurrentUser);
 
-                if (newBatchProcessException != null)
+                if (newPenaltyTables != null)
                 {
                     // Adds the batch flag options to whatever flags the new component already has,
                     // rather than replacing them.
-                    newBatchProcessException.BatchFlags |= HelperMethods.AdjustBatchFlagOptions();
-                    result += GetPenaltyTables(penaltyCodeKey, ref newBatchProcessException);
+                    newPenaltyTables.BatchFlags |= HelperMethods.AdjustBatchFlagOptions();
+                    result += GetPenaltyTables(penaltyCodeKey, ref newPenaltyTables);
 
                     // Codes with no effective penalty table are not cached and give an error
                     // result every time they are asked for.
                     if (result.IsSuccess && !result.IsNoDataFound)
                     {
-                        Add(penaltyCodeKey, newBatchProcessException);
-                        penaltyTablesProxy = newBatchProcessException;
+                        Add(penaltyCodeKey, newPenaltyTables);
+                        penaltyTablesProxy = newPenaltyTables;
                     }
                     else
                     {
