@@ -1676,7 +1676,7 @@ namespace Welririx.Billing.BillingCommon
 
 			var pastDueString = NullDefault.StringDefault;
 
-			var isOracle = _accessUser.GetProvider().PlatformVendor == PlatformVendor.Oracle ? true : false;
+			var isOracle = _accessUser.GetProvider().PlatformVendor == PlatformVendor.Oracle;
 			if (!isOracle)
 			{
 				pastDueString = " '" + pastDueDate.ToString("yyyy-MM-dd HH:mm:ss.fff") + "' ";

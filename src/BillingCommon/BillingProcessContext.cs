@@ -175,9 +175,6 @@ namespace Welririx.Billing.BillingCommon
         {
             var result = Result.Success;
 
-            // This value is read but never used.
-            IBillingProcessContext currentContext = GetContextManager().CurrentProcess;
-
             try
             {
                 EnterContext(context);
@@ -244,7 +241,7 @@ namespace Welririx.Billing.BillingCommon
                 _storage.Set(CurrentBillingProcessKey, manager);
             }
 
-            return (BillingProcessContextManager)manager;
+            return manager;
         }
     }
 

@@ -533,7 +533,7 @@ accountKeys);
 
             // Latest service stop inside @FromDate..@ToDate for each account row. It is NULL when
             // no service stopped in that window.
-            string latestServiceDateQry = string.Format("(SELECT MAX(StopDTTM) FROM BILLING.ACCOUNTSERVICE Service WHERE Service.AccountKey=ACC.ACCOUNTKEY and STOPDTTM >= @FromDate and STOPDTTM <= @ToDate)");
+            string latestServiceDateQry = "(SELECT MAX(StopDTTM) FROM BILLING.ACCOUNTSERVICE Service WHERE Service.AccountKey=ACC.ACCOUNTKEY and STOPDTTM >= @FromDate and STOPDTTM <= @ToDate)";
  
             sb.Append(
                     @"SELECT 

@@ -497,7 +497,7 @@ namespace Welririx.Billing.BillingCommon
             AccountBalance balanceProvider = new AccountBalance(userInfo, DateTime.Now);
 
             // Pending deposits count only when includePending is true.
-            decimal balance = balanceProvider.GetUnpaidDepositAmount((object)accountKey, includePending);
+            decimal balance = balanceProvider.GetUnpaidDepositAmount(accountKey, includePending);
 
             // The balance is rounded to cents before comparing. For example, an amount of 100
             // against an unpaid balance of 75.456 returns 75.46, and an amount of 50 returns 50.

@@ -537,7 +537,7 @@ BATCHPROCESSINGLOG.ERRORMESSAGE_SEARCH, BATCHPROCESSINGLOG.OBJECTNAME";
             param.Add(new DBParameter("@processKey", processKey, DbType.Int32));
             param.Add(new DBParameter("@PROCESSTYPE", (int)processType, DbType.Int32));
 
-            result += DatabaseOperations.ExecuteNonSelectQuery(query.ToString(), param, accessUser);
+            result += DatabaseOperations.ExecuteNonSelectQuery(query, param, accessUser);
 
             return result;
         }
