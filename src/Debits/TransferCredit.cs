@@ -21,7 +21,7 @@ namespace Welririx.Billing.Debits
         private TransactionType _transactionType;
 
         private IAccountTransaction _OriginatingCreditTransaction { get; set; }
-        private IAccountTransaction _OrinatingDebitTransaction { get; set; }
+        private IAccountTransaction _OriginatingDebitTransaction { get; set; }
         private IAccountTransaction _DestinationCreditTransaction { get; set; }
 
         /// <summary>
@@ -103,7 +103,7 @@ namespace Welririx.Billing.Debits
                 // Setting the destination account key to the default will not check the account key filter.
 
                 // Load related credit transaction.
-                _OrinatingDebitTransaction = RecordTransferTransaction(_crTransferAmount,
+                _OriginatingDebitTransaction = RecordTransferTransaction(_crTransferAmount,
                                            _sourceCreditTranNo,
                                            _transactionType,
                                            NullDefault.IntDefault,
@@ -111,12 +111,12 @@ namespace Welririx.Billing.Debits
 
                 //Need to write a adjustment transaction in col10_account_transaction
                 _DestinationCreditTransaction = RecordAdjustmentTransaction(-_crTransferAmount,
-                                                                  _OrinatingDebitTransaction.TransactionNumber,
+                                                                  _OriginatingDebitTransaction.TransactionNumber,
                                                                   _destinationAccountKey);
 
 
                 // A transaction number of 1 or less is taken to mean the row was not recorded.
-                if (_OrinatingDebitTransaction.TransactionNumber <= 1)
+                if (_OriginatingDebitTransaction.TransactionNumber <= 1)
                 {
                     // The same code and message are used for both failures, so the text cannot
                     // tell which side failed.
