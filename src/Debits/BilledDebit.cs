@@ -36,7 +36,7 @@ namespace Welririx.Billing.Debits
             // a billed debit we need to regain them somehow.
             this.SetLineItemChargeKey(accountTransaction);
 
-            return (IBillingTransaction)accountTransaction;
+            return accountTransaction;
         }
 
         /// <summary>

@@ -45,7 +45,7 @@ namespace Welririx.Billing.Debits
             // transaction, and the payment result is still returned.
             if (result.IsSuccess && applyTransaction != null)
             {
-                ((IDepositTransactionBase)((IAccountTransactionBase)(IAccountTransaction)applyTransaction).DepositTransaction).DepositTransactionNumber = payTransaction.TransactionNumber;
+                ((IAccountTransaction)applyTransaction).DepositTransaction.DepositTransactionNumber = payTransaction.TransactionNumber;
                 applyTransaction.Amount = applyAmount;
                 result += applyTransaction.Add();
             }

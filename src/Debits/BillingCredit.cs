@@ -71,7 +71,7 @@ namespace Welririx.Billing.Debits
         /// </summary>
         public virtual IBillingTransaction CreateApplyTransaction()
         {
-            IBillingTransaction transaction = (IBillingTransaction)ServerApplication.NewComponent<IAccountTransaction>();
+            IBillingTransaction transaction = ServerApplication.NewComponent<IAccountTransaction>();
             transaction.Account.AccountKey = Account.AccountKey;
             transaction.TransactionType = TransactionType.CreditApplied;
 

@@ -33,10 +33,9 @@ namespace Welririx.Billing.Debits
             LineItemSetupTypeIndicator typeIndicator = GetValue<LineItemSetupTypeIndicator>(debitData["TypeIndicator"], x => EnumerationUtil.GetValue<LineItemSetupTypeIndicator>(Convert.ToString(x)), LineItemSetupTypeIndicator.None);
             long lineItemKey = GetValue<long>(debitData["LineItemKey"], x => System.Convert.ToInt64(x), 1);
 
-            IBillingDebit debit = null;
             // ResolveUnbilledDebit returns null for indicators it does not list; such a row gives
             // no debit. A missing PenaltyKey defaults to 1, as in MapTo.
-            debit = lineItemKey > 1 ? ResolveBilledDebit(typeIndicator, GetValue<int>(debitData["PenaltyKey"], x => Converter.CastToInt(x), 1)) : ResolveUnbilledDebit(typeIndicator);
+            IBillingDebit debit = lineItemKey > 1 ? ResolveBilledDebit(typeIndicator, GetValue<int>(debitData["PenaltyKey"], x => Converter.CastToInt(x), 1)) : ResolveUnbilledDebit(typeIndicator);
             
             if (debit != null) MapTo(debitData, typeIndicator, debit);
             return debit;

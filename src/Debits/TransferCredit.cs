@@ -194,7 +194,7 @@ namespace Welririx.Billing.Debits
             applyTransaction.TransactionType = TransactionType.Payment;
             applyTransaction.IsInternal = false;
 
-            return (IBillingTransaction)applyTransaction;
+            return applyTransaction;
         }
 
         /// <summary>
@@ -218,7 +218,7 @@ namespace Welririx.Billing.Debits
             {
                 // The new row is copied from the referenced transaction, then its reference,
                 // amount, user, time and type are overwritten.
-                refTran.TransactionNumber = Converter.ConvertToInt64(refTranNo);
+                refTran.TransactionNumber = refTranNo;
                 result = result + refTran.LoadByKey();
                 if (result.IsSuccess && !result.IsNoDataFound)
                 {
@@ -284,7 +284,7 @@ namespace Welririx.Billing.Debits
 
             if (newAdjustment != null && newAccountTransaction != null && refTran != null)
             {
-                refTran.TransactionNumber = Converter.ConvertToInt64(refTranNo);
+                refTran.TransactionNumber = refTranNo;
                 result = result + refTran.LoadByKey();
                 if (result.IsSuccess && !result.IsNoDataFound)
                 {

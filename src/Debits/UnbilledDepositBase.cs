@@ -126,7 +126,7 @@ namespace Welririx.Billing.Debits
             paymentDebit.TransactionType = TransactionType.DebtPayment;
             paymentDebit.TransactionDesignator = this.Designator;            
             paymentDebit.Account.AccountKey = this.AccountKey;
-            return (IBillingTransaction)paymentDebit;
+            return paymentDebit;
         }
     }
 }
