@@ -55,7 +55,7 @@ namespace Welririx.Billing.Debits
                     result = result + fee.Application.ProcessNextState();
                 }
                 else
-                if (!result.IsSuccess && result.Code == 4100987L)
+                if (!result.IsSuccess && result.Code == WorkFlowResultCode.WF_Unable_To_Complete_Task)
                 {
                     // Must not be active in the Status workflow that contains the connect CIOs
                     // so clear the error and continue processing the credit debit paying algorithm
